@@ -1039,6 +1039,14 @@ namespace LogisticsHub
             return false;
         }
 
+        /// <summary>按条件扫 LDB 表的 dataArray；不走 set.Select（Select 的兜底补丁会回调 FindItem）。</summary>
+        private static T FindInSet<T>(ProtoSet<T> set, int id, Func<T, bool> match) where T : Proto
+        {
+            if (set == null || set.dataArray == null) return null;
+            foreach (T t in set.dataArray) if (t != null && match(t)) return t;
+            return null;
+        }
+
         /// <summary>把配方原料换成按名字查到的真实物品 ID；查不到时保留占位值。</summary>
         private static void ResolveRecipeItems(RecipeProto recipe)
         {

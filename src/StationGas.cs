@@ -91,7 +91,7 @@ namespace LogisticsHub
                         int added = Store(sc, itemId, take);
                         // Only what was actually stored leaves the bucket.
                         acc[k] -= added;
-                        if (added > 0 && stored == 0) { stored = added; firstKind = itemId; firstCount = StationDrill.StationStock(sc, itemId); }
+                        if (added > 0 && stored == 0) { stored = added; firstKind = itemId; firstCount = (int)StationDrill.StationStock(sc, itemId); }
                         if (added < take)
                         {
                             anyFull = true;

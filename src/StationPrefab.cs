@@ -30,6 +30,7 @@ namespace LogisticsHub
 
         // 原版能量交换器 prefab 路径。
         public const string FallbackPrefabPath = "Entities/Prefabs/energy-exchanger";
+        public const int ModelIndex = C.ModelId;   // 本站模型号（静态表按它落位）
 
         /// <summary>主 prefab 当前的 PrefabDesc（尚未创建时为 null）。</summary>
         internal static PrefabDesc Current { get { return _desc; } }

@@ -207,7 +207,7 @@ namespace LogisticsHub
             _shots = 0; _holdUsed = false;
 
             // 冷却从启动时算起
-            Get(sc.entityId).ReadyAt = Time.unscaledTime + C.PurgeCooldown;
+            Get(StationKey.Of(factory, sc.entityId)).ReadyAt = Time.unscaledTime + C.PurgeCooldown;
 
             Plugin.Log.LogInfo("地爆天星: 启动（" + (lastStand ? "最后一搏" : manual ? "手动" : "自动") + "）站 id="
                 + sc.id + " 行星 " + _runAstro + " · 代价 " + Energy(C.PurgeEnergyCost)
