@@ -71,7 +71,17 @@ public static partial class Program
         Commands["newgame"] = (a, o) => NewGame();
         Commands["load"] = (a, o) => Load();
         Commands["show"] = (a, o) => Show(a, o);
+        RegisterWindows();
+        RegisterModel();
+        RegisterCombat();
+        RegisterMods();
     }
+
+    // Each part of the host adds its commands (and `show` pages, in Shows) in its own file.
+    static partial void RegisterModel();
+    static partial void RegisterCombat();
+    static partial void RegisterMods();
+    static readonly Dictionary<string, Action<string[], Dictionary<string, string>>> Shows = new();
 
     internal static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
@@ -100,6 +110,7 @@ public static partial class Program
         GameProtos.Load(Path.Combine(bin, "data", "protos.txt"));
         VFPreload.InvokeOnLoadWorkEnded();
         PlanetFactory.InitPrefabDescArray();
+        Windows.Create();
         Frame();   // the first frame: the plug-in's Update sees the loaded data
     }
 

@@ -190,7 +190,10 @@ public static partial class Program
             case "veins": ShowVeins(); break;
             case "protos": ShowProtos(); break;
             case "field": ShowField(a[1]); break;
-            default: throw new ArgumentException("show what? " + a[0]);
+            default:
+                if (!Shows.TryGetValue(a[0], out var show)) throw new ArgumentException("show what? " + a[0]);
+                show(a, o);
+                break;
         }
     }
 
