@@ -71,6 +71,12 @@ public static partial class Program
         Commands["newgame"] = (a, o) => NewGame();
         Commands["load"] = (a, o) => Load();
         Commands["show"] = (a, o) => Show(a, o);
+        Commands["open"] = (a, o) =>
+        {
+            if (!Opens.TryGetValue(a[0], out var open)) throw new ArgumentException("open what? " + a[0]);
+            open(a, o);
+        };
+        RegisterTech();
         RegisterWindows();
         RegisterModel();
         RegisterCombat();
@@ -78,10 +84,13 @@ public static partial class Program
     }
 
     // Each part of the host adds its commands (and `show` pages, in Shows) in its own file.
+    static partial void RegisterTech();
+    static partial void RegisterWindows();
     static partial void RegisterModel();
     static partial void RegisterCombat();
     static partial void RegisterMods();
     static readonly Dictionary<string, Action<string[], Dictionary<string, string>>> Shows = new();
+    static readonly Dictionary<string, Action<string[], Dictionary<string, string>>> Opens = new();
 
     internal static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 

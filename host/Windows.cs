@@ -53,8 +53,3 @@ internal static class Windows
 
     static string F(float v) => v.ToString("0.#", CultureInfo.InvariantCulture);
 }
-
-public static partial class Program
-{
-    static partial void RegisterWindows();
-}
