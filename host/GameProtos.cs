@@ -1,5 +1,5 @@
 // The game's own protos, read from host/data/protos.txt: one proto a line, `Kind ID name=.. field=value ...`,
-// fields set by name; `desc.FIELD=` sets the model's prefabDesc, `mats=NAME:SHADER,...` its LOD0 materials.
+// fields set by name; `desc.FIELD=` sets the model's prefabDesc, `mats=NAME:SHADER,...` its LOD0 materials, `prefab=` its prefab.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,14 +12,21 @@ namespace LogisticsHub.Host;
 
 internal static class GameProtos
 {
-    public static void Load(string path)
+    public static readonly List<string> Extra = new();   // lines the `data` command adds before start
+    public static readonly HashSet<string> Dropped = new();   // `KIND ID` of the file's lines `data drop` leaves out
+
+    public static void Load(string path) =>
+        Load(File.ReadAllLines(path).Where(l => !Dropped.Contains(string.Join(" ", l.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2)))).Concat(Extra), false);
+
+    // Loads proto lines into LDB: the whole tables at start, or added to the loaded ones (`live`, the `data` command after start).
+    public static void Load(IEnumerable<string> lines, bool live)
     {
         var items = new List<ItemProto>();
         var recipes = new List<RecipeProto>();
         var techs = new List<TechProto>();
         var models = new List<ModelProto>();
         var veins = new List<VeinProto>();
-        foreach (string raw in File.ReadAllLines(path))
+        foreach (string raw in lines)
         {
             string line = raw.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
@@ -40,24 +47,25 @@ internal static class GameProtos
                 string key = kv.Substring(0, eq), val = kv.Substring(eq + 1).Replace('_', ' ');
                 if (key == "name") { p.Name = p.name = val; continue; }
                 var model = p as ModelProto;
-                if (model != null && (key.StartsWith("desc.") || key == "mats"))
+                if (model != null && (key.StartsWith("desc.") || key == "mats" || key == "prefab"))
                 {
                     model.prefabDesc ??= new PrefabDesc { modelIndex = model.ID };
                     if (key == "mats") SetMaterials(model.prefabDesc, val);
+                    else if (key == "prefab") model.prefabDesc.prefab = Prefab(val);
                     else Set(model.prefabDesc, key.Substring(5), val);
                     continue;
                 }
                 Set(p, key, val);
             }
         }
-        Fill(LDB.models, models);
-        Fill(LDB.items, items);
-        Fill(LDB.recipes, recipes);
-        Fill(LDB.techs, techs);
-        Fill(LDB.veins, veins);
+        Fill(LDB.models, models, live);
+        Fill(LDB.items, items, live);
+        Fill(LDB.recipes, recipes, live);
+        Fill(LDB.techs, techs, live);
+        Fill(LDB.veins, veins, live);
         foreach (ModelProto m in models) m.Preload();
-        for (int i = 0; i < items.Count; i++) items[i].Preload(i);
-        for (int i = 0; i < recipes.Count; i++) recipes[i].Preload(i);
+        for (int i = 0; i < items.Count; i++) items[i].Preload(LDB.items.dataArray.Length - items.Count + i);
+        for (int i = 0; i < recipes.Count; i++) recipes[i].Preload(LDB.recipes.dataArray.Length - recipes.Count + i);
         foreach (TechProto t in techs) t.Preload();
         foreach (TechProto t in techs) t.Preload2();
         Console.WriteLine("game protos: " + items.Count + " items, " + recipes.Count + " recipes, " + techs.Count + " techs, " + models.Count + " models");
@@ -65,9 +73,9 @@ internal static class GameProtos
 
     static T Add<T>(List<T> list, T p) { list.Add(p); return p; }
 
-    static void Fill<T>(ProtoSet<T> set, List<T> list) where T : Proto
+    static void Fill<T>(ProtoSet<T> set, List<T> list, bool live) where T : Proto
     {
-        set.dataArray = list.ToArray();
+        set.dataArray = live ? set.dataArray.Concat(list).ToArray() : list.ToArray();
         set.OnAfterDeserialize();
     }
 
@@ -79,6 +87,7 @@ internal static class GameProtos
         {
             string[] p = spec.Split(':');
             var shader = Shader.Find(p[1]);
+            shader.AddProperty("_EmissionTex", UnityEngine.Rendering.ShaderPropertyType.Texture);   // the game's building shaders take an emission texture
             var m = new Material(shader) { name = p[0] };
             m.SetColor("_Color", Color.white);
             m.SetColor("_EmissionColor", Color.black);
@@ -87,6 +96,15 @@ internal static class GameProtos
         desc.materials = mats.ToArray();
         desc.lodMaterials = new[] { desc.materials };
         desc.lodCount = 1;
+    }
+
+    // `prefab=ROOT:PART,PART,...`: the model's prefab object and its named parts.
+    static GameObject Prefab(string val)
+    {
+        string[] p = val.Split(':');
+        var root = new GameObject(p[0]);
+        if (p.Length > 1) foreach (string part in p[1].Split(',')) new GameObject(part).transform.SetParent(root.transform, false);
+        return root;
     }
 
     static void Set(object target, string name, string val)

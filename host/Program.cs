@@ -127,6 +127,9 @@ public static partial class Program
     {
         switch (mod)
         {
+            case "OrbitalRing": return new[] { "OrbitalRing.dll" };
+            case "Nebula": return new[] { "NebulaWorld.dll", "NebulaPatcher.dll" };
+            case "GenesisBook": return new[] { "GenesisBook.dll" };
             default: throw new ArgumentException("unknown mod " + mod);
         }
     }

@@ -47,6 +47,7 @@ internal static class Windows
         if (Math.Abs(t.localScale.x - 1f) > 1e-4f) sb.Append(" scale=").Append(F(t.localScale.x));
         Text text = t.GetComponent<Text>();
         if (text != null && !string.IsNullOrEmpty(text.text)) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
+        if (text != null && !text.enabled) sb.Append(" [text off]");
         sb.AppendLine();
         for (int i = 0; i < t.childCount; i++) Tree(sb, t.GetChild(i), depth + 1);
     }

@@ -103,7 +103,7 @@ public static partial class Program
     static void BuildStation(bool hub, Vector3 pos, Dictionary<string, string> o)
     {
         PlanetFactory f = _last;
-        ItemProto item = LDB.items.Select(hub ? 8100 : 2104);
+        ItemProto item = LDB.items.Select(hub ? 8100 : o.TryGetValue("item", out string it) ? int.Parse(it) : 2104);
         ModelProto model = LDB.models.Select(item.ModelIndex);
         PrefabDesc desc = model.prefabDesc;
         int net = 0;
@@ -159,7 +159,6 @@ public static partial class Program
         if (level == "done")
         {
             h.techStates[id] = new TechState(true, p?.Level ?? 0, p?.MaxLevel ?? 0, p?.HashNeeded ?? 0, p?.HashNeeded ?? 0, 1);
-            if (p?.UnlockRecipes != null) foreach (int r in p.UnlockRecipes) h.recipeUnlocked.Add(r);
         }
         else
         {
@@ -174,9 +173,12 @@ public static partial class Program
         GameHistoryData h = Data().history;
         foreach (var kv in o)
         {
-            var field = typeof(GameHistoryData).GetField(kv.Key) ?? throw new ArgumentException("no history field " + kv.Key);
-            field.SetValue(h, Convert.ChangeType(kv.Value, field.FieldType, CultureInfo.InvariantCulture));
-            Console.WriteLine("history " + kv.Key + " = " + field.GetValue(h));
+            // A key that is no history field may be one of the game's settings (GameDesc, e.g. isInfiniteResource).
+            object target = h;
+            var field = typeof(GameHistoryData).GetField(kv.Key);
+            if (field == null) { target = Data().gameDesc; field = typeof(GameDesc).GetField(kv.Key) ?? throw new ArgumentException("no history or gameDesc field " + kv.Key); }
+            field.SetValue(target, Convert.ChangeType(kv.Value, field.FieldType, CultureInfo.InvariantCulture));
+            Console.WriteLine((target == h ? "history " : "gameDesc ") + kv.Key + " = " + field.GetValue(target));
         }
     }
 
@@ -197,10 +199,36 @@ public static partial class Program
         }
     }
 
+    // Slots are numbered as the game's window shows them (1..N); the index is the storage array's.
     static string SlotLine(StationComponent sc, int i)
     {
         StationStore s = sc.storage[i];
-        return "  slot " + i + ": item " + s.itemId + " count " + s.count + " max " + s.max + " local " + s.localLogic + " remote " + s.remoteLogic;
+        string name = s.itemId > 0 ? LDB.items.Select(s.itemId)?.name ?? "?" : "empty";
+        return "  slot " + (i + 1) + " (index " + i + "): " + name + " (" + s.itemId + ") " + s.count + " / " + s.max
+            + ", local " + s.localLogic.ToString().ToLowerInvariant() + ", remote " + s.remoteLogic.ToString().ToLowerInvariant();
+    }
+
+    // A static member of the plug-in (the copy the chainloader loaded), called by name.
+    static object Plug(string type, string name, params object[] args)
+    {
+        Type t = BepInEx.Bootstrap.Chainloader.PluginInfos["com.lanravo.logisticshub"].Instance.GetType().Assembly.GetType("LogisticsHub." + type, true);
+        const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        if (t.GetField(name, all) is { } fi) return fi.GetValue(null);
+        return t.GetMethods(all).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(null, args);
+    }
+
+    // The power source as the plug-in decided it this tick, in the order its station window reads it.
+    static string PowerLine(PlanetFactory f, StationComponent sc)
+    {
+        int eid = sc.entityId, pid = f.planet.id;
+        float geo = (float)Plug("StationDrill", "StrengthOf", eid, pid);
+        float min = (float)Plug("C", "GeoSelfPowerMin");
+        if (!(bool)Plug("StationDrill", "Powered", eid, pid))
+            return "none (no grid power, geothermal strength " + geo.ToString("0.00") + " below " + min.ToString("0.00") + ", " + Plug("StationNuclear", "FuelCount", sc) + " fuel rods)";
+        string heat = "geothermal strength " + geo.ToString("0.00") + ", " + ((float)Plug("StationDrill", "GeoPowerMw", eid, pid)).ToString("0.0") + " MW into the battery";
+        if ((bool)Plug("StationDrill", "GridOn", eid, pid)) return "grid (serve ratio " + f.powerSystem.ConsumerRatio(sc.pcId).ToString("0.00") + "; " + heat + ")";
+        if (geo >= min) return "geothermal self-power (" + heat + ")";
+        return "nuclear (" + Plug("StationNuclear", "FuelCount", sc) + " fuel rods in slot 10, " + ((float)Plug("StationNuclear", "get_PowerMw")).ToString("0") + " MW while the battery is not full; " + heat + ")";
     }
 
     static void ShowStation(string n)
@@ -208,16 +236,24 @@ public static partial class Program
         var (f, sc) = St(n);
         EntityData e = f.entityPool[sc.entityId];
         var sb = new StringBuilder();
-        sb.AppendLine("station " + n + " (planet " + f.planet.id + ", entity " + sc.entityId + ", id " + sc.id + ")");
-        sb.AppendLine("  energy " + sc.energy + " / " + sc.energyMax + "  grid " + (e.powerConId > 0 ? f.powerSystem.ConsumerRatio(e.powerConId).ToString("0.##") : "none")
-            + "  sign " + f.entitySignPool[sc.entityId].signType);
+        sb.AppendLine("station " + n + " (planet " + f.planet.id + (f.planet == GameMain.localPlanet ? ", local" : "") + ", entity " + sc.entityId + ", id " + sc.id + ")");
+        sb.AppendLine("  energy " + (sc.energy / 1e9).ToString("0.000") + " GJ / " + (sc.energyMax / 1e9).ToString("0.###") + " GJ (" + sc.energy + " / " + sc.energyMax + " J)");
+        sb.AppendLine("  power: " + PowerLine(f, sc));
+        sb.AppendLine("  sign: " + (f.entitySignPool[sc.entityId].signType == 1u ? "no power" : f.entitySignPool[sc.entityId].signType == 0u ? "none" : "type " + f.entitySignPool[sc.entityId].signType));
+        int hpMax = LDB.models.Select(e.modelIndex)?.HpMax ?? 0;
         if (e.combatStatId > 0 && f.skillSystem != null)
         {
             CombatStat cs = f.skillSystem.combatStats.buffer[e.combatStatId];
             sb.AppendLine("  hp " + cs.hp + " / " + cs.hpMax);
         }
-        sb.AppendLine("  slots " + sc.storage.Length + "  needs " + string.Join(",", sc.needs ?? new int[0]));
-        for (int i = 0; i < sc.storage.Length; i++) if (sc.storage[i].itemId != 0 || sc.storage[i].max != 0) sb.AppendLine(SlotLine(sc, i));
+        else sb.AppendLine("  hp " + hpMax + " / " + hpMax + " (never damaged)");
+        int empty = sc.storage.Count(s => s.itemId == 0);
+        sb.AppendLine("  slots " + sc.storage.Length + " (" + empty + " empty)  needs " + string.Join(",", sc.needs ?? new int[0]));
+        for (int i = 0; i < sc.storage.Length; i++) if (sc.storage[i].itemId != 0) sb.AppendLine(SlotLine(sc, i));
+        for (int k = 0; k < sc.slots.Length; k++)
+            if (sc.slots[k].beltId > 0)
+                sb.AppendLine("  port " + k + ": " + sc.slots[k].dir.ToString().ToLowerInvariant() + " belt " + sc.slots[k].beltId
+                    + (sc.slots[k].storageIdx > 0 ? ", last put into slot " + sc.slots[k].storageIdx : ", nothing taken yet"));
         Console.Write(sb);
     }
 

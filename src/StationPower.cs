@@ -14,23 +14,14 @@ namespace LogisticsHub
         private static readonly Dictionary<long, bool> _on = new Dictionary<long, bool>();   // 上次记下的供电状态（日志用）
         private static readonly List<long> _tmpKeys = new List<long>(4);
 
-        /// <summary>每站只核对一次：pcId 指向本站实体的耗电器；指错了而实体上记着自己的那个 → 改回来。</summary>
+        /// <summary>每站只核对一次：pcId 要指向本站实体自己的耗电器（IsPowered / GridDrawMw 读它）；不是 → 记一条，只能靠地热自供电或核电。</summary>
         public static void Ensure(PlanetFactory factory, StationComponent sc)
         {
             if (factory == null || sc == null || sc.entityId <= 0) return;
             PowerSystem ps = factory.powerSystem;
-            EntityData[] pool = factory.entityPool;
-            if (ps == null || ps.consumerPool == null || pool == null || sc.entityId >= pool.Length) return;
-            long k = StationKey.Of(factory, sc.entityId);
-            if (!_checked.Add(k)) return;
+            if (ps == null || ps.consumerPool == null) return;
+            if (!_checked.Add(StationKey.Of(factory, sc.entityId))) return;
             if (Owns(ps, sc.pcId, sc.entityId)) return;
-            int own = pool[sc.entityId].powerConId;
-            if (Owns(ps, own, sc.entityId))
-            {
-                Plugin.Log.LogInfo("站体耗电器: 站 id=" + sc.id + " pcId " + sc.pcId + " → " + own + "（改回本站实体自己的耗电器）");
-                sc.pcId = own;
-                return;
-            }
             Plugin.Log.LogWarning("站体耗电器: 站 id=" + sc.id + " 没有自己的耗电器（pcId=" + sc.pcId + "）—— 接不上电网，只能靠地热自供电或核电");
         }
 

@@ -15,7 +15,8 @@ public class DataPool<T> where T : struct
 
     public ref T Add()
     {
-        return ref buffer[AddId()];
+        int id = AddId();
+        return ref buffer[id];
     }
 
     protected int AddId()

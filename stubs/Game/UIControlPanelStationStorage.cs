@@ -46,6 +46,7 @@ public class UIControlPanelStationStorage : ManualBehaviour
     }
 
     // The max slider was moved: write the new max back to the slot.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void OnMaxSliderValueChange(float value)
     {
         var trans = masterInspector != null ? masterInspector.transport : null;

@@ -70,6 +70,7 @@ public class UIStationStorage : ManualBehaviour
     }
 
     // The max slider was moved: write the new max back to the slot.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void OnMaxSliderValueChange(float value)
     {
         if (!Valid || stationWindow == null || stationWindow.transport == null) return;

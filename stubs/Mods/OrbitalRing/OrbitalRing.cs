@@ -1,0 +1,89 @@
+// Stand-in for the OrbitalRing mod: only what LogisticsHub's compat code looks for and reacts to (its GUID, its magma
+// items, its prefixes on station storage, local pairing and supply ships).
+using System.Collections.Generic;
+using BepInEx;
+using HarmonyLib;
+using xiaoye97;
+
+namespace OrbitalRing
+{
+    [BepInPlugin(GUID, "OrbitalRing", "1.0.0")]
+    [BepInDependency("me.xiaoye97.plugin.Dyson.LDBTool")]
+    public class OrbitalRingPlugin : BaseUnityPlugin
+    {
+        public const string GUID = "OrbitalRing";
+        // Deep magma, molten iron, magma: fluids an interstellar station may not supply.
+        public static readonly int[] MagmaItems = { 6202, 6203, 6251 };
+
+        private void Awake()
+        {
+            AddItem(6202, "深层熔岩");
+            AddItem(6203, "高温铁水");
+            AddItem(6251, "熔岩");
+            new Harmony(GUID).PatchAll(typeof(OrbitalRingPlugin).Assembly);
+        }
+
+        private static void AddItem(int id, string name)
+        {
+            LDBTool.PreAddProto(new ItemProto { ID = id, Name = name, name = name, SID = "", Type = EItemType.Unknown, StackSize = 50, Upgrades = new int[0], DescFields = new int[0], IconPath = "" });
+        }
+
+        internal static bool IsMagma(int itemId) { return System.Array.IndexOf(MagmaItems, itemId) >= 0; }
+    }
+
+    // An interstellar station's magma "supply" is turned into storage.
+    [HarmonyPatch(typeof(PlanetTransport), "SetStationStorage")]
+    internal static class StellarStationBanMagma
+    {
+        private static void Prefix(PlanetTransport __instance, int stationId, int itemId, ref ELogisticStorage remoteLogic)
+        {
+            if (remoteLogic != ELogisticStorage.Supply || !OrbitalRingPlugin.IsMagma(itemId)) return;
+            StationComponent sc = __instance.GetStationComponent(stationId);
+            if (sc != null && sc.isStellar) remoteLogic = ELogisticStorage.None;
+        }
+    }
+
+    // Interstellar stations stay out of the planet's local pairs: their local logic is hidden while the pairs are rebuilt.
+    [HarmonyPatch(typeof(PlanetTransport), "RefreshStationTraffic")]
+    internal static class RematchLocalPairs
+    {
+        private static readonly List<KeyValuePair<StationComponent, ELogisticStorage[]>> Hidden = new List<KeyValuePair<StationComponent, ELogisticStorage[]>>();
+
+        private static void Prefix(PlanetTransport __instance)
+        {
+            Hidden.Clear();
+            StationComponent[] pool = __instance.stationPool;
+            for (int i = 1; i < __instance.stationCursor && i < pool.Length; i++)
+            {
+                StationComponent sc = pool[i];
+                if (sc == null || sc.id != i || !sc.isStellar || sc.storage == null) continue;
+                var logic = new ELogisticStorage[sc.storage.Length];
+                for (int k = 0; k < logic.Length; k++) { logic[k] = sc.storage[k].localLogic; sc.storage[k].localLogic = ELogisticStorage.None; }
+                Hidden.Add(new KeyValuePair<StationComponent, ELogisticStorage[]>(sc, logic));
+            }
+        }
+
+        private static void Postfix()
+        {
+            foreach (var kv in Hidden)
+                if (kv.Key.storage != null)
+                    for (int k = 0; k < kv.Value.Length && k < kv.Key.storage.Length; k++) kv.Key.storage[k].localLogic = kv.Value[k];
+            Hidden.Clear();
+        }
+    }
+
+    // A supply ship to another star system needs at least 2 space warpers aboard its station.
+    [HarmonyPatch(typeof(StationComponent), "DispatchSupplyShip")]
+    internal static class ShipNeedsWarpers
+    {
+        private static bool Prefix(StationComponent __instance, StationComponent other, ref int __result)
+        {
+            GalaxyData galaxy = GameMain.data != null ? GameMain.data.galaxy : null;
+            if (other == null || galaxy == null || __instance.warperCount >= 2) return true;
+            PlanetData a = galaxy.PlanetById(__instance.planetId), b = galaxy.PlanetById(other.planetId);
+            if (a == null || b == null || a.star == b.star) return true;
+            __result = 0;
+            return false;
+        }
+    }
+}
