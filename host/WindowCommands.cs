@@ -38,6 +38,7 @@ public static partial class Program
         Opens["buildmenu"] = (a, o) =>
         {
             UIBuildMenu m = Windows.Game.buildMenu;
+            m._Close();
             if (o.TryGetValue("missing", out string miss))   // a menu prefab without the buttons of that column
             {
                 int c = int.Parse(miss);
