@@ -117,6 +117,13 @@ public static partial class Program
         f.entityPool[eid].modelId = GameMain.gpuiManager.AddModel(model.ID, eid, pos, rot);
         StationComponent sc = f.transport.stationPool[f.entityPool[eid].stationId];
         if (o.TryGetValue("energy", out string en)) sc.energy = long.Parse(en);
+        // As a save from an older version holds it: fewer slots, a power node and a generator on the station.
+        if (o.TryGetValue("slots", out string sl)) Array.Resize(ref sc.storage, int.Parse(sl));
+        if (o.TryGetValue("legacy", out string lg) && lg == "on")
+        {
+            f.powerSystem.NewNodeComponent(eid, 10f, 10f);
+            f.powerSystem.NewGeneratorComponent(eid, 50000, true);
+        }
         Stations.Add((f, sc.id));
         Console.WriteLine("station " + Stations.Count + ": planet " + f.planet.id + " entity " + eid + " station id " + sc.id
             + " slots " + sc.storage.Length + " energy " + sc.energy + "/" + sc.energyMax);
@@ -239,6 +246,7 @@ public static partial class Program
         sb.AppendLine("station " + n + " (planet " + f.planet.id + (f.planet == GameMain.localPlanet ? ", local" : "") + ", entity " + sc.entityId + ", id " + sc.id + ")");
         sb.AppendLine("  energy " + (sc.energy / 1e9).ToString("0.000") + " GJ / " + (sc.energyMax / 1e9).ToString("0.###") + " GJ (" + sc.energy + " / " + sc.energyMax + " J)");
         sb.AppendLine("  power: " + PowerLine(f, sc));
+        if (e.powerNodeId > 0 || e.powerGenId > 0) sb.AppendLine("  power node " + e.powerNodeId + " generator " + e.powerGenId);
         sb.AppendLine("  sign: " + (f.entitySignPool[sc.entityId].signType == 1u ? "no power" : f.entitySignPool[sc.entityId].signType == 0u ? "none" : "type " + f.entitySignPool[sc.entityId].signType));
         int hpMax = LDB.models.Select(e.modelIndex)?.HpMax ?? 0;
         if (e.combatStatId > 0 && f.skillSystem != null)

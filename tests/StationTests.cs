@@ -114,4 +114,15 @@ public class StationTests
         Assert.Contains("矿物利用 Lv3 → 6 台矿机", o);
         Assert.Contains("本站 6 台", o);
     }
+
+    [Fact]
+    public void C2_C3_OldSaveStationGetsItsTwentySlotsAndLosesLeftoverNodeAndGenerator()
+    {
+        string o = Host.Run("start\nplanet 1 geo=1.2\nstation hub 0,200,0 grid=off slots=12 legacy=on\nrun 1\nshow station 1\n");
+        Assert.Contains("卡槽扩容: 站 id=1 12 → 20 格", o);
+        string last = o.Substring(o.IndexOf("> show station 1"));
+        Assert.Contains("slots 20 ", last);
+        Assert.DoesNotContain("power node", last);
+        Assert.Contains("geothermal self-power", last);
+    }
 }
