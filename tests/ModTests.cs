@@ -53,6 +53,7 @@ public class ModTests
         Assert.DoesNotContain(build, new[] { 604, 606, 607, 608, 610 });
         Assert.Contains("tech 1997:", o);
         Assert.Contains("station 1: stellar True local pairs 1 remote pairs 0 warpers 0/50 energy max 12000000000", o);
+        Assert.Contains("翘曲器上限 0 → 50", o);
         Assert.Matches(@"\(index 10\): \S+ \(6251\)", o);
         Assert.Contains("local pair: item 1001 station id 1 slot 4 -> station id 2 slot 0", o);
         Assert.DoesNotContain("-> station id 3", o);

@@ -1,5 +1,5 @@
 // Stand-in for the OrbitalRing mod: only what LogisticsHub's compat code looks for and reacts to (its GUID, its magma
-// items, its prefixes on station storage, local pairing and supply ships).
+// items, its prefixes on station storage, local pairing and supply ships, its warper limit on station build).
 using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
@@ -69,6 +69,19 @@ namespace OrbitalRing
                 if (kv.Key.storage != null)
                     for (int k = 0; k < kv.Value.Length && k < kv.Key.storage.Length; k++) kv.Key.storage[k].localLogic = kv.Value[k];
             Hidden.Clear();
+        }
+    }
+
+    // An interstellar station's warper limit is set when it is built, by its energy pool: a 12 GJ station takes 50 warpers
+    // once warp drive is researched, any other none.
+    [HarmonyPatch(typeof(StationComponent), "Init")]
+    internal static class StationWarperLimit
+    {
+        private static void Postfix(StationComponent __instance)
+        {
+            if (!__instance.isStellar) return;
+            bool warp = GameMain.history != null && GameMain.history.logisticShipWarpDrive;
+            __instance.warperMaxCount = __instance.energyMax == 12000000000L && warp ? 50 : 0;
         }
     }
 
