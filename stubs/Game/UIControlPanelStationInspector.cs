@@ -31,9 +31,7 @@ public class UIControlPanelStationInspector : ManualBehaviour
     {
         get
         {
-            if (transport == null || transport.stationPool == null) return null;
-            if (_stationId <= 0 || _stationId >= transport.stationPool.Length) return null;
-            var sc = transport.stationPool[_stationId];
+            var sc = transport != null ? transport.GetStationComponent(_stationId) : null;
             return sc != null && sc.id == _stationId ? sc : null;
         }
     }

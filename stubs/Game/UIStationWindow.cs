@@ -36,9 +36,7 @@ public class UIStationWindow : ManualBehaviour
     {
         get
         {
-            if (transport == null || transport.stationPool == null) return null;
-            if (_stationId <= 0 || _stationId >= transport.stationPool.Length) return null;
-            var sc = transport.stationPool[_stationId];
+            var sc = transport != null ? transport.GetStationComponent(_stationId) : null;
             return sc != null && sc.id == _stationId ? sc : null;
         }
     }
