@@ -85,6 +85,7 @@ public static partial class Program
     static void SetLocal(int id)
     {
         PlanetFactory f = Factories.First(x => x.planet.id == id);
+        if (GameMain.localPlanet != f.planet) Windows.Game?.ShutStationWindow();   // leaving a planet closes its station window
         GameMain.data.localPlanet = f.planet;
         GameMain.data.mainPlayer.planetData = f.planet;
         Console.WriteLine("local planet " + id);
@@ -123,6 +124,7 @@ public static partial class Program
         {
             f.powerSystem.NewNodeComponent(eid, 10f, 10f);
             f.powerSystem.NewGeneratorComponent(eid, 50000, true);
+            sc.energyMax = LDB.items.Select(2104).prefabDesc.stationMaxEnergyAcc;   // the vanilla pool it was saved with
         }
         Stations.Add((f, sc.id));
         Console.WriteLine("station " + Stations.Count + ": planet " + f.planet.id + " entity " + eid + " station id " + sc.id

@@ -210,8 +210,8 @@ namespace LogisticsHub
                     Show(false);
                     return;
                 }
-                // Bind records the new id and Refresh(true) repaints everything at once instead of
-                // waiting for the 0.25 s timer.
+                // Refresh(true) repaints everything at once instead of waiting for the 0.25 s timer;
+                // the next Step sees the new id and resets scrolling to the top.
                 _inst._stationId = -1;                 // 强制重算一次
                 _inst.Bind(sw, sc);
                 _inst.Refresh(true);
@@ -548,7 +548,7 @@ namespace LogisticsHub
 
         private void Bind(UIStationWindow sw, StationComponent sc)
         {
-            _sw = sw; _stationId = sc.id;
+            _sw = sw;
             if (!gameObject.activeSelf) gameObject.SetActive(true);
         }
 
@@ -652,23 +652,29 @@ namespace LogisticsHub
 
         private bool InOreZone()
         {
+            return PointerIn(_oreZone, ref _oreCamReady, ref _oreCam);
+        }
+
+        /// <summary>光标是否在 zone 上；相机按 zone 所在 Canvas 取一次，存进 camReady / cam（总控面板详情页也用）。</summary>
+        internal static bool PointerIn(RectTransform zone, ref bool camReady, ref Camera cam)
+        {
             try
             {
-                if (!_oreCamReady)
+                if (!camReady)
                 {
                     // 从自身往上找 Canvas，按其渲染模式取相机（Overlay 用 null）。
-                    var canvas = _root != null ? _root.GetComponentInParent<Canvas>() : null;
+                    var canvas = zone != null ? zone.GetComponentInParent<Canvas>() : null;
                     if (canvas == null) return false;
                     // Marked ready only after a canvas is found; without one the lookup is retried
                     // on the next call. The camera stays null for ScreenSpaceOverlay, as
                     // RectangleContainsScreenPoint expects for that mode.
-                    _oreCamReady = true;
+                    camReady = true;
                     var rootCv = canvas.rootCanvas != null ? canvas.rootCanvas : canvas;
-                    _oreCam = (rootCv.renderMode != RenderMode.ScreenSpaceOverlay)
+                    cam = (rootCv.renderMode != RenderMode.ScreenSpaceOverlay)
                         ? (rootCv.worldCamera != null ? rootCv.worldCamera : canvas.worldCamera)
                         : null;
                 }
-                return RectTransformUtility.RectangleContainsScreenPoint(_oreZone, Input.mousePosition, _oreCam);
+                return RectTransformUtility.RectangleContainsScreenPoint(zone, Input.mousePosition, cam);
             }
             catch { return false; }
         }
@@ -1045,7 +1051,9 @@ namespace LogisticsHub
             if (_purgeTxt == null || _purgeBtn == null || _purgeImg == null) return;
             float frac;
             bool ready = StationPurge.Durability(_fac, sc, out frac);
-            float cool = StationPurge.CooldownLeft(sc.entityId, -1);
+            // 冷却与修复状态按本站所在星球查（实体 id 每个星球各自从 1 起）
+            int pid = _fac != null && _fac.planet != null ? _fac.planet.id : -1;
+            float cool = StationPurge.CooldownLeft(sc.entityId, pid);
             long cost = C.PurgeEnergyCost;
             // The purge cost is taken from the station's energy first and the rest from the mecha
             // core. Example: cost 100 MJ with 30 MJ stored gives take 30 MJ and fromSuit 70 MJ,
@@ -1056,7 +1064,7 @@ namespace LogisticsHub
             bool enough = fromSuit <= 0L || (mecha != null && mecha.coreEnergy >= fromSuit);
             string dura = ready ? "耐久 " + (frac * 100f).ToString("0") + "%" : "耐久 —";
             string sub = "";
-            if (StationRepair.IsRepairing(sc.entityId, -1)) sub += " 修复中";
+            if (StationRepair.IsRepairing(sc.entityId, pid)) sub += " 修复中";
             int emp = StationEmp.LastHits(sc.entityId);
             if (emp > 0) sub += " 电障" + emp;
             if (Time.unscaledTime < _purgeMsgUntil && !string.IsNullOrEmpty(_purgeMsg))

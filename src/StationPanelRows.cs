@@ -7,7 +7,7 @@ namespace LogisticsHub
     /// 总控面板详情页（UIControlPanelStationInspector）的物料列表。
     ///
     /// 原版固定 6 行，对应格 0-5。本站有 20 格以上：
-    ///   · Bind：6 行当成一扇窗口，滚轮按格上下移，左下角标签「显示 1-6 / 共 N 格」；
+    ///   · Bind：6 行当成一扇窗口，光标在行上时滚轮按格上下移，左下角标签「显示 1-6 / 共 N 格」；
     ///   · FillFirst：6 行显示前 6 个有货的格子（不够 6 个时用空格补齐）。
     /// 每行显示哪一格只看它的 index（NebulaCompat 也按 index 找行）。
     /// </summary>
@@ -23,6 +23,9 @@ namespace LogisticsHub
         private static Text _label;
         private static bool _logged;
         private static bool _labelFailed;                // 建标签失败过一次就不再试
+        private static float _scrollNext;                // 滚轮节流：每 0.09 s 最多一格
+        private static bool _camReady;
+        private static Camera _cam;
 
         /// <summary>6 行窗口绑定到本站全部格子；同一座站重复绑定时保持当前位置。</summary>
         internal static void Bind(UIControlPanelStationInspector ins, PlanetFactory factory,
@@ -68,9 +71,13 @@ namespace LogisticsHub
             float wheel;
             // Input.GetAxis 在输入设置里没有这个轴时会抛异常，那就只是不滚
             try { wheel = Input.GetAxis("Mouse Wheel"); } catch { wheel = 0f; }
-            // 向上滚 = 往前一格，每帧最多一格
-            if (Mathf.Abs(wheel) >= 0.05f)
+            // 光标在物料行上才翻；向上滚 = 往前一格，每 0.09 s 最多一格（同站体面板矿表）
+            if (Mathf.Abs(wheel) >= 0.05f && Time.unscaledTime >= _scrollNext
+                && StationPanel.PointerIn(_rows[0].transform.parent as RectTransform, ref _camReady, ref _cam))
+            {
+                _scrollNext = Time.unscaledTime + 0.09f;
                 _top = Mathf.Clamp(_top + (wheel > 0f ? -1 : 1), 0, MaxTop());
+            }
             Apply();
         }
 

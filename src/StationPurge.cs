@@ -252,7 +252,7 @@ namespace LogisticsHub
         public static bool HoldDuringPurge(PlanetFactory factory, int entityId, ref CombatStat cs)
         {
             // Only the station running the current purge qualifies.
-            if (!_running || entityId <= 0 || entityId != _runEntity) return false;
+            if (!_running || entityId <= 0 || entityId != _runEntity || factory != _runFactory) return false;
             if (_holdUsed) return false;
             // Marked used before the refill, so a second fatal hit in the same run returns false.
             _holdUsed = true;

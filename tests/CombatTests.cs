@@ -80,18 +80,23 @@ public class CombatTests
         Assert.InRange(e[^2] - e[^1], 30000000L - 10, 30000000L + 10);
     }
 
+    // Planet 1's station and planet 3's share entity 1: the hold and the window's cooldown belong to planet 3's alone,
+    // and leaving planet 1 closes its station's window.
     [Fact]
     public void PurgeStartsAtLowHpCoolsDownAndSavesTheStation()
     {
-        string o = Run("start\nplanet 3\nstation hub 0,200,0 energy=30000000000\nenemy ground 150,132,0 hp=100000\nrun 1\n"
-            + "damage 1 130000\nrun 1\nshow station 1\nrun 29\nshow enemies\ndamage 1 130000\nrun 31\nkill 1\n");
+        string o = Run("start\nplanet 1\nstation hub 0,200,0\nplanet 3\nstation hub 0,200,0 energy=30000000000\nlocal 3\n"
+            + "enemy ground 150,132,0 hp=100000\nrun 1\ndamage 2 130000\nrun 1\nshow station 2\nopen station 1\nkill 1\nlocal 3\n"
+            + "run 29\nshow enemies\ndamage 2 130000\nrun 2\nopen station 2\nrun 29\nkill 2\n");
         Assert.Contains("地爆天星: 启动（自动）站 id=1 行星 3 · 代价 15 GJ（站内 15 GJ + 机甲 0 J）", o);
         Assert.Contains("hp 200000 / 200000", o);
+        Assert.Contains("kill: station 1 removed", o);
         Assert.Contains("enemy 1 ground gone", o);
-        string late = o.Substring(o.IndexOf("> run 31"));
+        Assert.Matches(@"purge [^\n]*\n\s+t [^\n]*""冷却 2\ds", o.Substring(o.IndexOf("> open station 2")));
+        string late = o.Substring(o.IndexOf("> run 2\n"));
         Assert.Contains("地爆天星: 结束（完成）进度 100%", late);          // 30 s after the start
         Assert.Contains("已到触发线，但冷却 31s", late);                   // cooldown kept on planet 3
         Assert.Contains("启动（最后一搏）", late);
-        Assert.Contains("kill: station 1 stays: hp 200000 / 200000", late);
+        Assert.Contains("kill: station 2 stays: hp 200000 / 200000", late);
     }
 }

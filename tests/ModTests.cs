@@ -11,10 +11,15 @@ public class ModTests
     [Fact]
     public void ExtraSlotsSupplyDemandAndNeeds()
     {
-        string o = Host.Run("start\nplanet 1 radius=200 water=1000\nstation hub 0,200,0\nstation vanilla 0,0,200\n"
+        string o = Host.Run("start\nplanet 1 radius=200 water=1000\nvein 1004 100000 0,200,20\nstation hub 0,200,0\nstation vanilla 0,0,200\n"
             + "slot 1 12 1001 3000 10000 supply supply\nslot 2 0 1001 0 5000 demand demand\nslot 1 7 1002 0 5000 demand demand\n"
-            + "slot 2 1 1002 3000 5000 supply supply\nslot 1 0 1003 0 5000 demand none\nrun 3\nshow station 1\nshow station 2\nshow pairs\n");
+            + "slot 2 1 1002 3000 5000 supply supply\nslot 1 0 1003 0 5000 demand none\nslot 2 2 1004 0 5000 demand demand\n"
+            + "run 3\nshow station 1\nshow station 2\nshow pairs\n");
         Ok(o);
+        // The drill fills slot 11 with 1004 by itself: the queued re-pairs find the vanilla station's demand for it.
+        Assert.Contains("local pair: item 1004 station id 1 slot 11 -> station id 2 slot 2", o);
+        Assert.Matches(@"\(index 2\): \S+ \(1004\) [1-9]\d* / 5000", o);
+        Assert.Contains("remote pair: item 1001 planet 1 station id 1 slot 12 -> planet 1 station id 2 slot 0", o);
         Assert.Contains("local pair: item 1001 station id 1 slot 12 -> station id 2 slot 0", o);
         Assert.Contains("local pair: item 1002 station id 2 slot 1 -> station id 1 slot 7", o);
         Assert.Matches(@"\(index 0\): \S+ \(1001\) 300 / 5000", o);

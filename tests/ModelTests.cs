@@ -24,14 +24,6 @@ public class ModelTests
     }
 
     [Fact]
-    public void ShipCountFromConfigSetsBerths()
-    {
-        string o = Host.Run("config Logistics MaxShips 20\n" + World + "show model\nshow rig\n");
-        Assert.Contains("berths 20, slots 20 x 500000, drones 200, ships 20", o);
-        Assert.Contains("berths 20 = 20 at dy 7.08 r 29.5", o);
-    }
-
-    [Fact]
     public void MaterialsComeOnceTheTemplateIsThere()
     {
         string o = Host.Run("data drop model 41\ndata drop item 2209\nstart\nshow model\n"

@@ -39,7 +39,7 @@ public class StartTests
         Assert.Contains("C.MineRadius = 300", o);
         Assert.Matches(@"(?m)^Radius = 300\r?$", File.ReadAllText(cfg));
         Assert.Contains("Plugin.BodyRenderMode = auto", o);
-        Assert.Contains("[Warning", o);
+        Assert.Contains("配置 Body/RenderMode 读取失败（按默认值）：不认识的值「weird」，按 auto 处理", o);
     }
 
     [Fact]

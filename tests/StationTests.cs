@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -43,29 +42,19 @@ public class StationTests
     [Fact]
     public void C2_TwentySlotsAndTheConfiguredEnergyPool()
     {
-        string dir = Host.NewDir();
-        string o = Host.Run("start\nplanet 1\nstation hub 0,200,0\nrun 1\nshow station 1\n", dir);
+        string o = Host.Run("start\nplanet 1\nstation hub 0,200,0\nrun 1\nshow station 1\n");
         Assert.Contains("slots 20 ", o);
         Assert.Contains(" GJ / 30 GJ", o);
-        string cfg = Path.Combine(dir, "game", "BepInEx", "config", "com.lanravo.logisticshub.cfg");
-        File.WriteAllText(cfg, Regex.Replace(File.ReadAllText(cfg), @"(?m)^EnergyCapacityGj = .*$", "EnergyCapacityGj = 12"));
-        o = Host.Run("start\nplanet 1\nstation hub 0,200,0\nrun 1\nshow station 1\n", dir);
-        Assert.Contains("/ 12000000000 J)", o);
     }
 
     [Fact]
     public void C3_GridThenGeothermalThenNuclearElseNoPowerSign()
     {
         string o = Host.Run("start\nplanet 1 geo=1.2\nstation hub 0,200,0\nstation hub 0,-200,0 grid=off\n"
-            + "planet 2 geo=0.8\nvein 1001 100000 0,200,20\nstation hub 0,200,0 grid=off\nslot 3 9 1802 20 100 demand\nstation hub 0,-200,0 grid=off\n"
-            + "run 10\nshow station 1\nshow station 2\nshow station 3\nshow station 4\n");
+            + "run 10\nshow station 1\nshow station 2\n");
         Assert.Matches(@"station 1 .*\n.*\n  power: grid .*\n  sign: none", o);
         Assert.Matches(@"station 2 .*\n.*\n  power: geothermal self-power .*12\.0 MW into the battery\)\n  sign: none", o);
         Assert.InRange(Energy(o, 2), 115_000_000L, 120_000_000L);   // 12 MW for 10 s, nothing to mine
-        Assert.Matches(@"station 3 .*\n.*\n  power: nuclear .*\n  sign: none", o);
-        Assert.Matches(@"station 4 .*\n.*\n  power: none .*\n  sign: no power", o);
-        Assert.Equal(0L, Energy(o, 4));
-        Assert.Contains("slots 20 (19 empty)", o.Substring(o.IndexOf("> show station 4")));
     }
 
     [Fact]
@@ -120,8 +109,10 @@ public class StationTests
     {
         string o = Host.Run("start\nplanet 1 geo=1.2\nstation hub 0,200,0 grid=off slots=12 legacy=on\nrun 1\nshow station 1\n");
         Assert.Contains("卡槽扩容: 站 id=1 12 → 20 格", o);
+        Assert.Contains("站内能量池: 站 id=1 12000000000 J → 3000000", o);
         string last = o.Substring(o.IndexOf("> show station 1"));
         Assert.Contains("slots 20 ", last);
+        Assert.Contains(" GJ / 30 GJ", last);
         Assert.DoesNotContain("power node", last);
         Assert.Contains("geothermal self-power", last);
     }

@@ -36,6 +36,7 @@ public class WindowTests
         Has(ours, "hub-geo-mw", "电网");
         Assert.Matches(@"power-text [^\n]*\[text off\]", ours);
         Has(Part(o, "wheel 1"), "h-name", "资源 2-10/11");
+        Has(Part(o, "open station 3"), "h-name", "资源 1-9/11");
         string poor = Part(o, "click purge");
         Assert.Contains("button purge is not interactable", poor);
         Has(poor, "t", "能量不足");
@@ -69,7 +70,7 @@ public class WindowTests
     [Fact]
     public void F4_ControlPanelEntryAndInspectorRows()
     {
-        string script = World + "slot 1 0 1107 10\nrun 2\nopen panel\ninspect 1\nwheel 10\ninspect 2\n";
+        string script = World + "slot 1 0 1107 10\nrun 2\nopen panel\ninspect 1\nwheel 10\nopen station 2\nwheel 3\ninspect 1\ninspect 2\n";
         string o = Host.Run(script);
         string panel = Part(o, "open panel");
         Assert.Contains("entry-0 size=900x86 ", panel);
@@ -79,6 +80,7 @@ public class WindowTests
         string wheel = Part(o, "wheel 10");
         Assert.Contains("\"显示 11-16 / 共 20 格\"", wheel);
         Assert.Contains("rows show slots 10:1120,11:1000,12:1001,13:1002,14,15", wheel);
+        Assert.Contains("\"显示 11-16 / 共 20 格\"", Part(o, "inspect 1", 2));   // the wheel over another window leaves it
         string vanilla = Part(o, "inspect 2");
         Assert.Contains("hub-rows-label [off]", vanilla);
         Assert.Contains("rows show slots 0,1,2,3,4\n", vanilla.Replace("\r", ""));
