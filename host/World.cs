@@ -122,7 +122,7 @@ public static partial class Program
         if (o.TryGetValue("slots", out string sl)) Array.Resize(ref sc.storage, int.Parse(sl));
         if (o.TryGetValue("legacy", out string lg) && lg == "on")
         {
-            f.powerSystem.NewNodeComponent(eid, 10f, 10f);
+            f.powerSystem.NewNodeComponent(eid);
             f.powerSystem.NewGeneratorComponent(eid, 50000, true);
             sc.energyMax = LDB.items.Select(2104).prefabDesc.stationMaxEnergyAcc;   // the vanilla pool it was saved with
         }

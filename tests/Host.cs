@@ -13,13 +13,7 @@ internal static class Host
         string dir = AppContext.BaseDirectory;
         string config = new DirectoryInfo(dir).Parent!.Name;                 // Debug / Release
         string root = Path.GetFullPath(Path.Combine(dir, "../../../.."));
-        string dll = Path.Combine(root, "host", "bin", config, "net10.0", "LogisticsHub.Host.dll");
-        if (!File.Exists(dll))
-        {
-            string env = Environment.GetEnvironmentVariable("LH_BUILD");
-            dll = Path.Combine("/tmp/lhbuild", env ?? "", "LogisticsHub.Host", "bin", config, "net10.0", "LogisticsHub.Host.dll");
-        }
-        return dll;
+        return Path.Combine(root, "host", "bin", config, "net10.0", "LogisticsHub.Host.dll");
     }
 
     public static string NewDir()

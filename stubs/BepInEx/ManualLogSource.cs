@@ -17,11 +17,8 @@ namespace BepInEx.Logging
             Console.Out.WriteLine("[" + level.PadRight(7) + ":" + (SourceName ?? "").PadLeft(10) + "] " + data);
         }
 
-        public void LogFatal(object data) => Write("Fatal", data);
         public void LogError(object data) => Write("Error", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 }

@@ -22,8 +22,6 @@ public class CargoPath
     // Front of the queue = the cargo at the rear end of the belt, the next to be taken off.
     public readonly Queue<Cargo> cargos = new Queue<Cargo>();
 
-    public int cargoCount => cargos.Count;
-
     public void AddCargo(int item, byte stack, byte inc)
     {
         cargos.Enqueue(new Cargo { item = item, stack = stack, inc = inc });

@@ -2,7 +2,6 @@
 public enum EControlPanelEntryType
 {
     None = 0,
-    Planet = 1,
     LocalStation = 2,
     InterstellarStation = 3,
     Max = 4

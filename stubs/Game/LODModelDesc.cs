@@ -8,6 +8,5 @@ public class LODModelDesc : MonoBehaviour
 
 public class LODMeshData
 {
-    public Mesh mesh;
     public Material[] materials;
 }

@@ -16,14 +16,6 @@ public abstract class ManualBehaviour : MonoBehaviour
         _OnCreate();
     }
 
-    public void _Destroy()
-    {
-        if (!created) return;
-        _Free();
-        _OnDestroy();
-        created = false;
-    }
-
     public void _Init(object _data)
     {
         if (!created) _Create();
@@ -65,7 +57,6 @@ public abstract class ManualBehaviour : MonoBehaviour
     }
 
     protected virtual void _OnCreate() { }
-    protected virtual void _OnDestroy() { }
     protected virtual void _OnInit() { }
     protected virtual void _OnFree() { }
     protected virtual void _OnOpen() { }

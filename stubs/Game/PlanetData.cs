@@ -3,7 +3,6 @@ public class PlanetData
 {
     public int id;
     public string name;
-    public int theme;
     public float radius = 200f;
     public StarData star;
     public PlanetFactory factory;

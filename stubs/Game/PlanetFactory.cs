@@ -22,10 +22,8 @@ public struct EntityData
 public struct PrebuildData
 {
     public int id;
-    public int protoId;
     public int modelIndex;
     public Vector3 pos;
-    public Quaternion rot;
 }
 
 public struct SignData
@@ -33,16 +31,11 @@ public struct SignData
     public uint signType;
     public uint iconType;
     public uint iconId0;
-    public float count0;
 }
 
 public struct AnimData
 {
     public float time;
-    public float prepare_length;
-    public float working_length;
-    public uint state;
-    public float power;
 }
 
 public class PlanetFactory
@@ -139,15 +132,6 @@ public class PlanetFactory
         entitySignPool[id] = default(SignData);
     }
 
-    public int AddPrebuildData(PrebuildData prebuild)
-    {
-        if (prebuildCursor >= prebuildPool.Length) System.Array.Resize(ref prebuildPool, prebuildPool.Length * 2);
-        int id = prebuildCursor++;
-        prebuild.id = id;
-        prebuildPool[id] = prebuild;
-        return id;
-    }
-
     public void RemovePrebuildData(int id)
     {
         if (id <= 0 || id >= prebuildCursor || prebuildPool[id].id != id) return;
@@ -180,20 +164,6 @@ public class PlanetFactory
             veinGroups[g].amount += vein.amount;
         }
         return id;
-    }
-
-    public void RemoveVeinWithComponents(int id)
-    {
-        if (id <= 0 || id >= veinCursor || veinPool[id].id != id) return;
-        int g = veinPool[id].groupIndex;
-        if (g >= 0 && g < veinGroups.Length)
-        {
-            veinGroups[g].count--;
-            veinGroups[g].amount -= veinPool[id].amount;
-            if (veinGroups[g].count <= 0) veinGroups[g].amount = 0;
-        }
-        veinPool[id] = default(VeinData);
-        veinAnimPool[id] = default(AnimData);
     }
 
     // Whether a live enemy stands within the building's rough radius plus 50 m (objectId > 0 entity, < 0 prebuild).
@@ -236,10 +206,9 @@ public class PlanetFactory
         else if (objId < 0) RemovePrebuildData(-objId);
     }
 
-    // One tick of this planet: power, then stations.
+    // One tick of this planet: its stations.
     public void GameTick(long time, bool isActive)
     {
-        powerSystem.GameTick(time);
         transport.GameTick(time, isActive);
     }
 }

@@ -10,37 +10,29 @@ public struct PowerConsumerComponent
     public long workEnergyPerTick;
     public long idleEnergyPerTick;
     public long requiredEnergy;
-    public long servedEnergy;
 }
 
 public struct PowerGeneratorComponent
 {
     public int id;
     public int entityId;
-    public int networkId;
     public bool geothermal;
     public long genEnergyPerTick;
     public float gthStrength;
     public float gthAffectStrength;
     public float warmup;
-    public long capacityCurrentTick;
 }
 
 public struct PowerNodeComponent
 {
     public int id;
     public int entityId;
-    public int networkId;
-    public float connectDistance;
-    public float coverRadius;
 }
 
 public class PowerNetwork
 {
     public int id;
     public double consumerRatio;
-    public long energyServed;
-    public long energyRequired;
 
     public PowerNetwork(int _id)
     {
@@ -61,7 +53,6 @@ public class PowerSystem
     public int nodeCursor = 1;
     public PowerNetwork[] netPool = new PowerNetwork[8];
     public int netCursor = 1;
-    public float[] networkServes = new float[8];
 
     // What CalculateGeothermalStrength reports for this planet (the host sets it; 0 = no geothermal heat).
     public float geothermalStrength;
@@ -84,22 +75,10 @@ public class PowerSystem
 
     public int NewNetwork(double serveRatio)
     {
-        if (netCursor >= netPool.Length)
-        {
-            System.Array.Resize(ref netPool, netPool.Length * 2);
-            System.Array.Resize(ref networkServes, netPool.Length);
-        }
+        if (netCursor >= netPool.Length) System.Array.Resize(ref netPool, netPool.Length * 2);
         int id = netCursor++;
-        netPool[id] = new PowerNetwork(id);
-        SetNetworkServe(id, serveRatio);
+        netPool[id] = new PowerNetwork(id) { consumerRatio = serveRatio };
         return id;
-    }
-
-    public void SetNetworkServe(int netId, double serveRatio)
-    {
-        if (netId <= 0 || netId >= netCursor || netPool[netId] == null) return;
-        netPool[netId].consumerRatio = serveRatio;
-        networkServes[netId] = (float)serveRatio;
     }
 
     public int NewConsumerComponent(int entityId, long work, long idle)
@@ -138,11 +117,11 @@ public class PowerSystem
         genPool[id] = default(PowerGeneratorComponent);
     }
 
-    public int NewNodeComponent(int entityId, float connectDistance, float coverRadius)
+    public int NewNodeComponent(int entityId)
     {
         if (nodeCursor >= nodePool.Length) System.Array.Resize(ref nodePool, nodePool.Length * 2);
         int id = nodeCursor++;
-        nodePool[id] = new PowerNodeComponent { id = id, entityId = entityId, connectDistance = connectDistance, coverRadius = coverRadius };
+        nodePool[id] = new PowerNodeComponent { id = id, entityId = entityId };
         LinkEntity(entityId, -1, -1, id);
         return id;
     }
@@ -165,33 +144,5 @@ public class PowerSystem
         int net = consumerPool[pcId].networkId;
         if (net <= 0 || net >= netCursor || netPool[net] == null) return 0d;
         return netPool[net].consumerRatio;
-    }
-
-    // Serves every consumer its required energy times its network's ratio.
-    public void GameTick(long time)
-    {
-        for (int n = 1; n < netCursor; n++)
-        {
-            if (netPool[n] == null) continue;
-            netPool[n].energyRequired = 0;
-            netPool[n].energyServed = 0;
-        }
-        for (int i = 1; i < consumerCursor; i++)
-        {
-            if (consumerPool[i].id != i) continue;
-            double r = ConsumerRatio(i);
-            consumerPool[i].servedEnergy = (long)(consumerPool[i].requiredEnergy * r);
-            int net = consumerPool[i].networkId;
-            if (net > 0 && net < netCursor && netPool[net] != null)
-            {
-                netPool[net].energyRequired += consumerPool[i].requiredEnergy;
-                netPool[net].energyServed += consumerPool[i].servedEnergy;
-            }
-        }
-        for (int i = 1; i < genCursor; i++)
-        {
-            if (genPool[i].id != i) continue;
-            genPool[i].capacityCurrentTick = (long)(genPool[i].genEnergyPerTick * genPool[i].gthStrength * genPool[i].gthAffectStrength * genPool[i].warmup);
-        }
     }
 }

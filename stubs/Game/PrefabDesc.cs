@@ -7,7 +7,6 @@ public class PrefabDesc
     public GameObject prefab;
     public Mesh mesh;
     public Material[] materials;
-    public ColliderData[] colliders;
     public bool hasBuildCollider;
     public ColliderData buildCollider;
     public ColliderData[] buildColliders;
@@ -32,7 +31,6 @@ public class PrefabDesc
     public bool isDFRelay;
     public bool isPowerConsumer;
     public bool isPowerNode;
-    public bool isPowerGen;
     public bool isPowerExchanger;
     public bool isTurret;
     public bool dragBuild;
@@ -96,11 +94,7 @@ public struct Pose
 
 public struct ColliderData
 {
-    public int id;
-    public Vector3 pos;
     public Vector3 ext;
-    public Quaternion q;
-    public bool isTrigger;
 }
 
 public class VertaBuffer

@@ -56,18 +56,10 @@ public struct SlotData
 
 public struct DroneData
 {
-    public int endId;
-    public int itemId;
-    public int itemCount;
-    public int inc;
 }
 
 public struct ShipData
 {
-    public int otherGId;
-    public int itemId;
-    public int itemCount;
-    public int inc;
 }
 
 public class StationComponent
@@ -76,11 +68,9 @@ public class StationComponent
     public const int WarperItemId = 1210;
 
     public int id;
-    public int gid;
     public int entityId;
     public int planetId;
     public int pcId;
-    public string name;
 
     public bool isStellar;
     public bool isCollector;
@@ -204,22 +194,6 @@ public class StationComponent
         return 0;
     }
 
-    // Takes up to count from the first vanilla slot holding itemId; returns the count taken, inc its share of the slot's inc.
-    public int TakeItem(int itemId, int count, out int inc)
-    {
-        inc = 0;
-        if (itemId <= 0 || count <= 0 || storage == null) return 0;
-        lock (storage)
-        {
-            for (int i = 0, n = VanillaCount; i < n; i++)
-            {
-                if (storage[i].itemId != itemId) continue;
-                return TakeFromSlot(i, count, out inc);
-            }
-        }
-        return 0;
-    }
-
     // Takes up to count from slot idx; returns the count taken and its share of the slot's inc.
     public int TakeFromSlot(int idx, int count, out int inc)
     {
@@ -304,30 +278,10 @@ public class StationComponent
         }
     }
 
-    // A supply ship's trip to another station: moves up to count of itemId from this station's first remote-supply
-    // slot holding it into the other station (AddItem); returns the count delivered.
+    // A supply ship's trip to another station (OrbitalRing patches it; nothing here sends ships).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int DispatchSupplyShip(StationComponent other, int itemId, int count)
     {
-        if (other == null || other == this || storage == null) return 0;
-        int idx = -1;
-        lock (storage)
-        {
-            for (int i = 0; i < storage.Length; i++)
-                if (storage[i].itemId == itemId && storage[i].remoteLogic == ELogisticStorage.Supply) { idx = i; break; }
-        }
-        if (idx < 0) return 0;
-        int taken = TakeFromSlot(idx, count, out int inc);
-        if (taken <= 0) return 0;
-        int added = other.AddItem(itemId, taken, inc);
-        if (added <= 0)
-        {
-            lock (storage)
-            {
-                storage[idx].count += taken;
-                storage[idx].inc += inc;
-            }
-        }
-        return added;
+        return 0;
     }
 }

@@ -5,7 +5,6 @@ public class StorageComponent
     {
         public int itemId;
         public int count;
-        public int inc;
         public int stackSize;
     }
 

@@ -19,8 +19,6 @@ public class UIControlPanelWindow : ManualBehaviour
     private List<int> resultPositions = new List<int>();
     private readonly HashSet<int> collapsedPlanets = new HashSet<int>();
 
-    public int ResultCount { get { return results.Count; } }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void _OnCreate()
     {

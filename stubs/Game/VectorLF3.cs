@@ -9,7 +9,6 @@ public struct VectorLF3
 
     public VectorLF3(double _x, double _y, double _z) { x = _x; y = _y; z = _z; }
 
-    public double sqrMagnitude { get { return x * x + y * y + z * z; } }
     public double magnitude { get { return System.Math.Sqrt(x * x + y * y + z * z); } }
     public VectorLF3 normalized
     {
@@ -22,10 +21,7 @@ public struct VectorLF3
 
     public static VectorLF3 operator +(VectorLF3 a, VectorLF3 b) { return new VectorLF3(a.x + b.x, a.y + b.y, a.z + b.z); }
     public static VectorLF3 operator -(VectorLF3 a, VectorLF3 b) { return new VectorLF3(a.x - b.x, a.y - b.y, a.z - b.z); }
-    public static VectorLF3 operator -(VectorLF3 a) { return new VectorLF3(-a.x, -a.y, -a.z); }
     public static VectorLF3 operator *(VectorLF3 a, double d) { return new VectorLF3(a.x * d, a.y * d, a.z * d); }
-    public static VectorLF3 operator *(double d, VectorLF3 a) { return new VectorLF3(a.x * d, a.y * d, a.z * d); }
-    public static VectorLF3 operator /(VectorLF3 a, double d) { return new VectorLF3(a.x / d, a.y / d, a.z / d); }
 
     public static implicit operator VectorLF3(Vector3 v) { return new VectorLF3(v.x, v.y, v.z); }
     public static explicit operator Vector3(VectorLF3 v) { return new Vector3((float)v.x, (float)v.y, (float)v.z); }

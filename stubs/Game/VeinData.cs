@@ -1,4 +1,5 @@
-// Stand-in for the game's VeinData, VeinGroup and EVeinType (Assembly-CSharp): the vein records a factory holds.
+// Stand-in for the game's VeinData, VeinGroup and EVeinType (Assembly-CSharp): the vein records a factory holds
+// (EVeinType: the kinds the host's vein data names).
 using UnityEngine;
 
 public enum EVeinType
@@ -11,26 +12,17 @@ public enum EVeinType
     Stone,
     Coal,
     Oil,
-    Fireice,
-    Diamond,
-    Fractal,
-    Crysrub,
-    Grat,
-    Bamboo,
-    Mag,
-    Max
+    Fireice
 }
 
 public struct VeinData
 {
     public int id;
     public EVeinType type;
-    public int modelIndex;
     public int groupIndex;
     public int amount;
     public int productId;
     public Vector3 pos;
-    public int minerCount;
 }
 
 public struct VeinGroup

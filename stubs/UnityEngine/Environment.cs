@@ -16,21 +16,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
-        Backspace = 8,
-        Tab = 9,
-        Return = 13,
-        Escape = 27,
-        Space = 32,
         RightShift = 303,
         LeftShift = 304,
-        RightControl = 305,
-        LeftControl = 306,
-        RightAlt = 307,
-        LeftAlt = 308,
-        Mouse0 = 323,
-        Mouse1 = 324,
-        Mouse2 = 325,
     }
 
     public static class Input
@@ -53,14 +40,10 @@ namespace UnityEngine
 
     public static class Resources
     {
-        // The host registers what the game's resources hold, by path.
-        public static readonly Dictionary<string, Object> entries = new Dictionary<string, Object>();
-
+        // The host holds none of the game's resources: nothing is found.
         public static T Load<T>(string path) where T : Object
         {
-            Object o;
-            return path != null && entries.TryGetValue(path, out o) ? o as T : null;
+            return null;
         }
-        public static Object Load(string path) { return Load<Object>(path); }
     }
 }

@@ -52,10 +52,6 @@ namespace UnityEngine
         // Called on a shallow copy so that it does not share mutable state with its source.
         internal virtual void AfterCopy() { }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)Cloner.Clone(original, null, false);
-        }
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)Cloner.Clone(original, parent, false);
@@ -64,24 +60,8 @@ namespace UnityEngine
         {
             return (T)Cloner.Clone(original, parent, instantiateInWorldSpace);
         }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T clone = (T)Cloner.Clone(original, null, false);
-            Transform t = Cloner.TransformOf(clone);
-            if (t != null) t.SetPositionAndRotation(position, rotation);
-            return clone;
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            T clone = (T)Cloner.Clone(original, parent, false);
-            Transform t = Cloner.TransformOf(clone);
-            if (t != null) t.SetPositionAndRotation(position, rotation);
-            return clone;
-        }
 
         public static void Destroy(Object obj) { DestroyNow(obj); }
-        public static void Destroy(Object obj, float t) { DestroyNow(obj); }
-        public static void DestroyImmediate(Object obj) { DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object target) { }
 
         private static void DestroyNow(Object obj)
@@ -122,8 +102,6 @@ namespace UnityEngine
             return m;
         }
 
-        internal static bool Has(MonoBehaviour b, string name) { return Find(b.GetType(), name) != null; }
-
         internal static void Send(MonoBehaviour b, string name)
         {
             MethodInfo m = Find(b.GetType(), name);
@@ -146,7 +124,6 @@ namespace UnityEngine
         private bool m_ActiveSelf = true;
 
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -168,7 +145,6 @@ namespace UnityEngine
             Live.Add(this);
         }
 
-        public GameObject gameObject { get { return this; } }
         public Transform transform { get { return m_Transform; } }
 
         public bool activeSelf { get { return m_ActiveSelf; } }
@@ -262,24 +238,11 @@ namespace UnityEngine
             foreach (Component c in m_Components) if (c.IsAlive && c is T) return (T)(object)c;
             return default(T);
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_Components) if (c.IsAlive && type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in m_Components) if (c.IsAlive && c is T) list.Add((T)(object)c);
-            return list.ToArray();
-        }
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default(T);
         }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -292,7 +255,6 @@ namespace UnityEngine
             foreach (Component c in go.m_Components) if (c.IsAlive && c is T) list.Add((T)(object)c);
             foreach (Transform child in go.m_Transform.m_Children) CollectInChildren(child.gameObject, includeInactive, list);
         }
-        public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
@@ -303,13 +265,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default(T);
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in Live)
-                if (go.IsAlive && go.name == name && go.activeInHierarchy) return go;
-            return null;
         }
 
         internal void DestroyTree()
@@ -349,17 +304,12 @@ namespace UnityEngine
             get { return m_GameObject != null ? m_GameObject.name : base.name; }
             set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; }
         }
-        public string tag { get { return m_GameObject.tag; } set { m_GameObject.tag = value; } }
 
         public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
-        public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
-        public T GetComponentInChildren<T>() { return m_GameObject.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return m_GameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return m_GameObject.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_GameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>() { return m_GameObject.GetComponentInParent<T>(false); }
-        public T GetComponentInParent<T>(bool includeInactive) { return m_GameObject.GetComponentInParent<T>(includeInactive); }
 
         internal virtual void DestroyComponent() { m_Destroyed = true; }
     }
@@ -380,7 +330,6 @@ namespace UnityEngine
                     Messages.Send(b, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled { get { return m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour
@@ -427,7 +376,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled = true;
         public bool isTrigger;
     }
 
@@ -440,14 +388,6 @@ namespace UnityEngine
     // Deep copy of a GameObject hierarchy (or any other Object) for Object.Instantiate.
     internal static class Cloner
     {
-        internal static Transform TransformOf(Object o)
-        {
-            GameObject go = o as GameObject;
-            if (go != null) return go.transform;
-            Component c = o as Component;
-            return c != null ? c.transform : null;
-        }
-
         internal static Object Clone(Object original, Transform parent, bool worldSpace)
         {
             if (ReferenceEquals(original, null)) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -503,7 +443,6 @@ namespace UnityEngine
         {
             var go = new GameObject(src.name, true);
             go.layer = src.layer;
-            go.tag = src.tag;
             go.SetActiveRaw(src.activeSelf);
             map[src] = go;
             foreach (Component c in src.m_Components)

@@ -6,12 +6,12 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum CullMode { Off = 0 }
+    public enum RenderQueue { Transparent = 3000 }
+    public enum ShaderPropertyType { Float = 2, Texture = 4 }
 }
 
 namespace UnityEngine
@@ -55,13 +55,6 @@ namespace UnityEngine
             }
         }
 
-        // All submeshes' indices in order; setting it leaves a single submesh.
-        public int[] triangles
-        {
-            get { var all = new List<int>(); foreach (int[] s in m_SubMeshes) all.AddRange(s); return all.ToArray(); }
-            set { m_SubMeshes = new List<int[]> { value != null ? (int[])value.Clone() : new int[0] }; RecalculateBounds(); }
-        }
-
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = inVertices != null ? inVertices.ToArray() : new Vector3[0]; }
         public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
         public void SetNormals(List<Vector3> inNormals) { m_Normals = inNormals != null ? inNormals.ToArray() : new Vector3[0]; }
@@ -69,7 +62,6 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_UV = uvs != null ? uvs.ToArray() : new Vector2[0]; }
         public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs; }
 
-        public void SetTriangles(int[] triangles, int submesh) { SetTriangles(triangles, submesh, true); }
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
             // Unity logs these errors and leaves the mesh unchanged.
@@ -80,7 +72,6 @@ namespace UnityEngine
             m_SubMeshes[submesh] = copy;
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetTriangles(List<int> triangles, int submesh) { SetTriangles(triangles != null ? triangles.ToArray() : null, submesh, true); }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { SetTriangles(triangles != null ? triangles.ToArray() : null, submesh, calculateBounds); }
         public int[] GetTriangles(int submesh)
         {
@@ -97,34 +88,11 @@ namespace UnityEngine
             b.SetMinMax(lo, hi);
             m_Bounds = b;
         }
-
-        // Area-weighted face normals summed per vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            foreach (int[] s in m_SubMeshes)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    Vector3 a = m_Vertices[s[i]], b = m_Vertices[s[i + 1]], c = m_Vertices[s[i + 2]];
-                    Vector3 f = Vector3.Cross(b - a, c - a);
-                    n[s[i]] += f; n[s[i + 1]] += f; n[s[i + 2]] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
-        }
-
-        public void Clear()
-        {
-            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_UV = new Vector2[0];
-            m_SubMeshes = new List<int[]> { new int[0] };
-            m_Bounds = new Bounds();
-        }
     }
 
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> _byName = new Dictionary<string, Shader>();
-        private static readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
         private readonly List<KeyValuePair<string, ShaderPropertyType>> m_Properties = new List<KeyValuePair<string, ShaderPropertyType>>();
 
         // The queue a material takes when it sets none; 2000 is Geometry.
@@ -139,18 +107,6 @@ namespace UnityEngine
             Shader s;
             if (!_byName.TryGetValue(name, out s)) { s = new Shader(); s.name = name; _byName[name] = s; }
             return s;
-        }
-
-        public static int PropertyToID(string name)
-        {
-            int id;
-            if (!_ids.TryGetValue(name, out id)) { id = _ids.Count + 1; _ids[name] = id; }
-            return id;
-        }
-        internal static string NameOfID(int id)
-        {
-            foreach (var kv in _ids) if (kv.Value == id) return kv.Key;
-            return null;
         }
 
         // Host hook: declares a property of the shader, as the game's shaders define them.
@@ -169,11 +125,6 @@ namespace UnityEngine
         public int GetPropertyCount() { return m_Properties.Count; }
         public string GetPropertyName(int propertyIndex) { return m_Properties[propertyIndex].Key; }
         public ShaderPropertyType GetPropertyType(int propertyIndex) { return m_Properties[propertyIndex].Value; }
-        public int FindPropertyIndex(string propertyName)
-        {
-            for (int i = 0; i < m_Properties.Count; i++) if (m_Properties[i].Key == propertyName) return i;
-            return -1;
-        }
     }
 
     public class Material : Object
@@ -182,7 +133,6 @@ namespace UnityEngine
         private int m_RenderQueue = -1;
         private Dictionary<string, float> m_Floats = new Dictionary<string, float>();
         private Dictionary<string, Color> m_Colors = new Dictionary<string, Color>();
-        private Dictionary<string, Vector4> m_Vectors = new Dictionary<string, Vector4>();
         private Dictionary<string, Texture> m_Textures = new Dictionary<string, Texture>();
         private Dictionary<string, string> m_Tags = new Dictionary<string, string>();
         private List<string> m_Keywords = new List<string>();
@@ -198,7 +148,6 @@ namespace UnityEngine
             enableInstancing = source.enableInstancing;
             m_Floats = new Dictionary<string, float>(source.m_Floats);
             m_Colors = new Dictionary<string, Color>(source.m_Colors);
-            m_Vectors = new Dictionary<string, Vector4>(source.m_Vectors);
             m_Textures = new Dictionary<string, Texture>(source.m_Textures);
             m_Tags = new Dictionary<string, string>(source.m_Tags);
             m_Keywords = new List<string>(source.m_Keywords);
@@ -208,7 +157,6 @@ namespace UnityEngine
         {
             m_Floats = new Dictionary<string, float>(m_Floats);
             m_Colors = new Dictionary<string, Color>(m_Colors);
-            m_Vectors = new Dictionary<string, Vector4>(m_Vectors);
             m_Textures = new Dictionary<string, Texture>(m_Textures);
             m_Tags = new Dictionary<string, string>(m_Tags);
             m_Keywords = new List<string>(m_Keywords);
@@ -223,37 +171,21 @@ namespace UnityEngine
             set { m_RenderQueue = value; }
         }
 
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-
         // A property exists when the shader declares it or a value has been set on this material.
         public bool HasProperty(string name)
         {
             if (name == null) return false;
-            return (m_Shader != null && m_Shader.Declares(name)) || m_Floats.ContainsKey(name) || m_Colors.ContainsKey(name)
-                || m_Vectors.ContainsKey(name) || m_Textures.ContainsKey(name);
+            return (m_Shader != null && m_Shader.Declares(name)) || m_Floats.ContainsKey(name) || m_Colors.ContainsKey(name) || m_Textures.ContainsKey(name);
         }
-        public bool HasProperty(int nameID) { return HasProperty(Shader.NameOfID(nameID)); }
 
         public void SetFloat(string name, float value) { m_Floats[name] = value; }
-        public void SetFloat(int nameID, float value) { SetFloat(Shader.NameOfID(nameID), value); }
         public float GetFloat(string name) { float v; return m_Floats.TryGetValue(name, out v) ? v : 0f; }
-        public float GetFloat(int nameID) { return GetFloat(Shader.NameOfID(nameID)); }
-        public void SetInt(string name, int value) { SetFloat(name, value); }
-        public int GetInt(string name) { return (int)GetFloat(name); }
 
         public void SetColor(string name, Color value) { m_Colors[name] = value; }
-        public void SetColor(int nameID, Color value) { SetColor(Shader.NameOfID(nameID), value); }
         public Color GetColor(string name) { Color v; return m_Colors.TryGetValue(name, out v) ? v : default(Color); }
-        public Color GetColor(int nameID) { return GetColor(Shader.NameOfID(nameID)); }
-
-        public void SetVector(string name, Vector4 value) { m_Vectors[name] = value; }
-        public Vector4 GetVector(string name) { Vector4 v; return m_Vectors.TryGetValue(name, out v) ? v : default(Vector4); }
 
         public void SetTexture(string name, Texture value) { m_Textures[name] = value; }
-        public void SetTexture(int nameID, Texture value) { SetTexture(Shader.NameOfID(nameID), value); }
         public Texture GetTexture(string name) { Texture v; return m_Textures.TryGetValue(name, out v) ? v : null; }
-        public Texture GetTexture(int nameID) { return GetTexture(Shader.NameOfID(nameID)); }
 
         public string[] GetTexturePropertyNames()
         {
@@ -266,17 +198,13 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
-        public string[] shaderKeywords { get { return m_Keywords.ToArray(); } set { m_Keywords = value != null ? new List<string>(value) : new List<string>(); } }
 
         public void SetOverrideTag(string tag, string val) { m_Tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks) { return GetTag(tag, searchFallbacks, ""); }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) { string v; return m_Tags.TryGetValue(tag, out v) ? v : defaultValue; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public class Texture : Object
     {
@@ -292,7 +220,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width; this.height = height; format = textureFormat; name = "";
@@ -301,46 +228,18 @@ namespace UnityEngine
 
         internal override void AfterCopy() { m_Pixels = (Color[])m_Pixels.Clone(); }
 
-        private int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                x = ((x % width) + width) % width; y = ((y % height) + height) % height;
-            }
-            else
-            {
-                x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1);
-            }
-            return y * width + x;
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            m_Pixels[y * width + x] = color;
-        }
-        public Color GetPixel(int x, int y) { return m_Pixels.Length == 0 ? default(Color) : m_Pixels[Index(x, y)]; }
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, m_Pixels, m_Pixels.Length);
         }
-        public Color[] GetPixels() { return (Color[])m_Pixels.Clone(); }
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < colors.Length; i++) m_Pixels[i] = colors[i];
         }
-        public Color32[] GetPixels32()
-        {
-            var r = new Color32[m_Pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i];
-            return r;
-        }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -389,7 +288,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] m_Materials = new Material[0];
-        private bool m_Instanced;
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -400,30 +298,12 @@ namespace UnityEngine
         public Material sharedMaterial
         {
             get { return m_Materials.Length > 0 ? m_Materials[0] : null; }
-            set { m_Materials = new[] { value }; m_Instanced = false; }
+            set { m_Materials = new[] { value }; }
         }
         public Material[] sharedMaterials
         {
             get { return (Material[])m_Materials.Clone(); }
-            set { m_Materials = value != null ? (Material[])value.Clone() : new Material[0]; m_Instanced = false; }
-        }
-        // First access gives the renderer its own copies, as in Unity.
-        public Material material
-        {
-            get { Instance(); return sharedMaterial; }
-            set { sharedMaterial = value; m_Instanced = true; }
-        }
-        public Material[] materials
-        {
-            get { Instance(); return sharedMaterials; }
-            set { sharedMaterials = value; m_Instanced = true; }
-        }
-        private void Instance()
-        {
-            if (m_Instanced) return;
-            for (int i = 0; i < m_Materials.Length; i++)
-                if (m_Materials[i] != null) { var m = new Material(m_Materials[i]); m.name = m_Materials[i].name + " (Instance)"; m_Materials[i] = m; }
-            m_Instanced = true;
+            set { m_Materials = value != null ? (Material[])value.Clone() : new Material[0]; }
         }
     }
 

@@ -85,18 +85,12 @@ namespace OrbitalRing
         }
     }
 
-    // A supply ship to another star system needs at least 2 space warpers aboard its station.
+    // OrbitalRing patches the supply ship's dispatch; the plug-in only looks for this patch's owner.
     [HarmonyPatch(typeof(StationComponent), "DispatchSupplyShip")]
     internal static class ShipNeedsWarpers
     {
-        private static bool Prefix(StationComponent __instance, StationComponent other, ref int __result)
+        private static void Prefix()
         {
-            GalaxyData galaxy = GameMain.data != null ? GameMain.data.galaxy : null;
-            if (other == null || galaxy == null || __instance.warperCount >= 2) return true;
-            PlanetData a = galaxy.PlanetById(__instance.planetId), b = galaxy.PlanetById(other.planetId);
-            if (a == null || b == null || a.star == b.star) return true;
-            __result = 0;
-            return false;
         }
     }
 }
