@@ -78,6 +78,21 @@ public static partial class Program
     static string At673<T>(T[] arr, Func<T, string> f) =>
         arr == null ? "no table" : arr.Length <= 673 ? "short (" + arr.Length + ")" : arr[673] == null ? "empty" : f(arr[673]);
 
+    // How many of a mesh's triangles wind toward their corners' normals (the side the back-face cull keeps).
+    static string Wound(Mesh m)
+    {
+        Vector3[] v = m.vertices, n = m.normals;
+        if (n.Length != v.Length) return "no normals";
+        int all = 0, front = 0;
+        for (int s = 0; s < m.subMeshCount; s++)
+        {
+            int[] t = m.GetTriangles(s);
+            for (int i = 0; i + 2 < t.Length; i += 3, all++)
+                if (Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]] + n[t[i + 1]] + n[t[i + 2]]) > 0f) front++;
+        }
+        return "wound to their normals " + front + "/" + all;
+    }
+
     static void ShowRig()
     {
         var live = (List<GameObject>)typeof(GameObject).GetField("Live", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -105,8 +120,10 @@ public static partial class Program
                 var rends = gr.Select(c => c.GetComponentInChildren<MeshRenderer>(true)).Where(r => r != null).ToArray();
                 var pos = gr.Select(c => c.localPosition).ToArray();
                 string at = pos.Length == 1 ? "at " + Fm(pos[0]) : "y " + Fm(pos.Min(p => p.y)) + ".." + Fm(pos.Max(p => p.y)) + ", r " + Fm(pos.Min(FlatR)) + ".." + Fm(pos.Max(FlatR));
+                Mesh first = gr.Select(c => c.GetComponentInChildren<MeshFilter>(true)?.sharedMesh).FirstOrDefault(x => x != null);
                 Console.WriteLine("  " + gr.Key + (gr.Count() > 1 ? " x" + gr.Count() : "") + ": active " + gr.Count(c => c.gameObject.activeSelf)
-                    + ", renderers on " + rends.Count(r => r.enabled) + "/" + rends.Length + ", meshes " + string.Join(", ", meshes) + ", " + at);
+                    + ", renderers on " + rends.Count(r => r.enabled) + "/" + rends.Length + ", meshes " + string.Join(", ", meshes) + ", " + at
+                    + (first != null ? ", " + Wound(first) : ""));
             }
             bool self = kids.Any(c => c.name == "hub-body");
             ObjectRenderer or = GameMain.gpuiManager?.objectRenderers is { Length: > 673 } ors ? ors[673] : null;

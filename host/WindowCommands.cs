@@ -26,7 +26,19 @@ public static partial class Program
             Console.WriteLine("station window closed by the game, inspected station " + Windows.Game.InspectStationId);
             WinShow(Windows.Game.stationWindow);
         };
-        Opens["panel"] = (a, o) => { Windows.Game.controlPanelWindow._Open(); WinShow(Windows.Game.controlPanelWindow); };
+        Opens["panel"] = (a, o) =>
+        {
+            UIControlPanelWindow w = Windows.Game.controlPanelWindow;
+            if (o.ContainsKey("stretch"))   // station rows anchored to the list's full height, 60 px by sizeDelta
+            {
+                RectTransform p = w.objectEntryPrefabs[(int)EControlPanelEntryType.LocalStation].rectTransform;
+                p.anchorMin = new Vector2(0f, 0f);
+                p.anchorMax = new Vector2(0f, 1f);
+                p.sizeDelta = new Vector2(p.sizeDelta.x, UIControlPanelWindow.StationEntryHeight - w.contentTrans.rect.height);
+            }
+            w._Open();
+            WinShow(w);
+        };
         Commands["inspect"] = (a, o) =>
         {
             var (f, sc) = St(a[0]);
@@ -122,9 +134,9 @@ public static partial class Program
         Input.mousePosition = (c[0] + c[2]) * 0.5f;
         for (int i = 0; i < Math.Abs(steps); i++)
         {
-            Input.axes["Mouse Wheel"] = steps > 0 ? -1f : 1f;
+            Input.axes["Mouse ScrollWheel"] = steps > 0 ? -1f : 1f;
             Frame();
-            Input.axes["Mouse Wheel"] = 0f;
+            Input.axes["Mouse ScrollWheel"] = 0f;
             for (int k = 0; k < 6; k++) Frame();
         }
         Console.WriteLine("wheel " + steps + " over " + area.name);

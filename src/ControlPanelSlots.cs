@@ -602,7 +602,7 @@ namespace LogisticsHub
             float targetH = st.RowH0 + st.ExtraH;
             // Read before the write below. Children are matched against this old height.
             float cur = rt.sizeDelta.y;
-            float newSd = stretchY ? st.SizeDeltaY0 - st.ExtraH : targetH;
+            float newSd = stretchY ? st.SizeDeltaY0 + st.ExtraH : targetH;
             // Within 0.5 px nothing is written, so repeated calls leave the layout alone.
             if (Mathf.Abs(cur - newSd) <= 0.5f) return;
 

@@ -68,6 +68,8 @@ namespace LogisticsHub
                     pkg.RecalcIndexMaps();
                     WarnOnce("配送包裹索引表是空的（常见于「先研究扩容、后解锁配送」），已重算");
                     // 重建后再查一轮，仍有坏格则跳过本帧同步
+                    map = FMap?.GetValue(__instance) as int[];
+                    if (map == null || map.Length < active) return false;
                     for (int i = 0; i < active; i++)
                     {
                         int gi = map[i];

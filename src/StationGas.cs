@@ -116,7 +116,7 @@ namespace LogisticsHub
                     _logged.Add(planet.id);
                     Plugin.Log.LogInfo(Describe(planet, sc, mul, kinds, configured, anyFull));
                 }
-                else if (configured == 0 && kinds > 0 && !_noted.Contains(planet.id))
+                else if (configured == 0 && kinds > 0 && anyFull && !_noted.Contains(planet.id))
                 {
                     _noted.Add(planet.id);
                     Plugin.Log.LogInfo(Describe(planet, sc, mul, kinds, 0, false)

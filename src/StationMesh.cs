@@ -782,15 +782,14 @@ namespace LogisticsHub
                 Vector3 n, t, b;
                 switch (face)
                 {
-                    // n is the face normal, and t and b span the face. The corners are laid out in
-                    // the same t/b order on every face, and winding is not checked here the way
-                    // AddQuad does.
-                    case 0: n = Vector3.right; t = Vector3.forward; b = Vector3.up; break;
+                    // n is the face normal, and t and b span the face. t × b points along n on
+                    // every face, so each face winds outward as AddQuad's faces do.
+                    case 0: n = Vector3.right; t = Vector3.up; b = Vector3.forward; break;
                     case 1: n = Vector3.left; t = Vector3.forward; b = Vector3.up; break;
-                    case 2: n = Vector3.up; t = Vector3.right; b = Vector3.forward; break;
+                    case 2: n = Vector3.up; t = Vector3.forward; b = Vector3.right; break;
                     case 3: n = Vector3.down; t = Vector3.right; b = Vector3.forward; break;
                     case 4: n = Vector3.forward; t = Vector3.right; b = Vector3.up; break;
-                    default: n = Vector3.back; t = Vector3.right; b = Vector3.up; break;
+                    default: n = Vector3.back; t = Vector3.up; b = Vector3.right; break;
                 }
                 Vector3 center = n * half;
                 int start = verts.Count;
@@ -1374,8 +1373,8 @@ namespace LogisticsHub
         internal static void Helix(Part[] P, int mat, float y0, float y1, float rIn, float width, float thick, int turns, int seg)
         {
             Part part = P[mat];
-            // The ramp always sweeps exactly one revolution, because the angle is 2π·t with t in
-            // 0..1. turns only multiplies the step count: turns 3 and seg 24 give 72 steps of 5°.
+            // The ramp sweeps turns revolutions, the angle being 2π·turns·t with t in 0..1: turns
+            // 3 and seg 24 give 72 steps of 15°.
             int steps = Mathf.Max(1, turns * seg);
             float height = y1 - y0;
             float rOut = rIn + width;
@@ -1386,8 +1385,8 @@ namespace LogisticsHub
             {
                 float t0 = (float)i / steps;
                 float t1 = (float)(i + 1) / steps;
-                float a0 = 6.2831855f * t0;
-                float a1 = 6.2831855f * t1;
+                float a0 = 6.2831855f * turns * t0;
+                float a1 = 6.2831855f * turns * t1;
                 float h0 = y0 + height * t0;
                 float h1 = y0 + height * t1;
                 float c0 = Mathf.Cos(a0);

@@ -350,6 +350,7 @@ namespace LogisticsHub
                 // 每件都落卡槽
                 for (int k = 0; k < take; k++)
                 {
+                    if (!Infinite && pool[vi].amount <= 0) break;    // 矿脉采空就停
                     if (!Store(sc, v.productId, 1))
                     {
                         if (_noSlot.Add(sc.entityId)) Plugin.Log.LogWarning("采矿受阻: 站 id=" + sc.id + " 的 " + ItemNameOf(v.productId) + " 没有可用卡槽（右列 " + availStore + " 格已占满），已跳过它继续采其它矿");
@@ -364,12 +365,13 @@ namespace LogisticsHub
             // 海底采矿：同一个总额度里轮到它的那份，放不下就停
             if (oceanOk)
             {
-                // Ocean output shares the same per-kind budget but is not added to total, so it
-                // never affects the idle flag.
+                // Ocean output shares the same per-kind budget and counts in total, so an
+                // ocean-only station is not idle.
                 int oceanTotalSlots = C.MinePerKindFull ? each : Mathf.Min(each, cap - total);
                 for (int k = 0; k < oceanTotalSlots; k++)
                 {
                     if (!StoreExisting(sc, oceanItem, 1)) break;
+                    total++;
                 }
             }
             return total;

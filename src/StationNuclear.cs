@@ -365,8 +365,8 @@ namespace LogisticsHub
         internal static float OutputMw(StationComponent sc)
         {
             if (sc == null) return 0f;
-            // Matches on entity id only and returns the first key found.
-            foreach (var kv in _out) if (StationKey.Entity(kv.Key) == sc.entityId) return kv.Value;
+            // Matches on the station's own planet and entity id.
+            foreach (var kv in _out) if (StationKey.Entity(kv.Key) == sc.entityId && StationKey.Planet(kv.Key) == sc.planetId) return kv.Value;
             return 0f;
         }
 

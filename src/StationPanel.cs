@@ -620,7 +620,7 @@ namespace LogisticsHub
             float wheel;
             // Input.GetAxis throws when the axis is not defined in the input settings. Scrolling
             // is then silently disabled.
-            try { wheel = Input.GetAxis("Mouse Wheel"); } catch { return; }
+            try { wheel = Input.GetAxis("Mouse ScrollWheel"); } catch { return; }
             if (Mathf.Abs(wheel) < 0.05f) return;
             if (!InOreZone()) return;
             EnsureScrollZone();
@@ -881,11 +881,11 @@ namespace LogisticsHub
                 int lvl = MiningTech.Level;
 
                 // 钻机状态：运行　｜　限流　｜　待机
-                bool idleNow = pwr && StationMiner.IsIdle(sc.entityId, -1);
+                bool idleNow = pwr && StationMiner.IsIdle(sc.entityId, pid);
                 // Throttled means running (not idle) with a supply ratio under 0.98.
-                bool throttled = pwr && !idleNow && StationMiner.SupplyRatio(sc.entityId, -1) < 0.98f;
-                _drill.text = pwr ? (C.MinePerKindFull ? "每种" : "") + StationMiner.CycleCap(sc.entityId, -1) + " 个 / " + C.MinePeriod.ToString("0.#") + "s · "
-                    + StationMiner.MachineCount() + "台 · " + StationMiner.MiningPowerMw(sc.entityId, -1).ToString("0") + "MW" + (idleNow ? " · 待机" : (throttled ? " · 限流" : "")) : "暂停 · 需供电";
+                bool throttled = pwr && !idleNow && StationMiner.SupplyRatio(sc.entityId, pid) < 0.98f;
+                _drill.text = pwr ? (C.MinePerKindFull ? "每种" : "") + StationMiner.CycleCap(sc.entityId, pid) + " 个 / " + C.MinePeriod.ToString("0.#") + "s · "
+                    + StationMiner.MachineCount() + "台 · " + StationMiner.MiningPowerMw(sc.entityId, pid).ToString("0") + "MW" + (idleNow ? " · 待机" : (throttled ? " · 限流" : "")) : "暂停 · 需供电";
                 _drill.color = !pwr ? TextFaint : throttled ? StOff : TextDim;
 
                 // 气体吸收状态

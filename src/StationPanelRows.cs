@@ -70,7 +70,7 @@ namespace LogisticsHub
             }
             float wheel;
             // Input.GetAxis 在输入设置里没有这个轴时会抛异常，那就只是不滚
-            try { wheel = Input.GetAxis("Mouse Wheel"); } catch { wheel = 0f; }
+            try { wheel = Input.GetAxis("Mouse ScrollWheel"); } catch { wheel = 0f; }
             // 光标在物料行上才翻；向上滚 = 往前一格，每 0.09 s 最多一格（同站体面板矿表）
             if (Mathf.Abs(wheel) >= 0.05f && Time.unscaledTime >= _scrollNext
                 && StationPanel.PointerIn(_rows[0].transform.parent as RectTransform, ref _camReady, ref _cam))

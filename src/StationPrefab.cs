@@ -96,7 +96,7 @@ namespace LogisticsHub
             _desc.isStellarStation        = true;
             _desc.isCollectStation        = false;
             _desc.isVeinCollector         = false;
-            _desc.isDFRelay               = true;
+            _desc.isDFRelay               = false;
 
             _desc.stationMaxItemCount     = 500000;
             _desc.stationMaxItemKinds     = 20;

@@ -1270,15 +1270,15 @@ namespace LogisticsHub
         }
 
         /// <summary>
-        /// Lock grows by the frame's dt only on frames where a shot is taken, not by wall time
-        /// between shots. Past LockGiveUpSeconds the target goes on the ignore ring and the turret
+        /// Lock grows by the turret's fire interval on each shot taken, so it counts firing time.
+        /// Past LockGiveUpSeconds the target goes on the ignore ring and the turret
         /// is released, and the scan timer is zeroed so the next frame rescans. Returns true only
         /// on give-up.
         /// </summary>
         private bool NoteShot(Rig rig, int t, in Tgt tg, float dt)
         {
             if (rig.Lock == null || t >= rig.Lock.Length) return false;
-            rig.Lock[t] += dt;
+            rig.Lock[t] += rig.Space[t] ? C.TurretFireIntervalSpace : C.TurretFireInterval;
             if (rig.Lock[t] <= LockGiveUpSeconds) return false;
             rig.Lock[t] = 0f;
             IgnoreAdd(rig, tg.Id, tg.AstroId);

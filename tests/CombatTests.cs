@@ -54,6 +54,10 @@ public class CombatTests
         Assert.True(lost > 0 && lost % 520 == 0, o);
         long[] e = Energies(o);
         Assert.Equal(lost / 520 * 18000000L, e[^1] - e[^2]);
+
+        // A target the lasers can't kill is given up after 8 s of firing.
+        o = Run(Twins + "enemy ground 30,198,0 hp=100000000\nrun 10\n", "[Emp]\nDamage = 0\n");
+        Assert.Contains("炮塔目标放弃: enemyId=1 连续开火 8s", o);
     }
 
     [Fact]

@@ -40,14 +40,15 @@ public class ModelTests
     [Fact]
     public void RigFollowsPowerAndTheGameDrawsTheBody()
     {
-        string o = Host.Run(World + "station hub 200,0,0 grid=off\nrun 3\nshow rig\n");
+        string o = Host.Run("data drop model 288\n" + World + "station hub 200,0,0 grid=off\nrun 3\nshow rig\n");
+        Assert.Contains("光柱: 找不到黑雾中继站模型", o);      // our own station is no relay to take the beam from
         string[] st = o.Substring(o.IndexOf("> show rig")).Split("station 2 (");
         Assert.Contains("rigs: 2", st[0]);
         Assert.Contains("turret x22: active 22, renderers on 22/22, meshes plasma x18, hub-turret x4", st[0]);
         Assert.Contains("beam: active 1", st[0]);
         Assert.Contains("beam-ring x5: active 5", st[0]);
         Assert.Contains("signal-band x4: active 4", st[0]);
-        Assert.Contains("cargo x8: active 8", st[0]);
+        Assert.Matches("cargo x8: active 8, .*, wound to their normals 12/12", st[0]);
         Assert.Contains("shield: active 1, renderers on 1/1", st[0]);
         Assert.Contains("body drawn by the game (instanced", st[0]);
         Assert.Contains("beam-ring x5: active 0", st[1]);

@@ -37,6 +37,11 @@ public class StationTests
         Assert.Contains("vein 1 item 1001 amount 100000", o);
         Assert.Contains("采矿供电不足", o);
         Assert.InRange(Energy(o, 1), 20_000_000L, 21_000_000L);
+
+        // Ocean output alone is mining too: it draws its power (79 MW) beyond the 12 MW of heat.
+        o = Host.Run("start\nplanet 1 water=1000 geo=1.2\nstation hub 0,200,0 grid=off energy=2000000000\nrun 10\nshow station 1\n");
+        Assert.True(Count(o, 1, 1000) > 300, o);
+        Assert.InRange(Energy(o, 1), 1_700_000_000L, 1_900_000_000L);
     }
 
     [Fact]

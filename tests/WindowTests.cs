@@ -88,6 +88,11 @@ public class WindowTests
         o = Host.Run("config Panel ExpandRows false\n" + script);
         Assert.Contains("rows show slots 0:1107,9:1802,10:1120,11:1000,12:1001,13:1002", Part(o, "wheel 10"));
         Assert.DoesNotContain("hub-rows-label", o);
+
+        // A row with stretched vertical anchors grows by the same 26 px through its sizeDelta.
+        o = Host.Run(World + "slot 1 0 1107 10\nrun 2\nopen panel stretch=on\n");
+        Assert.Contains("entry-0 size=900x-634 ", o);
+        Assert.Contains("entry-1 size=900x-660 pos=0,-86", o);
     }
 
     [Fact]
