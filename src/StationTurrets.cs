@@ -1240,7 +1240,7 @@ namespace LogisticsHub
                     if (shot == ShotResult.NoAmmo) continue;
                     if (shot == ShotResult.Failed) Fire(factory, tg.Id, tg.AstroId, damage, sc.entityId);
                     else LogPlasmaDamage(damage);
-                    if (NoteShot(rig, t, in tg, dt)) SweepOne(rig, t, dt);
+                    if (NoteShot(rig, t, in tg, rig.FireCd[t])) SweepOne(rig, t, dt);
                 }
                 else if (sc.energy < C.LaserShotEnergy)
                 {
@@ -1264,7 +1264,7 @@ namespace LogisticsHub
                     sc.energy -= C.LaserShotEnergy;
                     if (sc.energy < 0L) sc.energy = 0L;
                     Fire(factory, tg.Id, tg.AstroId, damage, sc.entityId);
-                    if (NoteShot(rig, t, in tg, dt)) SweepOne(rig, t, dt);
+                    if (NoteShot(rig, t, in tg, rig.FireCd[t])) SweepOne(rig, t, dt);
                 }
             }
         }
@@ -1275,10 +1275,10 @@ namespace LogisticsHub
         /// is released, and the scan timer is zeroed so the next frame rescans. Returns true only
         /// on give-up.
         /// </summary>
-        private bool NoteShot(Rig rig, int t, in Tgt tg, float dt)
+        private bool NoteShot(Rig rig, int t, in Tgt tg, float interval)
         {
             if (rig.Lock == null || t >= rig.Lock.Length) return false;
-            rig.Lock[t] += rig.Space[t] ? C.TurretFireIntervalSpace : C.TurretFireInterval;
+            rig.Lock[t] += interval;
             if (rig.Lock[t] <= LockGiveUpSeconds) return false;
             rig.Lock[t] = 0f;
             IgnoreAdd(rig, tg.Id, tg.AstroId);
