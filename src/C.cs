@@ -59,10 +59,9 @@ namespace LogisticsHub
         public static Vector3 ScaleBody(Vector3 v)
         {
             if (v.y <= 25f) return v;
-            // Above y = 25 the point is scaled by BodyScale around the literal height 50. That
-            // matches BodyY only while both read 50, so change them together. Example: (1, 60, 2)
-            // becomes (1.18, 61.8, 2.36).
-            return new Vector3(v.x * BodyScale, 50f + (v.y - 50f) * BodyScale, v.z * BodyScale);
+            // Above y = 25 the point is scaled by BodyScale around the height BodyY (50). Example:
+            // (1, 60, 2) becomes (1.18, 61.8, 2.36).
+            return new Vector3(v.x * BodyScale, BodyY + (v.y - BodyY) * BodyScale, v.z * BodyScale);
         }
 
         public const int   PortCount      = 12;

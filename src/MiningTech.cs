@@ -11,7 +11,7 @@ namespace LogisticsHub
         static float _next;
         static bool _logged;
         static bool _errLogged;
-        const int MiningTechId = 3606;
+        const int MiningTechId = C.MineralTechId;
         const int EnergyFunc = 62;                       // 能量武器科技的 UnlockFunction
         const int InfiniteMaxLevel = 100;               // 无限科技的 MaxLevel
         static int[] _energyIds;
@@ -20,7 +20,7 @@ namespace LogisticsHub
 
         public static int Level { get; private set; }
         // 地热倍率随科技等级增长，封顶 4×。
-        public static float GeoMul => UnityEngine.Mathf.Min(4f, 1f + C.GeoTechPerLevel * Level);
+        public static float GeoMul => UnityEngine.Mathf.Min(C.GeoTechMulMax, 1f + C.GeoTechPerLevel * Level);
         public static int WeaponPct => UnityEngine.Mathf.RoundToInt((EnergyWeaponMul - 1f) * 100f);
         public static int EnergyTechLevel { get; private set; }
         public static int EnergyTechId { get; private set; }
@@ -40,7 +40,7 @@ namespace LogisticsHub
             float v = 1f;
             // Sum the steps for levels 1 to level, so level 0 or below gives 1. With steps 0.1,
             // 0.1, 0.2, level 3 gives 1.4.
-            for (var k = 1; k <= level; k++) { v += StepAt(k); if (v >= 100f) return 100f; }
+            for (var k = 1; k <= level; k++) { v += StepAt(k); if (v >= C.WeaponMulMax) return C.WeaponMulMax; }
             return v;
         }
         // 倍率反推等级：找到不超过 mul 的最大等级；留 0.0005 容差吸收浮点累加误差。
@@ -67,14 +67,14 @@ namespace LogisticsHub
                 // Compute in long so the per-level increment times Level cannot overflow int
                 // before the 500000 cap is applied.
                 long cap = C.AutoCapBase + (long)C.AutoCapPerLevel * Level;
-                return cap <= 500000L ? (int)cap : 500000;
+                return cap <= C.AutoCapMax ? (int)cap : C.AutoCapMax;
             }
         }
         public static int AutoSlotCap(int extra)
         {
             // A negative extra counts as zero, so the slot cap is never below AutoCap.
             long cap = (long)AutoCap + (extra > 0 ? extra : 0);
-            return cap <= 500000L ? (int)cap : 500000;
+            return cap <= C.AutoCapMax ? (int)cap : C.AutoCapMax;
         }
         public static bool Unlocked { get; private set; }
         // 在 LDB 里找出所有解锁能量武器加成（UnlockFunction=62）的无限科技。
@@ -114,8 +114,8 @@ namespace LogisticsHub
             _next = now + 2f;
             int level = 0;
             bool ok = false, unlocked = false;
-            float spd = 1f, cost = 1f, gene = 1f;
-            int curLevel = 0, maxLevel = 0, locked = 0, lvTech = 0, lvBySpeed = 0;
+            float spd = 1f, cost = 1f, energyMul = 1f;
+            int curLevel = 0, maxLevel = 0, protoLevel = 0, lvTech = 0, lvBySpeed = 0;
             int eTechId = 0, eMaxLevel = 0, eTechStateLv = 0, eCurLevel = 0, eProtoLevel = 0;
             float step = 0.1f;
 
@@ -125,18 +125,18 @@ namespace LogisticsHub
                 if (hist != null)
                 {
                     var p = LDB.techs.Select(MiningTechId);
-                    locked = p != null ? p.Level : 0;
+                    protoLevel = p != null ? p.Level : 0;
                     var ts = hist.TechState(MiningTechId);
                     curLevel = ts.curLevel; maxLevel = ts.maxLevel; unlocked = ts.unlocked;
                     // Levels count from the prototype's starting Level. An unlocked tech counts as
                     // at least level 1.
-                    lvTech = curLevel - locked;
+                    lvTech = curLevel - protoLevel;
                     if (unlocked && lvTech < 1) lvTech = 1;
                     if (lvTech < 0) lvTech = 0;
-                    spd = hist.miningSpeedScale; cost = hist.miningCostRate; gene = hist.energyDamageScale;
+                    spd = hist.miningSpeedScale; cost = hist.miningCostRate; energyMul = hist.energyDamageScale;
                     // This assumes +0.1 speed per level, so speed 1.5 gives level 5. Rounding
                     // absorbs float drift.
-                    lvBySpeed = UnityEngine.Mathf.RoundToInt((spd - 1f) / 0.1f);
+                    lvBySpeed = UnityEngine.Mathf.RoundToInt((spd - 1f) / C.MineTechSpeedPer);
                     if (lvBySpeed < 0) lvBySpeed = 0;
                     // The larger of the tech-state level and the speed-derived level wins.
                     level = lvTech > lvBySpeed ? lvTech : lvBySpeed;
@@ -175,7 +175,7 @@ namespace LogisticsHub
                             // Pick the candidate whose linear estimate, 1 + step × level, lands
                             // closest to the saved energyDamageScale. A later id must beat the
                             // best by more than 0.0005, so on near-ties the earlier id is kept.
-                            float diff = UnityEngine.Mathf.Abs(1f + stepx * lv - gene);
+                            float diff = UnityEngine.Mathf.Abs(1f + stepx * lv - energyMul);
                             if (diff < bestDiff - 0.0005f)
                             {
                                 bestDiff = diff;
@@ -205,24 +205,24 @@ namespace LogisticsHub
             // 1.3 and cost 0.94³ ≈ 0.831. Level 0 gives 1 for both.
             if (!ok)
             {
-                spd = 1f + 0.1f * level;
+                spd = 1f + C.MineTechSpeedPer * level;
                 cost = UnityEngine.Mathf.Pow(0.94f, level);
             }
-            // Keep speed positive, cost non-negative and gene within [1, 100], the same range
+            // Keep speed positive, cost non-negative and energyMul within [1, 100], the same range
             // MulForLevel returns.
             if (spd < 0.01f) spd = 1f;
             if (cost < 0f) cost = 0f;
-            if (gene < 1f) gene = 1f;
-            if (gene > 100f) gene = 100f;
+            if (energyMul < 1f) energyMul = 1f;
+            if (energyMul > C.WeaponMulMax) energyMul = C.WeaponMulMax;
 
             // 能量武器等级：科技状态等级与倍率反推等级取大，倍率一律按等级查表
-            int energyLvByScale = LevelForMul(gene);
+            int energyLvByScale = LevelForMul(energyMul);
             int energyLv = eTechStateLv > energyLvByScale ? eTechStateLv : energyLvByScale;
             if (energyLv < 0) energyLv = 0;
-            // Keep the raw saved scale for the log and the mismatch check, before gene is
+            // Keep the raw saved scale for the log and the mismatch check, before energyMul is
             // overwritten.
-            float energyTechScale = gene;
-            gene = MulForLevel(energyLv);
+            float energyTechScale = energyMul;
+            energyMul = MulForLevel(energyLv);
             // At energyLv 0 this is the first table step, because of the clamp in StepAt.
             step = StepAt(energyLv);
 
@@ -230,7 +230,7 @@ namespace LogisticsHub
             bool first = !_logged;
             bool changedMachine = level != Level || first;
             // Compare against the previously published values, which are only overwritten below.
-            bool changedEnergy = UnityEngine.Mathf.Abs(gene - EnergyWeaponMul) > 0.0005f || first;
+            bool changedEnergy = UnityEngine.Mathf.Abs(energyMul - EnergyWeaponMul) > 0.0005f || first;
             bool changedEnergyLv = energyLv != EnergyTechLevel || first;
 
             Level = level;
@@ -238,7 +238,7 @@ namespace LogisticsHub
             Unlocked = unlocked || level > 0;
             SpeedMul = spd;
             CostMul = cost;
-            EnergyWeaponMul = gene;
+            EnergyWeaponMul = energyMul;
             EnergyTechLevel = energyLv;
             EnergyTechId = eTechId;
             EnergyTechStep = step;
@@ -249,21 +249,21 @@ namespace LogisticsHub
 
             if (changedMachine) Plugin.Log.LogInfo("采矿科技: 矿物利用 Lv" + level.ToString() + " → " + StationMiner.MachineCount().ToString() + " 台矿机（×" + StationMiner.MachineSpeedFactor().ToString("0.00") + "） 耗电 " + StationMiner.MachinePowerMwMax().ToString("0") + " MW（满地热） 核电 " + StationNuclear.PowerMw.ToString("0") + " MW 耗矿 ×" + cost.ToString("0.000") + "（" + (cost * 100f).ToString("0.#") + "%） 地热 ×" + GeoMul.ToString("0.00") + " 自动格容量 " + AutoCap.ToString() +
                 "\u3000[诊断 id=" + MiningTechId + " curLevel=" + curLevel + " maxLevel=" + maxLevel
-                + " protoLevel=" + locked
+                + " protoLevel=" + protoLevel
                 + " unlocked=" + unlocked + " lvTech=" + lvTech + " lvBySpeed=" + lvBySpeed + " spd=" + spd.ToString("0.000") + "]");
             if (changedEnergy || changedEnergyLv)
             {
-                Plugin.Log.LogInfo("能量武器: 科技 Lv" + energyLv + (eTechId > 0 ? "（id=" + eTechId + "）" : "（id 未找到）") + " ×" + gene.ToString("0.00") +
+                Plugin.Log.LogInfo("能量武器: 科技 Lv" + energyLv + (eTechId > 0 ? "（id=" + eTechId + "）" : "（id 未找到）") + " ×" + energyMul.ToString("0.00") +
                     "（「升级 → 能量武器伤害」阶梯加成：Lv1~2 各 +10%，Lv3 +20%，Lv4~5 各 +30%，Lv6 起每级 +20%；本级 +" + (step * 100f).ToString("0.#") + "%）" +
                     (UnityEngine.Mathf.Abs(Plugin.DamageMul - 1f) > 0.001f ? " × 配置 " + Plugin.DamageMul.ToString("0.00") : "") +
-                    " → 激光单发 " + UnityEngine.Mathf.RoundToInt(C.TurretDamage * gene * Plugin.DamageMul).ToString() + " · 电浆单发 " + UnityEngine.Mathf.RoundToInt(C.TurretDamageSpace * gene * Plugin.DamageMul).ToString() +
+                    " → 激光单发 " + UnityEngine.Mathf.RoundToInt(C.TurretDamage * energyMul * Plugin.DamageMul).ToString() + " · 电浆单发 " + UnityEngine.Mathf.RoundToInt(C.TurretDamageSpace * energyMul * Plugin.DamageMul).ToString() +
                     "\u3000[等级来源 techStateLv=" + eTechStateLv + " 倍率反推Lv=" + energyLvByScale + " 存档 energyDamageScale=" + energyTechScale.ToString("0.000") + " curLevel=" + eCurLevel + " protoLevel=" + eProtoLevel + " maxLevel=" + eMaxLevel + "]");
                 // The 0.02 mismatch warning is logged at most once, because the static flag is
                 // never reset.
-                if (UnityEngine.Mathf.Abs(gene - energyTechScale) > 0.02f && !_energyTechMismatchLogged)
+                if (UnityEngine.Mathf.Abs(energyMul - energyTechScale) > 0.02f && !_energyTechMismatchLogged)
                 {
                     _energyTechMismatchLogged = true;
-                    Plugin.Log.LogWarning("能量武器: 存档累计值（×" + energyTechScale.ToString("0.000") + "）与按等级查表算出的倍率（×" + gene.ToString("0.00") + "，Lv" + energyLv.ToString() + "）不一致 —— 面板/伤害一律按**等级**算，这个存档的科技数据可能被别的 mod / 沙盒改过");
+                    Plugin.Log.LogWarning("能量武器: 存档累计值（×" + energyTechScale.ToString("0.000") + "）与按等级查表算出的倍率（×" + energyMul.ToString("0.00") + "，Lv" + energyLv.ToString() + "）不一致 —— 面板/伤害一律按**等级**算，这个存档的科技数据可能被别的 mod / 沙盒改过");
                 }
             }
         }
@@ -304,10 +304,10 @@ namespace LogisticsHub
                 {
                     foreach (var kv in infos)
                     {
-                        var key2 = kv.Key;
+                        var guid = kv.Key;
                         // Case-insensitive substring match, so any plugin GUID that contains the
                         // key counts.
-                        if (!string.IsNullOrEmpty(key2) && key2.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (!string.IsNullOrEmpty(guid) && guid.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
                             return true;
                     }
                 }
@@ -355,7 +355,7 @@ namespace LogisticsHub
                 var own = Member(p, "owner", "Owner") as string;
                 if (string.IsNullOrEmpty(own)) continue;
                 // Exact match only. Other owners that contain the key still count.
-                if (own == "com.lanravo.logisticshub") continue;   // 本 MOD 自己的补丁不算「他人 MOD」
+                if (own == C.Guid) continue;   // 本 MOD 自己的补丁不算「他人 MOD」
                 if (own.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0) return true;
             }
             return false;
@@ -387,11 +387,11 @@ namespace LogisticsHub
             bool genesis = _genesis == true;
             string support;
             if (_orbital == true)
-                support = "建造栏 " + 611 + " / 制造格 " + 2610 + " / 站内能量池 " + 12d.ToString("0.#") + " GJ";
+                support = "建造栏 " + C.BuildIndexOrbitalRing + " / 制造格 " + C.GridIndexOrbitalRing + " / 站内能量池 " + 12d.ToString("0.#") + " GJ";
             else if (genesis)
-                support = "建造栏 " + 608 + " / 制造格 " + 2701 + "（7 行布局，避开行 8）/ 站内能量池 " + (C.MaxEnergyAcc / 1e9).ToString("0.#") + " GJ";
+                support = "建造栏 " + C.BuildIndexVanilla + " / 制造格 " + C.GridIndexGenesis + "（7 行布局，避开行 8）/ 站内能量池 " + (C.MaxEnergyAcc / 1e9).ToString("0.#") + " GJ";
             else
-                support = "建造栏 " + 608 + " / 制造格 " + 2801 + " / 站内能量池 " + (C.MaxEnergyAcc / 1e9).ToString("0.#") + " GJ";
+                support = "建造栏 " + C.BuildIndexVanilla + " / 制造格 " + C.GridIndexVanilla + " / 站内能量池 " + (C.MaxEnergyAcc / 1e9).ToString("0.#") + " GJ";
             Plugin.Log.LogInfo("MOD 兼容: 创世之书(ProjectGenesis)=" + State(_genesis) + " · 星环(OrbitalRing)=" + State(_orbital)
                 + "\u3000→ 走原版口径以外的兼容项: " + support);
         }

@@ -46,17 +46,16 @@ namespace LogisticsHub
                 if (_quiet && Placed(protos) >= 0) return;   // 已稳妥，不再逐轮刷屏
 
                 int pages = protos.GetLength(0);
-                int cols  = protos.GetLength(1);
                 // BuildIndex packs page and column as page*100+column. For example, 305 is page 3,
                 // column 5. Placed returns the same encoding.
                 int page  = item.BuildIndex / 100;
                 int col   = item.BuildIndex % 100;
 
-                bool unlocked = GameMain.history != null && GameMain.history.ItemUnlocked(8100);
+                bool unlocked = GameMain.history != null && GameMain.history.ItemUnlocked(C.ItemId);
 
                 Plugin.Log.LogInfo("=== 建造栏诊断 ===");
                 Plugin.Log.LogInfo($"item: id={item.ID} name={item.name} buildIndex={item.BuildIndex} gridIndex={item.GridIndex} unlockKey={item.UnlockKey} canBuild={item.CanBuild} isEntity={item.IsEntity} icon={item.iconSprite != null} prefabDesc={(item.prefabDesc != null && item.prefabDesc.mesh != null ? "ok" : "MISSING")}");
-                Plugin.Log.LogInfo($"history.ItemUnlocked({8100}) = {unlocked}");
+                Plugin.Log.LogInfo($"history.ItemUnlocked({C.ItemId}) = {unlocked}");
 
                 // 1) 先看是否已在表中
                 int placed = Placed(protos);
@@ -104,7 +103,7 @@ namespace LogisticsHub
                         var it = protos[p, c];
                         if (it == null) { sb.Append('.'); continue; }
                         cnt++;
-                        sb.Append(it.ID == 8100 ? '#' : 'o');
+                        sb.Append(it.ID == C.ItemId ? '#' : 'o');
                     }
                     Plugin.Log.LogInfo($"  页{p}: 占{cnt}  {sb}");
                 }
@@ -123,7 +122,7 @@ namespace LogisticsHub
                 for (int c = 0; c < protos.GetLength(1); c++)
                 {
                     var it = protos[p, c];
-                    if (it != null && it.ID == 8100) return p * 100 + c;
+                    if (it != null && it.ID == C.ItemId) return p * 100 + c;
                 }
             return -1;
         }
@@ -335,7 +334,7 @@ namespace LogisticsHub
                             var it = protos[p, c];
                             if (it == null) { seq.Append('.'); continue; }
                             any = true;
-                            seq.Append(it.ID == 8100 ? '#' : 'o');
+                            seq.Append(it.ID == C.ItemId ? '#' : 'o');
                         }
                         if (any) sb.Append("\n  页").Append(p).Append(": ").Append(seq);
                     }

@@ -59,7 +59,7 @@ namespace LogisticsHub
 	{
 		private static void Postfix(ModelProto __instance)
 		{
-			if (__instance == null || __instance.ID != 673)
+			if (__instance == null || __instance.ID != C.ModelId)
 				return;
 			try
 			{
@@ -102,7 +102,7 @@ namespace LogisticsHub
 			try
 			{
 				PrefabDesc desc = StationPrefab.GetDesc();
-				ModelProto model = LDB.models.Select(673);
+				ModelProto model = LDB.models.Select(C.ModelId);
 				// Re-attaches the station desc when another path replaced or never set it, before
 				// instancing reads the models.
 				if (model != null && desc != null && model.prefabDesc != desc)
@@ -213,7 +213,7 @@ namespace LogisticsHub
 				ModelProto[] data = models.dataArray;
 				for (int i = 0; i < data.Length; i++)
 				{
-					if (data[i] != null && data[i].ID == 673)
+					if (data[i] != null && data[i].ID == C.ModelId)
 					{
 						station = data[i];
 						break;
@@ -221,20 +221,20 @@ namespace LogisticsHub
 				}
 				if (station == null)
 					return;
-				ModelProto[] array = models.modelArray;
-				if (array == null || array.Length <= 673)
+				ModelProto[] modelArray = models.modelArray;
+				if (modelArray == null || modelArray.Length <= C.ModelId)
 				{
 					// Grows to the larger of 674 and the old length plus 64. A length of 600
 					// becomes 674, and 650 becomes 714.
-					ModelProto[] grown = new ModelProto[Math.Max(674, (array != null ? array.Length : 0) + 64)];
-					if (array != null)
-						Array.Copy(array, grown, array.Length);
+					ModelProto[] grown = new ModelProto[Math.Max(C.ModelId + 1, (modelArray != null ? modelArray.Length : 0) + 64)];
+					if (modelArray != null)
+						Array.Copy(modelArray, grown, modelArray.Length);
 					models.modelArray = grown;
-					array = grown;
+					modelArray = grown;
 				}
 				// Fills slot 673 only when it is empty and never overwrites an existing entry.
-				if (array[673] == null)
-					array[673] = station;
+				if (modelArray[C.ModelId] == null)
+					modelArray[C.ModelId] = station;
 			}
 			catch (Exception ex)
 			{
@@ -249,10 +249,10 @@ namespace LogisticsHub
 		private static void Prefix(ItemProto __instance)
 		{
 			// Makes sure model 673 has its desc before item 8100 preloads.
-			if (__instance == null || __instance.ID != 8100)
+			if (__instance == null || __instance.ID != C.ItemId)
 				return;
 			Patch_ModelArray.Ensure();
-			ModelProto model = LDB.models.Select(673);
+			ModelProto model = LDB.models.Select(C.ModelId);
 			if (model != null && model.prefabDesc == null)
 			{
 				model.prefabDesc = StationPrefab.GetDesc();
@@ -279,7 +279,7 @@ namespace LogisticsHub
 				for (int ring = 0; ring < C.RingR.Length && berth < count; ring++)
 				{
 					int onRing = Mathf.Min(C.RingBerths[ring], count - berth);
-					float y = C.ShipYOn(ring) - 79.028f;
+					float y = C.ShipYOn(ring) - C.ShipDockY;
 					float radius = C.RingR[ring];
 					for (int k = 0; k < onRing; k++, berth++)
 					{

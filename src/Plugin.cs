@@ -6,7 +6,7 @@ using xiaoye97;
 
 namespace LogisticsHub;
 
-[BepInPlugin("com.lanravo.logisticshub", "空中采矿机物流运输站", "0.9.56")]
+[BepInPlugin(C.Guid, C.Name, C.Version)]
 [BepInDependency("dsp.common-api.CommonAPI", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("me.xiaoye97.plugin.Dyson.LDBTool", BepInDependency.DependencyFlags.HardDependency)]
 [CommonAPISubmoduleDependency(new string[] { "ProtoRegistry" })]
@@ -54,7 +54,7 @@ public class Plugin : BaseUnityPlugin
         {
             // Same id as the plugin GUID. UnpatchSelf in OnDestroy removes exactly the patches
             // made under it.
-            _harmony = new Harmony("com.lanravo.logisticshub");
+            _harmony = new Harmony(C.Guid);
             int patched = 0;
             int skipped = 0;
             // Each patch class is applied on its own, so a missing target method skips only that

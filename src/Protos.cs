@@ -42,8 +42,8 @@ namespace LogisticsHub
 
             // ---- 模型（ModelProto） ----
             ModelProto model = new ModelProto();
-            model.ID = 673;
-            model.Name = 8100.ToString();            // Name 取物品 ID
+            model.ID = C.ModelId;
+            model.Name = C.ItemId.ToString();        // Name 取物品 ID
             model.SID = "";
             model.sid = "";
             model.OverrideName = "";
@@ -63,8 +63,8 @@ namespace LogisticsHub
 
             // ---- 物品（ItemProto） ----
             ItemProto item = new ItemProto();
-            item.ID = 8100;
-            item.Name = "LogisticsHub.Item.Name";
+            item.ID = C.ItemId;
+            item.Name = C.LItemName;
             item.SID = "";
             item.Type = EItemType.Logistics;         // 物流类建筑物品
             item.SubID = 0;
@@ -74,14 +74,14 @@ namespace LogisticsHub
             item.IsEntity = true;
             item.CanBuild = true;
             item.BuildInGas = false;
-            // This must equal model.ID. Model, item, recipe and tech point at each other by the
-            // literal IDs 673, 8100 and 320, which also appear in FindModel, FindItem, FindRecipe
-            // and UnlockRecipe.
-            item.ModelIndex = 673;
+            // This must equal model.ID. Model, item, recipe and tech point at each other by
+            // C.ModelId, C.ItemId and C.RecipeId, which also appear in FindModel, FindItem,
+            // FindRecipe and UnlockRecipe.
+            item.ModelIndex = C.ModelId;
             item.ModelCount = 1;
             item.HpMax = 12000;
             item.IconPath = "";
-            item.Description = "LogisticsHub.Item.Desc";
+            item.Description = C.LItemDesc;
             item.GridIndex = C.GridIndex;
             item.BuildIndex = C.BuildIndex;
             item.BuildMode = 1;
@@ -94,22 +94,22 @@ namespace LogisticsHub
 
             // ---- 配方（RecipeProto） ----
             RecipeProto recipe = new RecipeProto();
-            recipe.ID = 320;
-            recipe.Name = "LogisticsHub.Recipe.Name";
+            recipe.ID = C.RecipeId;
+            recipe.Name = C.LRecipeName;
             recipe.SID = "";
             recipe.Type = ERecipeType.Assemble;
-            recipe.TimeSpend = 600;
+            recipe.TimeSpend = C.RecipeTimeSpend;
             // ResolveRecipeItems writes slots 0..3 by position, so reordering Items or ItemCounts
             // breaks the pairing with the counts below.
             recipe.Items = new int[] { 2206, 2206, 2206, 2206 };    // 占位，预加载时按名字换成 星际物流运输站 / 处理器 / 钛合金 / 空间翘曲器
-            recipe.ItemCounts = new int[] { 2, 20, 40, 2 };
+            recipe.ItemCounts = new int[] { C.RecipeItemCount1, C.RecipeItemCount2, C.RecipeItemCount3, C.RecipeItemCount4 };
             // This must equal item.ID.
-            recipe.Results = new int[] { 8100 };
+            recipe.Results = new int[] { C.ItemId };
             recipe.ResultCounts = new int[] { 1 };
             recipe.GridIndex = C.GridIndex;
             recipe.Handcraft = true;
             recipe.Explicit = true;
-            recipe.Description = "LogisticsHub.Recipe.Desc";
+            recipe.Description = C.LRecipeDesc;
             recipe.IconPath = "";
             recipe.IconTag = "";
             recipe.NonProductive = false;
@@ -120,7 +120,7 @@ namespace LogisticsHub
             RegisterTech();
 
             Registered = true;
-            Plugin.Log.LogInfo("proto 注册完成: model=" + 673 + " item=" + 8100 + " recipe=" + 320 + " buildIndex=" + C.BuildIndex);
+            Plugin.Log.LogInfo("proto 注册完成: model=" + C.ModelId + " item=" + C.ItemId + " recipe=" + C.RecipeId + " buildIndex=" + C.BuildIndex);
         }
 
         private static void RegisterTech()
@@ -141,10 +141,10 @@ namespace LogisticsHub
 
                 TechProto tech = new TechProto();
                 tech.ID = C.TechId;
-                tech.Name = "LogisticsHub.Tech.Name";
+                tech.Name = C.LTechName;
                 tech.SID = "";
-                tech.Desc = "LogisticsHub.Tech.Desc";
-                tech.Conclusion = "LogisticsHub.Tech.Conclusion";
+                tech.Desc = C.LTechDesc;
+                tech.Conclusion = C.LTechConclusion;
                 tech.Published = true;
                 tech.IsHiddenTech = false;
                 tech.IsObsolete = false;
@@ -163,9 +163,9 @@ namespace LogisticsHub
                 // The clone gives the proto its own array, so later changes on either side don't
                 // reach the other. It needs one entry per element of Items (three).
                 tech.ItemPoints = (int[])C.TechItemPoints.Clone();
-                tech.HashNeeded = 36000L;
-                // This must equal recipe.ID; UnlockRecipe also adds 320 directly.
-                tech.UnlockRecipes = new int[] { 320 };
+                tech.HashNeeded = C.TechHashNeeded;
+                // This must equal recipe.ID; UnlockRecipe also adds C.RecipeId directly.
+                tech.UnlockRecipes = new int[] { C.RecipeId };
                 tech.UnlockFunctions = new int[0];
                 tech.UnlockValues = new double[0];
                 tech.AddItems = new int[0];
@@ -221,12 +221,12 @@ namespace LogisticsHub
                 if (set == null || string.IsNullOrEmpty(name)) { Plugin.Log.LogWarning("改 LDBTool 配置: 找不到 IDDict，配置里可能还留着旧 ID"); return; }
                 foreach (object o in set)
                 {
-                    var idx = o as System.Collections.IDictionary;
-                    if (idx == null || !idx.Contains(name)) continue;
+                    var dict = o as System.Collections.IDictionary;
+                    if (dict == null || !dict.Contains(name)) continue;
                     // Each inner dictionary maps a proto name to its ConfigEntry. Every entry
                     // matching the name is set, and setting Value on a BepInEx ConfigEntry changes
                     // the stored value used at the next start.
-                    var cfg = idx[name] as BepInEx.Configuration.ConfigEntry<int>;
+                    var cfg = dict[name] as BepInEx.Configuration.ConfigEntry<int>;
                     if (cfg == null) continue;
                     cfg.Value = want;
                     Plugin.Log.LogInfo("已把 LDBTool 配置项 " + name + " 改回 " + want + "（下次启动就不会再覆盖了）");
@@ -297,7 +297,7 @@ namespace LogisticsHub
             if (cur < 2000 && cur >= 1000 && !TechExists(cur) && !OrbitalRingCompat.TechIdReserved(cur)) return;
             // Candidates run from 1999 down to 1900, 100 IDs in all. The first one that is neither
             // used nor reserved wins, and C.TechId is overwritten with it.
-            for (int id = 1999; id >= 1900; id--)
+            for (int id = C.TechIdMax; id >= C.TechIdMin; id--)
             {
                 if (!TechExists(id) && !OrbitalRingCompat.TechIdReserved(id))
                 {
@@ -306,7 +306,7 @@ namespace LogisticsHub
                     return;
                 }
             }
-            Plugin.Log.LogError("科技 ID 区间 " + 1900 + "~" + 1999 + " 全被占用，本站科技可能与别的 mod 冲突");
+            Plugin.Log.LogError("科技 ID 区间 " + C.TechIdMin + "~" + C.TechIdMax + " 全被占用，本站科技可能与别的 mod 冲突");
         }
 
         private static bool TechExists(int id)
@@ -579,7 +579,7 @@ namespace LogisticsHub
         {
             var set = LDB.techs;
             if (set == null || set.dataArray == null) return 0;
-            for (int id = 1999; id >= 1900; id--)            // 留在 1900~1999，不被升级页吃掉
+            for (int id = C.TechIdMax; id >= C.TechIdMin; id--)            // 留在 1900~1999，不被升级页吃掉
             {
                 if (OrbitalRingCompat.TechIdReserved(id)) continue;
                 bool used = false;
@@ -1002,13 +1002,13 @@ namespace LogisticsHub
             {
                 GameHistoryData h = GameMain.history;
                 if (h == null || h.recipeUnlocked == null) return;
-                // Together with the state check below, this makes repeated calls add 320 at most
-                // once, and only after the tech state exists and is unlocked.
-                if (h.recipeUnlocked.Contains(320)) return;          // 已解锁就不重复加
+                // Together with the state check below, this makes repeated calls add C.RecipeId at
+                // most once, and only after the tech state exists and is unlocked.
+                if (h.recipeUnlocked.Contains(C.RecipeId)) return;          // 已解锁就不重复加
                 // 只在本科技已完成时解锁
                 if (h.techStates == null || !h.techStates.ContainsKey(C.TechId) || !h.techStates[C.TechId].unlocked) return;
-                h.recipeUnlocked.Add(320);
-                Plugin.Log.LogInfo("已解锁配方 " + 320 + "（科技 " + C.TechId + " 已完成）");
+                h.recipeUnlocked.Add(C.RecipeId);
+                Plugin.Log.LogInfo("已解锁配方 " + C.RecipeId + "（科技 " + C.TechId + " 已完成）");
             }
             catch (Exception e) { Plugin.Log.LogWarning("解锁配方失败: " + e.Message); }
         }
@@ -1027,9 +1027,9 @@ namespace LogisticsHub
         /// When a cached reference exists, it is returned only if that same object is in the table;
         /// otherwise null comes back. The scan by ID runs only when nothing was cached.
         /// </summary>
-        public static ModelProto FindModel() { return _modelProto != null ? (InSet(LDB.models, _modelProto) ? _modelProto : null) : FindInSet(LDB.models, 673, m => m.ID == 673); }
-        public static ItemProto FindItem()   { return _itemProto  != null ? (InSet(LDB.items,  _itemProto)  ? _itemProto  : null) : FindInSet(LDB.items,  8100, i => i.ID == 8100); }
-        private static RecipeProto FindRecipe() { return _recipeProto != null ? (InSet(LDB.recipes, _recipeProto) ? _recipeProto : null) : FindInSet(LDB.recipes, 320, r => r.ID == 320); }
+        public static ModelProto FindModel() { return _modelProto != null ? (InSet(LDB.models, _modelProto) ? _modelProto : null) : FindInSet(LDB.models, C.ModelId, m => m.ID == C.ModelId); }
+        public static ItemProto FindItem()   { return _itemProto  != null ? (InSet(LDB.items,  _itemProto)  ? _itemProto  : null) : FindInSet(LDB.items,  C.ItemId, i => i.ID == C.ItemId); }
+        private static RecipeProto FindRecipe() { return _recipeProto != null ? (InSet(LDB.recipes, _recipeProto) ? _recipeProto : null) : FindInSet(LDB.recipes, C.RecipeId, r => r.ID == C.RecipeId); }
 
         /// <summary>缓存的对象只有仍是 LDB 表里那一份才算数。</summary>
         private static bool InSet<T>(ProtoSet<T> set, T proto) where T : Proto
@@ -1166,15 +1166,15 @@ namespace LogisticsHub
         private static void RegisterStrings()
         {
             // 名称 / 描述走本地化表（英文 / 中文）
-            CommonAPI.Systems.ProtoRegistry.RegisterString("LogisticsHub.Item.Name",    "Aerial Mining Logistics Station",       "空中采矿机物流运输站");
-            CommonAPI.Systems.ProtoRegistry.RegisterString("LogisticsHub.Item.Desc",    "A station-grade logistics hub that mines the planet it stands on.\n12 belt ports; two docking decks of 25 berths each; 16 drone launch lanes; 50 vessels and 200 drones per station.\n22 turrets (18 on the saucer, 4 on the base) with a 43 m shield: 83 m along the ground, 193 m against air, 10.5 km against fleets. The saucer only engages air and space; relay stations are ignored unless Turret/AttackRelay is on.\nThe base is a drill and a geothermal generator at once: 10 MW x ground heat x (1 + 0.15 per Mineral Exploitation level, up to x4), feeding its own battery - a station on a hot spot can run off-grid.\nScans every resource on the planet (ore, crude oil, ocean) and fills 10 mining slots automatically. Mining runs 3 + Mineral Exploitation levels machines; 1 machine = 2,160/min at 26.46 MW, throttled (not stopped) on low power.\n20 slots x 500,000: 10 for manual cargo, 10 for the drill. Slot 10 takes fuel rods as a fusion reactor: 100 MW, +200 MW every 3 Mineral Exploitation levels.\nAn energy column lifts the saucer to 82 m (same height as a Dark Fog relay), with 4 thinner bands carrying cargo between base and hub.",   "建在行星轨道层上的超大型物流枢纽，底部钻机直接开采脚下星球。\n12 个传送带接口；上下两层泊位各 25 个；16 条运输机发射道；每站 50 艘星际货船、200 架运输机。\n22 座炮塔（碟顶 18 + 基座 4）配 43 m 护盾：地面 83 m（地表弧长）、对空 193 m、对太空 10.5 km。碟顶只打空中与太空，中继站默认不打（Turret/AttackRelay）。\n底座既是钻孔机也是地热发电机：功率 10 MW × 地热强度 ×（1 + 0.15 × 矿物利用等级，上限 ×4），直接充站内电池，建在热点可不接电缆。\n自动扫描全星球资源（矿脉 / 原油 / 海洋）并占用 10 格采矿仓储；采矿台数 = 3 + 矿物利用等级，1 台 = 2160/min、耗电 26.46 MW，电量不足按比例降速。\n20 格卡槽 × 50 万：左 10 格手动配货，右 10 格留给钻机；第 10 格放燃料棒即核电，100 MW 起，矿物利用每满 3 级 +200 MW。\n中央光柱把碟体托到 82 m（与黑雾中继站同高），外围 4 条能量带在底座与塔顶之间送货。");
+            CommonAPI.Systems.ProtoRegistry.RegisterString(C.LItemName,    "Aerial Mining Logistics Station",       "空中采矿机物流运输站");
+            CommonAPI.Systems.ProtoRegistry.RegisterString(C.LItemDesc,    "A station-grade logistics hub that mines the planet it stands on.\n12 belt ports; two docking decks of 25 berths each; 16 drone launch lanes; 50 vessels and 200 drones per station.\n22 turrets (18 on the saucer, 4 on the base) with a 43 m shield: 83 m along the ground, 193 m against air, 10.5 km against fleets. The saucer only engages air and space; relay stations are ignored unless Turret/AttackRelay is on.\nThe base is a drill and a geothermal generator at once: 10 MW x ground heat x (1 + 0.15 per Mineral Exploitation level, up to x4), feeding its own battery - a station on a hot spot can run off-grid.\nScans every resource on the planet (ore, crude oil, ocean) and fills 10 mining slots automatically. Mining runs 3 + Mineral Exploitation levels machines; 1 machine = 2,160/min at 26.46 MW, throttled (not stopped) on low power.\n20 slots x 500,000: 10 for manual cargo, 10 for the drill. Slot 10 takes fuel rods as a fusion reactor: 100 MW, +200 MW every 3 Mineral Exploitation levels.\nAn energy column lifts the saucer to 82 m (same height as a Dark Fog relay), with 4 thinner bands carrying cargo between base and hub.",   "建在行星轨道层上的超大型物流枢纽，底部钻机直接开采脚下星球。\n12 个传送带接口；上下两层泊位各 25 个；16 条运输机发射道；每站 50 艘星际货船、200 架运输机。\n22 座炮塔（碟顶 18 + 基座 4）配 43 m 护盾：地面 83 m（地表弧长）、对空 193 m、对太空 10.5 km。碟顶只打空中与太空，中继站默认不打（Turret/AttackRelay）。\n底座既是钻孔机也是地热发电机：功率 10 MW × 地热强度 ×（1 + 0.15 × 矿物利用等级，上限 ×4），直接充站内电池，建在热点可不接电缆。\n自动扫描全星球资源（矿脉 / 原油 / 海洋）并占用 10 格采矿仓储；采矿台数 = 3 + 矿物利用等级，1 台 = 2160/min、耗电 26.46 MW，电量不足按比例降速。\n20 格卡槽 × 50 万：左 10 格手动配货，右 10 格留给钻机；第 10 格放燃料棒即核电，100 MW 起，矿物利用每满 3 级 +200 MW。\n中央光柱把碟体托到 82 m（与黑雾中继站同高），外围 4 条能量带在底座与塔顶之间送货。");
             // ---------- 科技（TechProto） ----------
-            CommonAPI.Systems.ProtoRegistry.RegisterString("LogisticsHub.Tech.Name",    "Aerial Mining Hub",                   "空中采矿枢纽");
-            CommonAPI.Systems.ProtoRegistry.RegisterString("LogisticsHub.Tech.Desc",    "Unlocks the Aerial Mining Logistics Station.\nThe station's drill also inherits Mineral Exploitation: every level of that upgrade adds +1 mining machine (a vanilla Advanced Mining Machine at 300%), -6% ore consumed per mining cycle and +26.46 MW of mining load, plus +15% geothermal power conversion (capped at 4x). The fuel-rod reactor in slot 10 scales with it too: 100 MW base, +200 MW for every 3 levels. Turret damage follows the vanilla Energy Weapon Damage upgrade instead (+10% / +10% / +20% / +30% / +30% for Lv1-5, +20% per level from Lv6 on; laser turrets and plasma cannons alike).",   "解锁「空中采矿机物流运输站」。\n站体钻孔同时继承「矿物利用」升级：该升级每提升一级，站体采矿 +1 台（1 台 = 原版大型采矿机拉到 300% 的产出），每次采矿作业消耗的矿物 -6%，耗电同步增加 26.46 MW；以及地热能量转换 +15%（底座打洞取到的地热发电量，最高 ×4）。\n左列第 10 格的燃料棒核电也跟着这条科技长：基础 100 MW，每满 3 级 +200 MW。\n炮塔伤害不跟这条科技走：基座激光塔与塔顶电浆炮都吃原版「升级 → 能量武器伤害」—— 该升级是阶梯加成：Lv1 +10%、Lv2 +10%、Lv3 +20%、Lv4 +30%、Lv5 +30%、Lv6 起每级 +20%（与原版炮塔同一口径）。");
-            CommonAPI.Systems.ProtoRegistry.RegisterString("LogisticsHub.Tech.Conclusion", "The drill under the hub reads the crust like a book.", "枢纽底下的钻孔，把地壳读成一本书。");
+            CommonAPI.Systems.ProtoRegistry.RegisterString(C.LTechName,    "Aerial Mining Hub",                   "空中采矿枢纽");
+            CommonAPI.Systems.ProtoRegistry.RegisterString(C.LTechDesc,    "Unlocks the Aerial Mining Logistics Station.\nThe station's drill also inherits Mineral Exploitation: every level of that upgrade adds +1 mining machine (a vanilla Advanced Mining Machine at 300%), -6% ore consumed per mining cycle and +26.46 MW of mining load, plus +15% geothermal power conversion (capped at 4x). The fuel-rod reactor in slot 10 scales with it too: 100 MW base, +200 MW for every 3 levels. Turret damage follows the vanilla Energy Weapon Damage upgrade instead (+10% / +10% / +20% / +30% / +30% for Lv1-5, +20% per level from Lv6 on; laser turrets and plasma cannons alike).",   "解锁「空中采矿机物流运输站」。\n站体钻孔同时继承「矿物利用」升级：该升级每提升一级，站体采矿 +1 台（1 台 = 原版大型采矿机拉到 300% 的产出），每次采矿作业消耗的矿物 -6%，耗电同步增加 26.46 MW；以及地热能量转换 +15%（底座打洞取到的地热发电量，最高 ×4）。\n左列第 10 格的燃料棒核电也跟着这条科技长：基础 100 MW，每满 3 级 +200 MW。\n炮塔伤害不跟这条科技走：基座激光塔与塔顶电浆炮都吃原版「升级 → 能量武器伤害」—— 该升级是阶梯加成：Lv1 +10%、Lv2 +10%、Lv3 +20%、Lv4 +30%、Lv5 +30%、Lv6 起每级 +20%（与原版炮塔同一口径）。");
+            CommonAPI.Systems.ProtoRegistry.RegisterString(C.LTechConclusion, "The drill under the hub reads the crust like a book.", "枢纽底下的钻孔，把地壳读成一本书。");
             // ---------- 配方 ----------
-            CommonAPI.Systems.ProtoRegistry.RegisterString("LogisticsHub.Recipe.Name",  "Aerial Mining Logistics Station",             "空中采矿机物流运输站");
-            CommonAPI.Systems.ProtoRegistry.RegisterString("LogisticsHub.Recipe.Desc",  "Assemble an Aerial Mining Logistics Station.",      "组装空中采矿机物流运输站。");
+            CommonAPI.Systems.ProtoRegistry.RegisterString(C.LRecipeName,  "Aerial Mining Logistics Station",             "空中采矿机物流运输站");
+            CommonAPI.Systems.ProtoRegistry.RegisterString(C.LRecipeDesc,  "Assemble an Aerial Mining Logistics Station.",      "组装空中采矿机物流运输站。");
         }
     }
 }

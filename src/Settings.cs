@@ -287,7 +287,7 @@ namespace LogisticsHub
                 "【触发耐久】单位：百分比，默认 " + Fmt(Def.PurgeHpTrigger * 100f) + "%。\n" +
                 "站体耐久掉到这个比例（含）以下就自动清洗。\n" +
                 "调高 = 更早开大清（更安全但更费电）；调低 = 更极限。\n" +
-                "低于这个值时自动修复也会提速（×" + Fmt(2f) + "）。") / 100f;
+                "低于这个值时自动修复也会提速（×" + Fmt(C.RepairCriticalBoost) + "）。") / 100f;
 
             C.PurgeCooldown = Float(c, "Purge", "CooldownSeconds", Def.PurgeCooldown, 0f, 3600f,
                 "【清洗冷却】单位：秒，默认 " + Fmt(Def.PurgeCooldown) + "。\n" +
@@ -304,7 +304,7 @@ namespace LogisticsHub
         {
             Plugin.RepairEnable = Bool(c, "Repair", "Enable", true,
                 "【自动修复】默认开启。\n" +
-                "耐久低于 100% 就按 PercentPerSec 往回升（低于触发线时速度 ×" + Fmt(2f) + "），\n" +
+                "耐久低于 100% 就按 PercentPerSec 往回升（低于触发线时速度 ×" + Fmt(C.RepairCriticalBoost) + "），\n" +
                 "按实际修出来的量扣电。站体被打到半血会自动补回来，不用手动修。");
 
             Plugin.RepairPercentPerSec = Float(c, "Repair", "PercentPerSec", Def.RepairPercentPerSec, 0f, 100f,
@@ -331,7 +331,7 @@ namespace LogisticsHub
             // values just read.
             C.FusionPowerStepMw = Float(c, "Fusion", "StepPowerMw", Def.FusionPowerStepMw, 0f, 100000f,
                 "【核电每档加成】单位：MW，默认 " + Fmt(Def.FusionPowerStepMw) + "。\n" +
-                "每满 " + 3 + " 级矿物利用 +这么多 MW：\n" +
+                "每满 " + C.FusionPowerStepLevels + " 级矿物利用 +这么多 MW：\n" +
                 "Lv3 = " + Fmt(Def.FusionPowerBaseMw + Def.FusionPowerStepMw) +
                 "、Lv6 = " + Fmt(Def.FusionPowerBaseMw + Def.FusionPowerStepMw * 2f) +
                 "、Lv9 = " + Fmt(Def.FusionPowerBaseMw + Def.FusionPowerStepMw * 3f) + " MW。");
