@@ -38,7 +38,7 @@ namespace LogisticsHub
                 bool s5 = FillFloat(ref SkillSystem.BarHeightByModelIndex, desc.barHeight);
 
                 // ③ GPU 静态实例化索引表
-                bool p5 = FillGpui(desc);
+                bool gpuiChanged = FillGpui(desc);
 
                 // Each table group logs once per model index, and only on a call that actually
                 // changed something.
@@ -52,7 +52,7 @@ namespace LogisticsHub
                     _loggedSkillId = mi;
                     Plugin.Log.LogInfo($"静态表: SkillSystem 尺寸表[{mi}] 已补齐（宽 {desc.roughWidth:F1} 半径 {desc.roughRadius:F1} 高 {desc.roughHeight:F1}）");
                 }
-                if (p5 && _loggedGpuiId != mi)
+                if (gpuiChanged && _loggedGpuiId != mi)
                 {
                     _loggedGpuiId = mi;
                     GPUInstancingManager g = GameMain.gpuiManager;
@@ -142,11 +142,11 @@ namespace LogisticsHub
         private const int RelayModelIndex = 288;
         // 高宽比超过这个倍率才当光柱
         private const float MinAspect = 4f;
-        private const float BeamBottom = 6.4f;
-        private const float BeamTop = 54.05f;
+        private const float BeamBottom = C.BeamY0;
+        private const float BeamTop = C.BeamY1;
         private const float BeamHeight = BeamTop - BeamBottom;
-        private const float FallbackBeamRadiusBottom = 0.36f;
-        private const float FallbackBeamRadius = 0.44f;
+        private const float FallbackBeamRadiusBottom = C.BeamRBot;
+        private const float FallbackBeamRadius = C.BeamRMid;
         private const int BeamRenderQueue = 3080;
         private const int SignalVariants = 4;
         private static bool _tried, _ok;

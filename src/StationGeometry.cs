@@ -29,7 +29,7 @@ namespace LogisticsHub
         static readonly float[] HoopY = { 10f, 16f, 22f, 34f, 41f };
 
         // 缩放前的高度（C.ScaleBody 的反算）
-        static float Y(float y) { return y <= 25f ? y : 50f + (y - 50f) / C.BodyScale; }
+        static float Y(float y) { return y <= 25f ? y : C.BodyY + (y - C.BodyY) / C.BodyScale; }
 
         // 缩放前的长度（高度 y 处）
         static float R(float y, float r) { return y <= 25f ? r : r / C.BodyScale; }

@@ -319,9 +319,9 @@ namespace LogisticsHub
             float brighten;
             switch (slot)
             {
-                case 1: brighten = 1.85f; break;
-                case 5: brighten = 2.1f; break;
-                case 0: brighten = 1.06f; break;
+                case MatDark: brighten = C.TurretDarkBoost; break;
+                case MatWeapon: brighten = C.TurretWeaponBoost; break;
+                case MatHull: brighten = C.TurretHullBoost; break;
                 default: brighten = 1f; break;
             }
             // When MaterialForSlot fell back to the first body material, the colour scaled here is
@@ -343,11 +343,11 @@ namespace LogisticsHub
                 {
                     albedo = 1f;
                 }
-                m.SetFloat("_AlbedoMultiplier", albedo * 1.1f);
+                m.SetFloat("_AlbedoMultiplier", albedo * C.TurretAlbedoScale);
             }
             // Every turret slot gets metallic 0 and smoothness 0.55, whatever the template held.
-            if (m.HasProperty("_MetallicMultiplier")) m.SetFloat("_MetallicMultiplier", 0f);
-            if (m.HasProperty("_SmoothMultiplier")) m.SetFloat("_SmoothMultiplier", 0.55f);
+            if (m.HasProperty("_MetallicMultiplier")) m.SetFloat("_MetallicMultiplier", C.TurretMetallicScale);
+            if (m.HasProperty("_SmoothMultiplier")) m.SetFloat("_SmoothMultiplier", C.TurretSmoothScale);
             if (m.HasProperty("_ToggleVerta")) m.SetFloat("_ToggleVerta", 0f);
             if (m.HasProperty("_ToggleAnim")) m.SetFloat("_ToggleAnim", 0f);
             if (m.HasProperty("_AlphaClip")) m.SetFloat("_AlphaClip", 0f);
@@ -359,10 +359,10 @@ namespace LogisticsHub
             float glow;
             switch (slot)
             {
-                case 3: glow = 2.6f; break;
-                case 5: glow = 0.44f; break;
-                case 1: glow = 0.44f; break;
-                case 0: glow = 0.62f; break;
+                case MatWarn: glow = C.TurretWarnGlow; break;
+                case MatWeapon: glow = C.TurretWeaponGlow; break;
+                case MatDark: glow = C.TurretDarkGlow; break;
+                case MatHull: glow = C.TurretHullGlow; break;
                 default: glow = 0f; break;
             }
             if (glow <= 0f)
@@ -372,9 +372,9 @@ namespace LogisticsHub
             Color glowColor;
             switch (slot)
             {
-                case 3: glowColor = new Color(1f, 0.62f, 0.26f); break;
-                case 5: glowColor = new Color(0.3f, 0.36f, 0.56f); break;
-                case 1: glowColor = new Color(0.34f, 0.4f, 0.52f); break;
+                case MatWarn: glowColor = new Color(1f, 0.62f, 0.26f); break;
+                case MatWeapon: glowColor = new Color(0.3f, 0.36f, 0.56f); break;
+                case MatDark: glowColor = new Color(0.34f, 0.4f, 0.52f); break;
                 // Only slot 0 reaches the default case, since every other zero-glow slot has
                 // already returned.
                 default: glowColor = new Color(0.62f, 0.7f, 0.86f); break;
@@ -682,11 +682,11 @@ namespace LogisticsHub
             var tris = new List<int>(major * minor * 6);
             for (int i = 0; i < major; i++)
             {
-                float u = 6.2831855f * i / major;
+                float u = Mathf.PI * 2f * i / major;
                 var radial = new Vector3(Mathf.Cos(u), 0f, Mathf.Sin(u));
                 for (int j = 0; j < minor; j++)
                 {
-                    float v = 6.2831855f * j / minor;
+                    float v = Mathf.PI * 2f * j / minor;
                     // Tube normal at angle v, mixing the outward radial direction with world up.
                     // The vertex is the ring centre line pushed out by the tube radius along it.
                     Vector3 n = radial * Mathf.Cos(v) + Vector3.up * Mathf.Sin(v);
@@ -770,7 +770,7 @@ namespace LogisticsHub
                 return _cargoMesh;
             }
             // The half size works out to 0.26, giving a 0.52 m cube centred on the origin.
-            float half = Mathf.Max(0.05f, 0.26f);
+            float half = Mathf.Max(0.05f, C.CargoScale);
             var verts = new List<Vector3>(24);
             var norms = new List<Vector3>(24);
             var uvs = new List<Vector2>(24);
@@ -875,16 +875,16 @@ namespace LogisticsHub
             // vertices.
             for (int ring = 0; ring < rings; ring++)
             {
-                float th0 = 1.5707964f * ring / rings;
-                float th1 = 1.5707964f * (ring + 1) / rings;
+                float th0 = Mathf.PI / 2f * ring / rings;
+                float th1 = Mathf.PI / 2f * (ring + 1) / rings;
                 float y0 = Mathf.Sin(th0) * radius;
                 float r0 = Mathf.Cos(th0) * radius;
                 float y1 = Mathf.Sin(th1) * radius;
                 float r1 = Mathf.Cos(th1) * radius;
                 for (int j = 0; j < seg; j++)
                 {
-                    float p0 = 6.2831855f * j / seg;
-                    float p1 = 6.2831855f * (j + 1) / seg;
+                    float p0 = Mathf.PI * 2f * j / seg;
+                    float p1 = Mathf.PI * 2f * (j + 1) / seg;
                     var a = new Vector3(Mathf.Cos(p0) * r0, y0, Mathf.Sin(p0) * r0);
                     var b = new Vector3(Mathf.Cos(p0) * r1, y1, Mathf.Sin(p0) * r1);
                     var c = new Vector3(Mathf.Cos(p1) * r1, y1, Mathf.Sin(p1) * r1);
@@ -900,13 +900,13 @@ namespace LogisticsHub
             {
                 // k runs 2..8 over ninths of 90°, placing bands at 20°, 30° … 80° latitude. Each
                 // band spans y ± 0.1 on the sphere's ring radius at that height.
-                float th = 1.5707964f * k / 9f;
+                float th = Mathf.PI / 2f * k / 9f;
                 float y = Mathf.Sin(th) * radius;
                 float r = Mathf.Cos(th) * radius;
                 for (int j = 0; j < seg; j++)
                 {
-                    float p0 = 6.2831855f * j / seg;
-                    float p1 = 6.2831855f * (j + 1) / seg;
+                    float p0 = Mathf.PI * 2f * j / seg;
+                    float p1 = Mathf.PI * 2f * (j + 1) / seg;
                     var a = new Vector3(Mathf.Cos(p0) * r, y + 0.1f, Mathf.Sin(p0) * r);
                     var b = new Vector3(Mathf.Cos(p1) * r, y + 0.1f, Mathf.Sin(p1) * r);
                     var c = new Vector3(Mathf.Cos(p1) * r, y - 0.1f, Mathf.Sin(p1) * r);
@@ -919,13 +919,13 @@ namespace LogisticsHub
             {
                 // Each rib follows one meridian and is a strip 0.2 m deep, running horizontally
                 // inward from the shell surface.
-                float phi = 6.2831855f * k / ribs;
+                float phi = Mathf.PI * 2f * k / ribs;
                 float cos = Mathf.Cos(phi);
                 float sin = Mathf.Sin(phi);
                 for (int ring = 0; ring < rings; ring++)
                 {
-                    float th0 = 1.5707964f * ring / rings;
-                    float th1 = 1.5707964f * (ring + 1) / rings;
+                    float th0 = Mathf.PI / 2f * ring / rings;
+                    float th1 = Mathf.PI / 2f * (ring + 1) / rings;
                     float y0 = Mathf.Sin(th0) * radius;
                     float r0 = Mathf.Cos(th0) * radius;
                     float y1 = Mathf.Sin(th1) * radius;
@@ -1128,7 +1128,7 @@ namespace LogisticsHub
             Plugin.Log.LogInfo("枢纽站网格已构建: submesh=" + tris.Count.ToString()
                 + " 顶点=" + verts.Count.ToString()
                 + " 三角=" + triCount.ToString()
-                + " 基座高=" + 4.05f.ToString() + "m 站体底=" + 50f.ToString() + "m 塔顶=" + 91.3f.ToString()
+                + " 基座高=" + C.Height.ToString() + "m 站体底=" + C.BodyY.ToString() + "m 塔顶=" + C.TotalHeight.ToString()
                 + "m 最大环径=" + maxRingDiameter.ToString() + "m 泊位=" + C.MaxShips.ToString());
             return _mesh;
         }
@@ -1142,12 +1142,12 @@ namespace LogisticsHub
             // y1 = 2, slope is -0.5 and the normal is (c, 0.5, s) normalized, leaning up. The
             // 0.0001 floor avoids dividing by zero when y0 equals y1.
             Part part = P[mat];
-            float rot = rotDeg * 0.017453292f;
+            float rot = rotDeg * Mathf.Deg2Rad;
             float slope = (r1 - r0) / Mathf.Max(0.0001f, y1 - y0);
             for (int i = 0; i < seg; i++)
             {
-                float a0 = rot + 6.2831855f * i / seg;
-                float a1 = rot + 6.2831855f * (i + 1) / seg;
+                float a0 = rot + Mathf.PI * 2f * i / seg;
+                float a1 = rot + Mathf.PI * 2f * (i + 1) / seg;
                 float c0 = Mathf.Cos(a0);
                 float s0 = Mathf.Sin(a0);
                 float c1 = Mathf.Cos(a1);
@@ -1185,8 +1185,8 @@ namespace LogisticsHub
             float bottom = y - thick * 0.5f;
             for (int i = 0; i < seg; i++)
             {
-                float a0 = 6.2831855f * i / seg;
-                float a1 = 6.2831855f * (i + 1) / seg;
+                float a0 = Mathf.PI * 2f * i / seg;
+                float a1 = Mathf.PI * 2f * (i + 1) / seg;
                 float c0 = Mathf.Cos(a0);
                 float s0 = Mathf.Sin(a0);
                 float c1 = Mathf.Cos(a1);
@@ -1217,16 +1217,16 @@ namespace LogisticsHub
             Part part = P[mat];
             for (int i = 0; i < major; i++)
             {
-                float u0 = 6.2831855f * i / major;
-                float u1 = 6.2831855f * (i + 1) / major;
+                float u0 = Mathf.PI * 2f * i / major;
+                float u1 = Mathf.PI * 2f * (i + 1) / major;
                 float cu0 = Mathf.Cos(u0);
                 float su0 = Mathf.Sin(u0);
                 float cu1 = Mathf.Cos(u1);
                 float su1 = Mathf.Sin(u1);
                 for (int j = 0; j < minor; j++)
                 {
-                    float v0 = 6.2831855f * j / minor;
-                    float v1 = 6.2831855f * (j + 1) / minor;
+                    float v0 = Mathf.PI * 2f * j / minor;
+                    float v1 = Mathf.PI * 2f * (j + 1) / minor;
                     var n00 = new Vector3(cu0 * Mathf.Cos(v0), Mathf.Sin(v0), su0 * Mathf.Cos(v0));
                     var n01 = new Vector3(cu0 * Mathf.Cos(v1), Mathf.Sin(v1), su0 * Mathf.Cos(v1));
                     var n11 = new Vector3(cu1 * Mathf.Cos(v1), Mathf.Sin(v1), su1 * Mathf.Cos(v1));
@@ -1252,8 +1252,8 @@ namespace LogisticsHub
             float bottom = cy - thick * 0.5f;
             for (int i = 0; i < seg; i++)
             {
-                float a0 = 6.2831855f * i / seg;
-                float a1 = 6.2831855f * (i + 1) / seg;
+                float a0 = Mathf.PI * 2f * i / seg;
+                float a1 = Mathf.PI * 2f * (i + 1) / seg;
                 float c0 = Mathf.Cos(a0);
                 float s0 = Mathf.Sin(a0);
                 float c1 = Mathf.Cos(a1);
@@ -1287,8 +1287,8 @@ namespace LogisticsHub
             float zb = cz - thick * 0.5f;
             for (int i = 0; i < seg; i++)
             {
-                float a0 = 6.2831855f * i / seg;
-                float a1 = 6.2831855f * (i + 1) / seg;
+                float a0 = Mathf.PI * 2f * i / seg;
+                float a1 = Mathf.PI * 2f * (i + 1) / seg;
                 float c0 = Mathf.Cos(a0);
                 float s0 = Mathf.Sin(a0);
                 float c1 = Mathf.Cos(a1);
@@ -1319,16 +1319,16 @@ namespace LogisticsHub
             var center = new Vector3(cx, cy, cz);
             for (int ring = 0; ring < rings; ring++)
             {
-                float th0 = 3.1415927f * ring / rings;
-                float th1 = 3.1415927f * (ring + 1) / rings;
+                float th0 = Mathf.PI * ring / rings;
+                float th1 = Mathf.PI * (ring + 1) / rings;
                 float ct0 = Mathf.Cos(th0);
                 float st0 = Mathf.Sin(th0);
                 float ct1 = Mathf.Cos(th1);
                 float st1 = Mathf.Sin(th1);
                 for (int j = 0; j < seg; j++)
                 {
-                    float p0 = 6.2831855f * j / seg;
-                    float p1 = 6.2831855f * (j + 1) / seg;
+                    float p0 = Mathf.PI * 2f * j / seg;
+                    float p1 = Mathf.PI * 2f * (j + 1) / seg;
                     var n00 = new Vector3(Mathf.Cos(p0) * st0, ct0, Mathf.Sin(p0) * st0);
                     var n10 = new Vector3(Mathf.Cos(p0) * st1, ct1, Mathf.Sin(p0) * st1);
                     var n11 = new Vector3(Mathf.Cos(p1) * st1, ct1, Mathf.Sin(p1) * st1);
@@ -1361,8 +1361,8 @@ namespace LogisticsHub
             {
                 // The half-step offset of π/seg centres a flat face, rather than a corner, on the
                 // side direction.
-                float a0 = 6.2831855f * i / seg + 3.1415927f / seg;
-                float a1 = 6.2831855f * (i + 1) / seg + 3.1415927f / seg;
+                float a0 = Mathf.PI * 2f * i / seg + Mathf.PI / seg;
+                float a1 = Mathf.PI * 2f * (i + 1) / seg + Mathf.PI / seg;
                 Vector3 n0 = side * Mathf.Cos(a0) + up * Mathf.Sin(a0);
                 Vector3 n1 = side * Mathf.Cos(a1) + up * Mathf.Sin(a1);
                 AddQuad(part, from + n0 * r, to + n0 * r, to + n1 * r, from + n1 * r, n0, n0, n1, n1, (n0 + n1) * 0.5f);
@@ -1385,8 +1385,8 @@ namespace LogisticsHub
             {
                 float t0 = (float)i / steps;
                 float t1 = (float)(i + 1) / steps;
-                float a0 = 6.2831855f * turns * t0;
-                float a1 = 6.2831855f * turns * t1;
+                float a0 = Mathf.PI * 2f * turns * t0;
+                float a1 = Mathf.PI * 2f * turns * t1;
                 float h0 = y0 + height * t0;
                 float h1 = y0 + height * t1;
                 float c0 = Mathf.Cos(a0);
@@ -1417,7 +1417,7 @@ namespace LogisticsHub
             Part part = P[mat];
             // fwd is the yaw direction and right is perpendicular to it in the ground plane. At
             // yaw 0, fwd is +x and right is -z, so hz runs along x and hx along z.
-            float yaw = yawDeg * 0.017453292f;
+            float yaw = yawDeg * Mathf.Deg2Rad;
             var fwd = new Vector3(Mathf.Cos(yaw), 0f, Mathf.Sin(yaw));
             var right = new Vector3(Mathf.Sin(yaw), 0f, -Mathf.Cos(yaw));
             var up = new Vector3(0f, 1f, 0f);
@@ -1449,8 +1449,8 @@ namespace LogisticsHub
             var n = new Vector3(0f, sign, 0f);
             for (int i = 0; i < seg; i++)
             {
-                float a0 = 6.2831855f * i / seg;
-                float a1 = 6.2831855f * (i + 1) / seg;
+                float a0 = Mathf.PI * 2f * i / seg;
+                float a1 = Mathf.PI * 2f * (i + 1) / seg;
                 Vector3 v0 = off + new Vector3(Mathf.Cos(a0) * r, y, Mathf.Sin(a0) * r);
                 Vector3 v1 = off + new Vector3(Mathf.Cos(a1) * r, y, Mathf.Sin(a1) * r);
                 AddTri(p, center, v0, v1, n, n, n, n);
@@ -1686,8 +1686,8 @@ namespace LogisticsHub
             }
             foreach (ItemProto item in LDB.items.dataArray)
             {
-                // The item with ID 8100 is always skipped.
-                if (item != null && item.ID != 8100 && item.prefabDesc != null)
+                // Our own item (C.ItemId) is always skipped.
+                if (item != null && item.ID != C.ItemId && item.prefabDesc != null)
                 {
                     if (!onlyExchanger || item.prefabDesc.isPowerExchanger)
                     {
@@ -1708,7 +1708,7 @@ namespace LogisticsHub
         {
             try
             {
-                GameObject prefab = Resources.Load<GameObject>("Entities/Prefabs/energy-exchanger");
+                GameObject prefab = Resources.Load<GameObject>(StationPrefab.FallbackPrefabPath);
                 if (prefab == null)
                 {
                     return new Material[0];

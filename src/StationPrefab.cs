@@ -65,9 +65,9 @@ namespace LogisticsHub
 
             _prefab   = go;
 
-            // 673 is the model index; StationRender checks and removes instances under the same
-            // literal, so the two must stay equal.
-            _desc = new PrefabDesc(673, go);
+            // ModelIndex is the model index; StationRender checks and removes instances under the
+            // same ModelIndex.
+            _desc = new PrefabDesc(ModelIndex, go);
             _desc.lodCount            = 1;
             _desc.lodMeshes           = new Mesh[]       { mesh };
             _desc.lodMaterials        = new Material[][]  { mats };
@@ -98,21 +98,21 @@ namespace LogisticsHub
             _desc.isVeinCollector         = false;
             _desc.isDFRelay               = false;
 
-            _desc.stationMaxItemCount     = 500000;
-            _desc.stationMaxItemKinds     = 20;
+            _desc.stationMaxItemCount     = C.MaxItemCount;
+            _desc.stationMaxItemKinds     = C.MaxItemKinds;
             _desc.stationMaxDroneCount    = C.MaxDrones;
             _desc.stationMaxShipCount     = C.MaxShips;
             _desc.stationMaxEnergyAcc     = OrbitalRingCompat.EnergyAcc;
-            _desc.stationDronePos         = new Vector3(0f, 57.906f, 0f);
-            _desc.stationShipPos          = new Vector3(0f, 79.028f, 0f);
+            _desc.stationDronePos         = new Vector3(0f, C.DroneDockY, 0f);
+            _desc.stationShipPos          = new Vector3(0f, C.ShipDockY, 0f);
             _desc.isPowerConsumer         = true;
-            _desc.workEnergyPerTick       = 2000000L;
+            _desc.workEnergyPerTick       = C.WorkEnergyPerTick;
             // Footprint values depend on each other: radius 8.15 is half of width 16.3, and gizmo
             // centre y 2.025 is half of height 4.05, so change them together.
             _desc.roughRadius             = 8.15f;
             _desc.roughHeight = 4.05f;
             _desc.roughWidth              = 16.3f;
-            _desc.idleEnergyPerTick       = 100000L;
+            _desc.idleEnergyPerTick       = C.IdleEnergyPerTick;
             _desc.isPowerNode             = false;
             _desc.dragBuild = false;
             _desc.blueprintBoxSize        = new Vector2(16.3f, 16.3f);
@@ -120,11 +120,11 @@ namespace LogisticsHub
             _desc.buildingGizmoExt = new Vector3(8.15f, 2.025f, 8.15f);
             _desc.barWidth                = 16.3f;
             _desc.barHeight = 4.05f;
-            _desc.selectDistance          = 90f;
+            _desc.selectDistance          = C.SelectDistance;
             _desc.signHeight = 97.3f;
             _desc.signSize                = 2f;
             // Twelve ports spaced 30° apart.
-            _desc.portPoses               = BuildPortPoses(12);
+            _desc.portPoses               = BuildPortPoses(C.PortCount);
 
             // 把 PrefabDesc 里尚未初始化的数组字段全部塞成空数组。
             FillNullArrays(_desc);
@@ -149,8 +149,8 @@ namespace LogisticsHub
                 Vector3 radial = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                 // 8.6 places ports just outside the 8.15 rough radius, raised 0.2; LookRotation
                 // turns each one outward along its radial.
-                poses[i] = new Pose(radial * 8.6f
-                                     + new Vector3(0f, 0.2f, 0f),
+                poses[i] = new Pose(radial * C.PortPoseRadius
+                                     + new Vector3(0f, C.PortPoseY, 0f),
                                     Quaternion.LookRotation(radial, Vector3.up));
             }
             return poses;

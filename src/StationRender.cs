@@ -62,7 +62,7 @@ namespace LogisticsHub
                 if (gi == null || gi.prefabDescs == null || gi.lodCounts == null) return false;
                 // Matches the index given to PrefabDesc in StationPrefab; the range checks cover
                 // arrays shorter than that.
-                int mi = 673;
+                int mi = StationPrefab.ModelIndex;
                 if (mi <= 0 || mi >= gi.prefabDescs.Length || mi >= gi.lodCounts.Length) return false;
                 if (gi.prefabDescs[mi] == null) return false;
                 if (gi.lodCounts[mi] <= 0) return false;
@@ -79,7 +79,7 @@ namespace LogisticsHub
                 GPUInstancingManager gi = GameMain.gpuiManager;
                 if (gi == null || gi.prefabDescs == null || gi.lodCounts == null
                     || gi.objectRenderers == null) return false;
-                int mi = 673;
+                int mi = StationPrefab.ModelIndex;
                 if (mi <= 0 || mi >= gi.prefabDescs.Length || mi >= gi.lodCounts.Length
                     || mi >= gi.objectRenderers.Length) return false;
                 if (gi.prefabDescs[mi] == null) return false;
@@ -178,7 +178,7 @@ namespace LogisticsHub
                 GPUInstancingManager gi = GameMain.gpuiManager;
                 // The instance under index 673 is removed first, then modelId is zeroed, so
                 // InstancedAlive reports false and a repeat call returns early.
-                if (gi != null) gi.RemoveModel(673, mid, true);
+                if (gi != null) gi.RemoveModel(StationPrefab.ModelIndex, mid, true);
                 factory.entityPool[entityId].modelId = 0;
                 if (!_loggedRelease)
                 {
