@@ -204,7 +204,7 @@ namespace LogisticsHub
                     + "· 圈内 " + _ids.Count + " 目标 · 每发 " + Plugin.EmpDamage.ToString("0") + " 伤害 / "
                     + Plugin.EmpShotInterval.ToString("0.##") + " s" + (Plugin.EmpSlow > 0f ? " · 减速 " + (Plugin.EmpSlow * 100f).ToString("0") + "%" : "")
                     + (Plugin.EmpEnergyMw > 0f ? " · 耗电 " + Plugin.EmpEnergyMw.ToString("0") + " MW" : " · 不额外耗电")
-                    + " · 电弧 " + Mathf.Min(_ids.Count, 12) + " 条 + 扫描臂 3 条");
+                    + " · 电弧 " + Mathf.Min(_ids.Count, C.EmpBeamMax) + " 条 + 扫描臂 3 条");
             }
         }
         private static void LogSlowOnce(StationComponent sc, St st)
@@ -215,9 +215,9 @@ namespace LogisticsHub
             st.SlowLogged = true;
             // The fire-rate factor is rounded to elevenths. For example, SlowPeak 0.8 gives 0.2 ×
             // 11 = 2.2, which rounds to 2, giving 2/11 ≈ 0.18.
-            float peak = (1f - st.SlowPeak) * 11f; peak = Mathf.Round(peak) / 11f;
+            float fireRate = (1f - st.SlowPeak) * 11f; fireRate = Mathf.Round(fireRate) / 11f;
             Plugin.Log.LogInfo("电磁干扰带: 站 id=" + sc.id + " 干扰生效 · " + _ids.Count + " 个目标 移动速度 ×"
-                + (1f - st.SlowPeak).ToString("0.00") + " · 开火速率 ×" + peak.ToString("0.00")
+                + (1f - st.SlowPeak).ToString("0.00") + " · 开火速率 ×" + fireRate.ToString("0.00")
                 + "（disturbValue " + st.SlowPeak.ToString("0.00") + "，与原版干扰塔同一条链路）");
         }
         // ------------------------------------------------------------------ 实弹（DamageGroundObjectByLocalCaster）
@@ -281,7 +281,7 @@ namespace LogisticsHub
             EnemyData[] pool = factory.enemyPool;
             // The factor is capped at 1, so disturbValue written here never exceeds 1.
             float mul = Plugin.EmpSlow > 1f ? 1f : Plugin.EmpSlow;
-            float speedDiv = R > 0.001f ? R : 1f;
+            float safeR = R > 0.001f ? R : 1f;
             float peak = 0f;
             for (int i = 0; i < _ids.Count; i++)
             {
@@ -291,7 +291,7 @@ namespace LogisticsHub
                 if (ed.id != e || ed.unitId <= 0 || ed.unitId >= buf.Length) continue;
                 ref EnemyUnitComponent u = ref buf[ed.unitId];
                 if (u.id != ed.unitId) continue;
-                float t = Mathf.Clamp01(1.5f - _dist[i] / speedDiv); // 距心 0 → 1.5 → 1；边缘 → 0.5
+                float t = Mathf.Clamp01(1.5f - _dist[i] / safeR); // 距心 0 → 1.5 → 1；边缘 → 0.5
                 // Within half the radius t is 1, so v equals mul. At the rim, 0.5^0.3 ≈ 0.81, so v
                 // ≈ 0.81 × mul.
                 float v = Mathf.Pow(t, 0.3f) * mul;
@@ -368,12 +368,12 @@ namespace LogisticsHub
             if (!st.ArmInit)
             {
                 st.ArmInit = true;
-                for (int i = 0; i < 3; i++) st.ArmAng[i] = i * 2.0943952f; // 2π/3：3 条臂均分一圈
+                for (int i = 0; i < C.EmpArms; i++) st.ArmAng[i] = i * 2.0943952f; // 2π/3：3 条臂均分一圈
             }
             Basis b = MakeBasis(origin, factory.planet.realRadius);
             // For example, 36 °/s at dt 1/60 advances 0.6° per tick, which is 10 s per turn.
             float delta = Plugin.EmpSweepDegPerSec * (Mathf.PI / 180f) * dt;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < C.EmpArms; i++)
             {
                 float ang = st.ArmAng[i] + delta;
                 if (ang > 2f * Mathf.PI) ang -= 2f * Mathf.PI;
@@ -406,7 +406,7 @@ namespace LogisticsHub
         }
         private static void SyncBeams(PlanetFactory factory, St st, Vector3 origin)
         {
-            if (st.Beams == null || st.Beams.Length != 12) st.Beams = new int[12];
+            if (st.Beams == null || st.Beams.Length != C.EmpBeamMax) st.Beams = new int[C.EmpBeamMax];
             Vector3 fallbackDir = origin.sqrMagnitude > 1e-6f ? origin.normalized : Vector3.up;
             // Only the first 12 scanned targets get arcs. Slots past that are stopped every tick.
             int count = Mathf.Min(_ids.Count, st.Beams.Length);
@@ -436,7 +436,7 @@ namespace LogisticsHub
             int cursor = factory.enemyCursor;
             // The cursor is clamped so a cursor larger than the pool cannot index past it.
             if (pool.Length < cursor) cursor = pool.Length;
-            const int Cap = 48;
+            const int Cap = C.EmpMaxTargets;
             // Index 0 is skipped. The scan stops at 48 hits in pool order, so further enemies in
             // range are neither hit nor slowed.
             for (int e = 1; e < cursor && _ids.Count < Cap; e++)
@@ -495,9 +495,9 @@ namespace LogisticsHub
             public readonly Dictionary<int, long> Cd = new Dictionary<int, long>();
             public St()
             {
-                Beams = new int[12];
-                ArmAng = new float[3];
-                ArmBeam = new int[3];
+                Beams = new int[C.EmpBeamMax];
+                ArmAng = new float[C.EmpArms];
+                ArmBeam = new int[C.EmpArms];
             }
         }
     }

@@ -33,7 +33,7 @@ namespace LogisticsHub
             public float Next;
         }
 
-        private const float DurationSec = 30f;
+        private const float DurationSec = C.PurgeSeconds;
 
         private static bool _running;
         private static int _runAstro;
@@ -226,8 +226,8 @@ namespace LogisticsHub
             if (factory == null || entityId <= 0 || factory.entityPool == null) return false;
             var pl = factory.entityPool;
             if (entityId >= pl.Length) return false;
-            // Only entities with protoId 8100 are handled; StillThere tests the same value.
-            if (pl[entityId].id != entityId || pl[entityId].protoId != 8100) return false;
+            // Only entities with protoId C.ItemId are handled; StillThere tests the same value.
+            if (pl[entityId].id != entityId || pl[entityId].protoId != C.ItemId) return false;
             StationComponent sc = FindStation(factory, entityId);
             if (sc == null) return false;
             string why;
@@ -272,7 +272,7 @@ namespace LogisticsHub
             if (f == null || f.entityPool == null) return false;
             if (_runEntity <= 0 || _runEntity >= f.entityPool.Length) return false;
             // Both id and protoId must match, so a slot reused by another building counts as gone.
-            return f.entityPool[_runEntity].id == _runEntity && f.entityPool[_runEntity].protoId == 8100;
+            return f.entityPool[_runEntity].id == _runEntity && f.entityPool[_runEntity].protoId == C.ItemId;
         }
 
         private static StationComponent FindStation(PlanetFactory factory, int entityId)
@@ -341,7 +341,7 @@ namespace LogisticsHub
                 // The first unloaded frame only records the moment.
                 if (_offlineStart < 0f) { _offlineStart = Time.unscaledTime; return; }
                 // 300 s of unscaled time offline ends the run.
-                if (Time.unscaledTime - _offlineStart >= 300f)
+                if (Time.unscaledTime - _offlineStart >= C.PurgeOfflineTimeout)
                 { Stop("行星离线 " + Mathf.RoundToInt(Time.unscaledTime - _offlineStart) + " s 超时"); }
                 return;
             }
@@ -424,8 +424,8 @@ namespace LogisticsHub
 
             ref LocalCannonade shell = ref f.skillSystem.mechaLocalCannonades.Add();
             shell.astroId = _runAstro;
-            shell.hitIndex = 18;
-            shell.minorHitIndex = 17;
+            shell.hitIndex = C.PurgeHitIndex;
+            shell.minorHitIndex = C.PurgeMinorHitIndex;
             shell.caster.type = ETargetType.None;
             shell.caster.id = _casterId;
             shell.targetPos = target;
@@ -433,9 +433,9 @@ namespace LogisticsHub
             // Example: distance 400 gives speed 40; below distance 80, the floor of 8 applies.
             shell.speed = Mathf.Max(8f, dist / 10f);
             shell.damage = C.PurgeBombDamage;
-            shell.blastRadius0 = 14f;
-            shell.blastRadius1 = 34f;
-            shell.blastFalloff = 1.6f;
+            shell.blastRadius0 = C.PurgeBlastInner;
+            shell.blastRadius1 = C.PurgeBlastOuter;
+            shell.blastFalloff = C.PurgeBlastFalloff;
             shell.mask = (ETargetTypeMask)18;
             shell.life = 3;
         }

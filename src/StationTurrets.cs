@@ -18,16 +18,16 @@ namespace LogisticsHub
         /// plasma cannons only if the template exists, and the remainder are base lasers; with 22
         /// and 18 that leaves 4 lasers.
         /// </summary>
-        private const int TurretCount = 22;
-        private const int PlasmaTurretCount = 18;
-        private const float ShieldRadius = 43f;
+        private const int TurretCount = C.TurretCount;
+        private const int PlasmaTurretCount = C.PlasmaTopCount;
+        private const float ShieldRadius = C.ShieldRadius;
         /// <summary>
         /// Scan buffer size. When it is full, AddTgt replaces the farthest entry with a closer one.
         /// </summary>
         private const int CandidateSlots = 26;
         private const int IgnoreSlots = 8;
-        private const float LockGiveUpSeconds = 8f;
-        private const float IgnoreSeconds = 6f;
+        private const float LockGiveUpSeconds = C.TurretGiveUpSeconds;
+        private const float IgnoreSeconds = C.TurretGiveUpHold;
         /// <summary>
         /// Measured in GameMain.gameTick units. EmpBeamUpdate refreshes the tick, and the orphan
         /// sweep only reclaims an EMP beam once this many ticks have passed since its last refresh.
@@ -191,9 +191,9 @@ namespace LogisticsHub
                 _turretMesh = StationMesh.GetTurret();
                 _turretMats = StationMesh.TurretMaterials();
                 BuildPlasmaTemplate();
-                _shieldMesh = StationMesh.BuildShield(ShieldRadius, 48, 16, 50f);
+                _shieldMesh = StationMesh.BuildShield(ShieldRadius, C.ShieldSeg, C.ShieldRings, C.ShieldBaseY);
                 _shieldMats = StationMesh.ShieldMaterials();
-                _beamRingMesh = StationMesh.BuildBeamRing(0.86f, 0.075f, 32, 6);
+                _beamRingMesh = StationMesh.BuildBeamRing(C.BeamRingR, C.BeamRingTube, 32, 6);
                 _beamRingMats = StationMesh.BeamRingMaterials();
                 // The pulse in Update scales this base alpha, so it is taken from the real shield
                 // material when it has one.
@@ -248,7 +248,7 @@ namespace LogisticsHub
             foreach (KeyValuePair<int, Rig> kv in _rigs) kv.Value.Seen = false;
             StationComponent[] pool = factory.transport.stationPool;
             int cursor = Mathf.Min(factory.transport.stationCursor, pool.Length);
-            int xl = 0;
+            int hubsSeen = 0;
             // Slot 0 is never used, and a slot whose id differs from its index is free.
             for (int i = 1; i < cursor; i++)
             {
@@ -258,7 +258,7 @@ namespace LogisticsHub
                 EntityData en = factory.entityPool[sc.entityId];
                 // A station passes if either its protoId or its modelIndex matches; only both
                 // mismatching skips it.
-                if (en.protoId != 8100 && en.modelIndex != 673) continue;
+                if (en.protoId != C.ItemId && en.modelIndex != C.ModelId) continue;
 
                 Rig rig;
                 if (!_rigs.TryGetValue(sc.entityId, out rig))
@@ -270,7 +270,7 @@ namespace LogisticsHub
                 }
                 rig.Seen = true;
                 rig.Age += frameDt;
-                xl++;
+                hubsSeen++;
 
                 // Once the rig owns a body mesh, the instanced copy is released every frame. Until
                 // then, a body is built only after 2 s of rig age and only if the instanced render
@@ -317,8 +317,8 @@ namespace LogisticsHub
                             // Rings climb at 13 m/s and wrap over topY. The 7.6 m offset per ring
                             // spreads the 5 rings up the column, and local height runs from 6.4 to
                             // 54.05.
-                            float z = Mathf.Repeat(_time * 13f + k * 7.6f, topY);
-                            rig.BeamRing[k].localPosition = new Vector3(0f, 6.4f + z, 0f);
+                            float z = Mathf.Repeat(_time * C.BeamRingSpeed + k * C.BeamRingGap, topY);
+                            rig.BeamRing[k].localPosition = new Vector3(0f, C.BeamY0 + z, 0f);
                             float u = z / topY;
                             // Rings narrow as they rise; halfway up (u = 0.5) the radius scale is
                             // 0.9.
@@ -340,8 +340,8 @@ namespace LogisticsHub
                     if (rig.Powered)
                     {
                         float topY = Mathf.Max(1f, 47.3f);
-                        int slotCount = Mathf.Max(1, Mathf.RoundToInt(2f));
-                        int bandCount = Mathf.Max(1, 4);
+                        int slotCount = Mathf.Max(1, Mathf.RoundToInt(C.CargoPerBand));
+                        int bandCount = Mathf.Max(1, C.SignalCount);
                         for (int ci = 0; ci < rig.Cargo.Length; ci++)
                         {
                             Transform cargo = rig.Cargo[ci];
@@ -353,12 +353,12 @@ namespace LogisticsHub
                             int band = ci / slotCount;
                             float bandAngle = Mathf.PI * 2f * band / bandCount;
                             // Higher bands run faster: band 3 moves at 9 × 1.36 = 12.24 m/s.
-                            float speed = 9f * (1f + 0.12f * band);
+                            float speed = C.SignalSpeed * (1f + 0.12f * band);
                             int slot = ci % slotCount;
                             bool rising = slot % 2 == 0;
                             float y = Mathf.Repeat(_time * speed + slot * topY / slotCount, topY);
                             if (!rising) y = topY - y;
-                            cargo.localPosition = new Vector3(Mathf.Cos(bandAngle) * 3.8f, 4.3f + y, Mathf.Sin(bandAngle) * 3.8f);
+                            cargo.localPosition = new Vector3(Mathf.Cos(bandAngle) * C.SignalR, C.SignalY0 + y, Mathf.Sin(bandAngle) * C.SignalR);
                             cargo.localRotation = Quaternion.Euler(y * 24f, y * 37f, y * 11f);
                         }
                     }
@@ -419,8 +419,8 @@ namespace LogisticsHub
             }
 
             // Logs once while the planet has no hub; any hub seen re-arms the message.
-            if (xl == 0 && _rigs.Count == 0 && !_warned) { _warned = true; Plugin.Log.LogInfo("炮塔/护盾：本星球暂时没有枢纽站建筑，等待建造…"); }
-            if (xl > 0) _warned = false;
+            if (hubsSeen == 0 && _rigs.Count == 0 && !_warned) { _warned = true; Plugin.Log.LogInfo("炮塔/护盾：本星球暂时没有枢纽站建筑，等待建造…"); }
+            if (hubsSeen > 0) _warned = false;
         }
 
         /// <summary>
@@ -498,7 +498,7 @@ namespace LogisticsHub
                     ModelProto proto = protos[i];
                     if (proto == null || proto.prefabDesc == null) continue;
                     GameObject candidate = proto.prefabDesc.prefab;
-                    if (candidate != null && candidate.name == "turret-plasma")
+                    if (candidate != null && candidate.name == C.PlasmaModelName)
                     {
                         prefab = candidate;
                         break;
@@ -553,13 +553,13 @@ namespace LogisticsHub
                 GameObject gun = new GameObject("gun");
                 gun.layer = 0;
                 gun.transform.SetParent(root, false);
-                gun.transform.localPosition = new Vector3(0f, 5.865f, -0.85f);
+                gun.transform.localPosition = new Vector3(0f, C.PlasmaPivotY, C.PlasmaPivotZ);
                 Vector3 pivot = gun.transform.localPosition;
                 AddPart(gun.transform, 3, src[3].localPosition - pivot);
                 AddPart(gun.transform, 4, src[4].localPosition - pivot);
                 _plasmaTpl = tpl;
-                Plugin.Log.LogInfo("电浆炮模型: 原版 turret-plasma lod0 五件（底座/围壳/活塞/炮身×2），缩放 " + 0.26f.ToString("0.00")
-                    + "（高 " + 2.1632f.ToString("0.00") + "m、底径 " + 2.9276f.ToString("0.00") + "m），俯仰枢轴=(" + 5.865f + ", " + (-0.85f)
+                Plugin.Log.LogInfo("电浆炮模型: 原版 turret-plasma lod0 五件（底座/围壳/活塞/炮身×2），缩放 " + C.PlasmaScale.ToString("0.00")
+                    + "（高 " + 2.1632f.ToString("0.00") + "m、底径 " + 2.9276f.ToString("0.00") + "m），俯仰枢轴=(" + C.PlasmaPivotY + ", " + C.PlasmaPivotZ
                     + ")，贴图=原版 turret-plasma-lod0-a/n/s，shader=PBR Standard");
             }
             catch (Exception e)
@@ -625,11 +625,11 @@ namespace LogisticsHub
                     {
                         GameObject cannon = Instantiate(_plasmaTpl, turret.transform, false);
                         cannon.name = "plasma";
-                        cannon.transform.localPosition = new Vector3(0f, 0.156f, 0f);
+                        cannon.transform.localPosition = new Vector3(0f, C.PlasmaLift, 0f);
                         // The cannon is turned 180°, which is why Muzzle places the plasma muzzle
                         // on the gun's -z side.
                         cannon.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
-                        cannon.transform.localScale = Vector3.one * 0.26f;
+                        cannon.transform.localScale = Vector3.one * C.PlasmaScale;
                         cannon.SetActive(true);
                         rig.Gun[i] = cannon.transform.Find("gun");
                         plasmaCount++;
@@ -649,7 +649,7 @@ namespace LogisticsHub
                     rig.TargetEnemy[i] = -1;
                     // Idle sweep speed runs from 9 × 0.62 = 5.58 to about 7.87 °/s. For i = 1, 37
                     // % 11 = 4 gives 9 × (0.62 + 0.28 × 4/11) ≈ 6.50.
-                    rig.Speed[i] = 9f * (0.62f + 0.28f * (i * 37 % 11 / 11f));
+                    rig.Speed[i] = C.TurretSweepSpeed * (0.62f + 0.28f * (i * 37 % 11 / 11f));
                     rig.Angle[i] = 0f;
                 }
                 if (plasmaCount > 0)
@@ -677,7 +677,7 @@ namespace LogisticsHub
                     rig.Beam = beam;
                 }
 
-                int ringCount = Mathf.Max(1, 5);
+                int ringCount = Mathf.Max(1, C.BeamRingCount);
                 rig.BeamRing = new Transform[ringCount];
                 for (int r = 0; r < ringCount; r++)
                 {
@@ -698,23 +698,23 @@ namespace LogisticsHub
                 // null and Update skips them.
                 if (StationBeam.Ready)
                 {
-                    int bandCount = Mathf.Max(1, 4);
-                    int slotCount = Mathf.Max(1, Mathf.RoundToInt(2f));
+                    int bandCount = Mathf.Max(1, C.SignalCount);
+                    int slotCount = Mathf.Max(1, Mathf.RoundToInt(C.CargoPerBand));
                     rig.Signal = new Transform[bandCount];
                     rig.Cargo = new Transform[bandCount * slotCount];
                     float sourceHeight = Mathf.Max(0.001f, StationBeam.SourceHeight);
                     // The source beam mesh is stretched to 47.3 m tall, and baseY lifts its lowest
                     // point to 4.3 m. E.g. height 10 and min y -5 give scale 4.73 and baseY 27.95.
                     float heightScale = 47.3f / sourceHeight;
-                    float widthScale = StationBeam.LocalScale * 0.34f;
-                    float baseY = 4.3f - StationBeam.SourceMinY * heightScale;
+                    float widthScale = StationBeam.LocalScale * C.SignalWidthScale;
+                    float baseY = C.SignalY0 - StationBeam.SourceMinY * heightScale;
                     for (int b = 0; b < bandCount; b++)
                     {
                         float bandAngle = Mathf.PI * 2f * b / bandCount;
                         GameObject band = new GameObject("signal-band-" + b);
                         band.layer = 0;
                         band.transform.SetParent(root.transform, false);
-                        band.transform.localPosition = new Vector3(Mathf.Cos(bandAngle) * 3.8f, baseY, Mathf.Sin(bandAngle) * 3.8f);
+                        band.transform.localPosition = new Vector3(Mathf.Cos(bandAngle) * C.SignalR, baseY, Mathf.Sin(bandAngle) * C.SignalR);
                         band.transform.localRotation = Quaternion.Euler(0f, -bandAngle * Mathf.Rad2Deg, 0f);
                         GameObject meshGo = new GameObject("mesh") { layer = 0 };
                         meshGo.transform.SetParent(band.transform, false);
@@ -743,7 +743,7 @@ namespace LogisticsHub
                         mr.reflectionProbeUsage = ReflectionProbeUsage.Off;
                         rig.Cargo[ci] = cargo.transform;
                     }
-                    Plugin.Log.LogInfo("传输带: " + bandCount + " 条（半径 " + 3.8f + "m，" + 4.3f + "~" + 51.6f.ToString("0.0") + "m，每条宽约 "
+                    Plugin.Log.LogInfo("传输带: " + bandCount + " 条（半径 " + C.SignalR + "m，" + C.SignalY0 + "~" + C.SignalY1.ToString("0.0") + "m，每条宽约 "
                         + (5f * widthScale).ToString("0.00") + "m）+ 货箱光点 " + rig.Cargo.Length + " 个");
                 }
 
@@ -806,7 +806,7 @@ namespace LogisticsHub
                 float height = Vector3.Dot(rel, up);
                 // Listed air prototypes, or anything at least 95 m above the station's tangent
                 // plane, count as air.
-                bool air = enemy.protoId == 8129 || enemy.protoId == 8130 || height >= 95f;
+                bool air = enemy.protoId == 8129 || enemy.protoId == 8130 || height >= C.PlasmaAirHeight;
                 float dist;
                 if (air)
                 {
@@ -924,9 +924,9 @@ namespace LogisticsHub
             // Ground range is shield radius plus the laser prefab range and is measured as arc
             // length. Air range is the plasma prefab range × C.TurretRangeScale. Space range is
             // unscaled.
-            _groundRange = laser > 0f ? ShieldRadius + laser : 83f;
-            _airRange = plasma > 0f ? plasma * C.TurretRangeScale : 490f;
-            _spaceRange = space > 0f ? space : 6500f;
+            _groundRange = laser > 0f ? ShieldRadius + laser : C.TurretRange;
+            _airRange = plasma > 0f ? plasma * C.TurretRangeScale : C.TurretRangeAir;
+            _spaceRange = space > 0f ? space : C.TurretRangeSpace;
             if (_rangeLogged) return;
             _rangeLogged = true;
             Plugin.Log.LogInfo("炮塔警戒范围: 基座激光(对地)=" + _groundRange.ToString("0") + " m（外壳 " + ShieldRadius.ToString("0") + " m + 原版激光塔 "
@@ -934,7 +934,7 @@ namespace LogisticsHub
                 + _airRange.ToString("0") + " m（原版磁化电浆炮 " + plasma.ToString("0") + " m" + (plasma > 0f ? "" : "【读不到，用兜底】")
                 + " × " + C.TurretRangeScale.ToString("0.##") + "，按直线距离量） / 星区(太空)=" + _spaceRange.ToString("0")
                 + " m（prefab turretSpaceAttackRange=" + space.ToString("0")
-                + (space > 0f ? "" : "【读不到，退到兜底常量 " + 6500f.ToString("0") + "】")
+                + (space > 0f ? "" : "【读不到，退到兜底常量 " + C.TurretRangeSpace.ToString("0") + "】")
                 + "，不缩放）；地面目标必须在地平线上；空中目标必须在站址天顶以上");
             DumpTurretPrefabs();
         }
@@ -1102,8 +1102,8 @@ namespace LogisticsHub
         private static Vector3 Muzzle(Rig rig, int t)
         {
             Transform gun = rig.Gun != null ? rig.Gun[t] : null;
-            if (gun != null) return gun.TransformPoint(new Vector3(0f, 0.75f, -4.784f));
-            return rig.Turret[t].TransformPoint(new Vector3(0f, 1.07f, 3.3f));
+            if (gun != null) return gun.TransformPoint(new Vector3(0f, C.PlasmaMuzzleY, C.PlasmaMuzzleZ));
+            return rig.Turret[t].TransformPoint(new Vector3(0f, C.TurretMuzzleY, C.TurretMuzzleZ));
         }
 
         private void Combat(PlanetFactory factory, StationComponent sc, Rig rig, float dt)
@@ -1251,7 +1251,7 @@ namespace LogisticsHub
                         {
                             _laserNoAmmoLogged = true;
                             Plugin.Log.LogInfo("基座激光停火: 站 id=" + sc.id + " 电量不足（" + sc.energy + " J < 每发 " + C.LaserShotEnergy
-                                + " J）——接电网 / 建在地热上 / 往左列第 " + 10 + " 格补氘核燃料棒（核电 "
+                                + " J）——接电网 / 建在地热上 / 往左列第 " + (C.FuelSlot + 1) + " 格补氘核燃料棒（核电 "
                                 + StationNuclear.PowerMw.ToString("0.#") + " MW）即可");
                         }
                     }
@@ -1417,7 +1417,7 @@ namespace LogisticsHub
                     {
                         _noAmmoLogged = true;
                         Plugin.Log.LogInfo("电浆炮停火: 站 id=" + sc.id + " 电量不足（" + sc.energy + " J < 每发 " + C.PlasmaShotEnergy
-                            + " J）——接电网 / 建在地热上 / 往左列第 " + 10 + " 格补氘核燃料棒（核电 "
+                            + " J）——接电网 / 建在地热上 / 往左列第 " + (C.FuelSlot + 1) + " 格补氘核燃料棒（核电 "
                             + StationNuclear.PowerMw.ToString("0.#") + " MW）即可");
                     }
                 }

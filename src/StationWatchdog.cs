@@ -95,7 +95,7 @@ internal static class Patch_FuelSlotAnyRod
             if (__instance == null || __instance.station == null || __instance.stationWindow == null) { return true; }
             int index = __instance.index;
             // Slot 9 is the fuel slot; every other slot keeps vanilla behaviour.
-            if (index != 9) { return true; }
+            if (index != C.FuelSlot) { return true; }
             var pointer = evt as PointerEventData;
             if (pointer == null || pointer.button != PointerEventData.InputButton.Left) { return true; }
             var player = GameMain.mainPlayer;
@@ -110,7 +110,7 @@ internal static class Patch_FuelSlotAnyRod
             if (trans == null) { return true; }
             // Retargets the slot to the rod in hand with max 100. It uses local Demand, and remote
             // Demand only on interstellar stations.
-            trans.SetStationStorage(sc.id, index, player.inhandItemId, 100, ELogisticStorage.Demand,
+            trans.SetStationStorage(sc.id, index, player.inhandItemId, C.FuelSlotMax, ELogisticStorage.Demand,
                 sc.isStellar ? ELogisticStorage.Demand : ELogisticStorage.None, player);
             Plugin.Log.LogInfo("核电燃料格: 站 id=" + sc.id + " 手动换棒 "
                 + (oldId > 0 ? StationNuclear.ShortName(oldId) : "空") + " → " + StationNuclear.ShortName(player.inhandItemId));
