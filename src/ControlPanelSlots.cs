@@ -211,7 +211,7 @@ namespace LogisticsHub
         {
             try
             {
-                // Only local and interstellar station entries whose entity has protoId 8100 match.
+                // Only local and interstellar station entries whose entity has protoId C.ItemId match.
                 // Any lookup failure counts as no match.
                 if (t.objId <= 0) return false;
                 if (t.entryType != EControlPanelEntryType.InterstellarStation
@@ -220,7 +220,7 @@ namespace LogisticsHub
                 PlanetData pd = GameMain.data.galaxy.PlanetById(t.astroId);
                 if (pd == null || pd.factory == null || pd.factory.entityPool == null) return false;
                 if (t.objId >= pd.factory.entityPool.Length) return false;
-                return pd.factory.entityPool[t.objId].protoId == 8100;
+                return pd.factory.entityPool[t.objId].protoId == C.ItemId;
             }
             catch { return false; }
         }
@@ -287,7 +287,7 @@ namespace LogisticsHub
                 // 宽度还没量出来时每 20 次调用再试一次。
                 float cur;
                 if (e.rectTransform == null) cur = 0f;
-                else { Rect rr = e.rectTransform.rect; cur = rr.height; }
+                else { cur = e.rectTransform.rect.height; }
                 // Relayout happens only when something changed, so repeated calls don't rewrite
                 // every slot.
                 bool relay = !st.Laid || st.LastRows != rows || Mathf.Abs(cur - st.LastH) > 0.5f;

@@ -47,7 +47,7 @@ namespace LogisticsHub
                 if (fac == null || fac.entityPool == null || stations == null) return;
                 // Slot 0 is skipped and the cursor is clamped to the array length, so a cursor
                 // past the pool cannot index out of range.
-                for (int i = Mathf.Min(__instance.stationCursor, stations.Length), id = 1; id < i; id++)
+                for (int end = Mathf.Min(__instance.stationCursor, stations.Length), id = 1; id < end; id++)
                 {
                     StationComponent s = stations[id];
                     // The id check skips recycled slots. Only stations that are currently stellar

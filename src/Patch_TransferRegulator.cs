@@ -61,8 +61,8 @@ namespace LogisticsHub
         private static void Postfix(int id, ref ItemProto __result)
         {
             // This postfix runs on every Select of every ItemProto set. Only a null result for id
-            // 8100 is changed.
-            if (__result != null || id != 8100) return;
+            // C.ItemId is changed.
+            if (__result != null || id != C.ItemId) return;
             try
             {
                 var p = Protos.FindItem();

@@ -36,13 +36,13 @@ namespace LogisticsHub
         /// The column starts 16 to the right of a slot scaled to 0.7. Example: 40 + 520 × 0.7 + 16
         /// = 420.
         /// </summary>
-        private static float ColX()     { return SlotX + _slotW * 0.7f + 16f; }
+        private static float ColX()     { return SlotX + _slotW * C.SlotScale + C.MineColGap; }
         /// <summary>
         /// Extra width the window needs so the column fits with right padding. With _slotW 520,
         /// ColX is 420, so the window must be 420 + 440 + 20 = 880 wide; a 600-wide window gains
         /// 280. Returns 0 until the base width has been measured, and never goes negative.
         /// </summary>
-        private static float ExtraW()   { if (_baseW <= 0f) return 0f; float need = ColX() + 440f + WindowPadR; return Mathf.Max(0f, need - _baseW); }
+        private static float ExtraW()   { if (_baseW <= 0f) return 0f; float need = ColX() + C.MineColW + WindowPadR; return Mathf.Max(0f, need - _baseW); }
         // 窗口是否已为本站加宽；加宽前的原始宽度。
         private static bool _wide = false;
         /// <summary>
@@ -158,16 +158,7 @@ namespace LogisticsHub
         internal static bool Ready { get { return _inst != null; } }
         /// <summary>UIStationWindow 的卡槽数组字段。</summary>
         internal static readonly System.Reflection.FieldInfo SlotsField   // UIStationWindow.storageUIs
-            = AccessTools_Field(typeof(UIStationWindow), "storageUIs");
-        // 按名称读取实例字段（公有或私有），失败返回 null。
-        private static System.Reflection.FieldInfo AccessTools_Field(Type t, string n)
-        {
-            try
-            {
-                return t.GetField(n, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            }
-            catch { return null; }
-        }
+            = HarmonyLib.AccessTools.Field(typeof(UIStationWindow), "storageUIs");
 
         /// <summary>
         /// 站切换一次重排一次。
@@ -271,7 +262,7 @@ namespace LogisticsHub
             if (sc.entityId >= factory.entityPool.Length) return false;
             EntityData ed = factory.entityPool[sc.entityId];
             // Either id matching is enough for an entity to count as ours.
-            return ed.protoId == 8100 || ed.modelIndex == 673;
+            return ed.protoId == C.ItemId || ed.modelIndex == C.ModelId;
         }
         internal static int SlotCount(UIStationWindow sw)
         {
@@ -308,8 +299,8 @@ namespace LogisticsHub
         {
             UIStationStorage[] arr = Slots(sw);
             if (arr == null || arr.Length == 0) return;
-            float pitch = ours ? 54f : 76f;
-            float scl = ours ? 0.7f : 1f;
+            float pitch = ours ? C.SlotPitch : 76f;
+            float scl = ours ? C.SlotScale : 1f;
             for (int i = 0; i < arr.Length; i++)
             {
                 var us = arr[i];
@@ -354,7 +345,7 @@ namespace LogisticsHub
             rt.anchoredPosition = new Vector2(rt.anchoredPosition.x + d * rt.pivot.x, rt.anchoredPosition.y);
             _wide = ours;
             Plugin.Log.LogInfo("站体面板: " + (ours ? "本站" : "原版站") + " → 窗口宽 " + rt.sizeDelta.x.ToString("0")
-                + "（原宽 " + _baseW.ToString("0") + "，采矿列 " + 440f.ToString("0") + " @x=" + ColX().ToString("0") + "）");
+                + "（原宽 " + _baseW.ToString("0") + "，采矿列 " + C.MineColW.ToString("0") + " @x=" + ColX().ToString("0") + "）");
         }
         private static bool Ensure(UIStationWindow sw)
         {
@@ -376,7 +367,7 @@ namespace LogisticsHub
             rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);   // 左上锚定
             rt.pivot = new Vector2(0f, 1f);
             rt.anchoredPosition = new Vector2(ColX(), SlotY);
-            rt.sizeDelta = new Vector2(440f, 540f);
+            rt.sizeDelta = new Vector2(C.MineColW, 540f);
             rt.localScale = Vector3.one;
 
             _inst = go.AddComponent<StationPanel>();
@@ -392,9 +383,9 @@ namespace LogisticsHub
                 ? slots0[0].transform.GetSiblingIndex()
                 : rt.GetSiblingIndex();
             rt.SetSiblingIndex(baseIdx);
-            Plugin.Log.LogInfo("站体面板: 采矿列已挂到窗口内（" + 440f.ToString("0") + "×" + 540f.ToString("0")
-                + " @x=" + ColX().ToString("0") + "，卡槽 " + 10 + " 格 " + 54f.ToString("0") + "px/"
-                + 0.7f.ToString("0.00") + " 缩放）");
+            Plugin.Log.LogInfo("站体面板: 采矿列已挂到窗口内（" + C.MineColW.ToString("0") + "×" + 540f.ToString("0")
+                + " @x=" + ColX().ToString("0") + "，卡槽 " + 10 + " 格 " + C.SlotPitch.ToString("0") + "px/"
+                + C.SlotScale.ToString("0.00") + " 缩放）");
             return true;
         }
 
@@ -429,7 +420,7 @@ namespace LogisticsHub
             ol.effectColor = Edge; ol.effectDistance = new Vector2(1f, -1f); ol.useGraphicAlpha = false;
 
             // Inner width is 440 − 2 × 12 = 416.
-            float iw = 440f - Pad * 2f;   // 内宽：窗口宽 - 左右边距
+            float iw = C.MineColW - Pad * 2f;   // 内宽：窗口宽 - 左右边距
             float H  = 540f;              // 本列高度
             // 左缘冷青描边条
             var edge = Node(_root, "edge", 0f, 4f, 2f, H - 8f);
@@ -437,15 +428,15 @@ namespace LogisticsHub
             img.sprite = White(); img.color = Edge; img.raycastTarget = false;
 
             // 标题 + 标题下横线
-            var title = Label(_root, "head", Pad, 2f, iw, CNameX, 24, TitleCol, TextAnchor.MiddleLeft);
+            var title = Label(_root, "head", Pad, 2f, iw, 32f, 24, TitleCol, TextAnchor.MiddleLeft);
             title.text = "当前采矿"; title.fontStyle = FontStyle.Bold;
             var headLine = Node(_root, "head-line", Pad, 37f, ValX, 2f);
             var hl = headLine.gameObject.AddComponent<Image>();
             hl.sprite = White(); hl.color = Accent; hl.raycastTarget = false;
-            _nuke = Label(_root, "nuke", 124f, 2f, iw - CNameW, CNameX, 14, TextFaint, TextAnchor.MiddleRight);
+            _nuke = Label(_root, "nuke", 124f, 2f, iw - CNameW, 32f, 14, TextFaint, TextAnchor.MiddleRight);
 
-            KeyLabel("供电", CAreaW, 26f);
-            _state  = Label(_root, "state", ValX, CAreaW, iw - KeyW, 26f, 20, StOff,       TextAnchor.MiddleLeft); _state.fontStyle = FontStyle.Bold;
+            KeyLabel("供电", 44f, 26f);
+            _state  = Label(_root, "state", ValX, 44f, iw - KeyW, 26f, 20, StOff,       TextAnchor.MiddleLeft); _state.fontStyle = FontStyle.Bold;
             KeyLabel("功率", 70f, 24f);
             _power  = Label(_root, "power", ValX, 70f, iw - KeyW, 24f, 16, TextValue, TextAnchor.MiddleLeft);
             KeyLabel("钻孔", 94f, 24f);
@@ -850,7 +841,7 @@ namespace LogisticsHub
                 string fuelName = StationNuclear.FuelName(sc);
                 if (nukeMw > 0.01f) SetTxt(_nuke, "核电 " + nukeMw.ToString("0.#") + "MW · " + fuelName + " " + fuel);
                 else if (hasFuel)   SetTxt(_nuke, "核电待机·电池满 · " + fuelName + " " + fuel);
-                else                SetTxt(_nuke, "核电无燃料 · 第" + 10 + "格");
+                else                SetTxt(_nuke, "核电无燃料 · 第" + (C.FuelSlot + 1) + "格");
                 _nuke.color = nukeMw > 0.01f ? StNuke : hasFuel ? TextDim : TextFaint;
 
                 // 功率：各来源之和
@@ -917,9 +908,9 @@ namespace LogisticsHub
                 int extra = GameMain.history != null ? GameMain.history.remoteStationExtraStorage : 0;
                 // A zero energyMax gives an empty bar instead of a division by zero; the ratio is
                 // clamped to 0–1.
-                float batt = sc.energyMax > 0L ? Mathf.Clamp01((float)sc.energy / (float)sc.energyMax) : 0f;
+                float batt = sc.energyMax > 0L ? Mathf.Clamp01((float)sc.energy / sc.energyMax) : 0f;
                 // Fill width scales the 416 inner width. Example: 50% charge gives 208.
-                if (_battFill != null) { var s = _battFill.sizeDelta; s.x = (440f - Pad * 2f) * batt; _battFill.sizeDelta = s; }
+                if (_battFill != null) { var s = _battFill.sizeDelta; s.x = (C.MineColW - Pad * 2f) * batt; _battFill.sizeDelta = s; }
                 // At or below 15% the bar uses the warning colour; when powered off-grid it uses
                 // the geothermal colour.
                 if (_battImg != null)  _battImg.color = batt <= 0.15f ? StOff : pwr && !grid ? StGeo : TextValue;
@@ -934,12 +925,12 @@ namespace LogisticsHub
                 int nUsed = 0;
                 // Storage entries before index 10 are not counted; only entries from index 10 on
                 // count as used automatic slots.
-                if (sc.storage != null) for (int i = 10; i < sc.storage.Length; i++) { var its = sc.storage[i].itemId; if (its > 0) nUsed++; }
+                if (sc.storage != null) for (int i = C.AutoSlotStart; i < sc.storage.Length; i++) { if (sc.storage[i].itemId > 0) nUsed++; }
                 if (bins == null)          _sumL.text = "本星球数据不可用";
                 else if (!bins.HasOre)          _sumL.text = "本星球无可采资源";
                 else _sumL.text = nOre + " 种 · 储量 " + StationDrill.Short(bins.Total) + (bins.OceanItem > 0 ? " ＋海洋" : "");
                 // Clamped to 0 for a station with fewer than 10 storage entries.
-                int totalSlots = Mathf.Max(0, sc.storage != null ? sc.storage.Length - 10 : 0);
+                int totalSlots = Mathf.Max(0, sc.storage != null ? sc.storage.Length - C.AutoSlotStart : 0);
                 _sumR.text = "自动" + nUsed + "/" + totalSlots + " · 每格" + StationDrill.Short(MiningTech.AutoSlotCap(extra));
 
                 // 矿表结构：[0,nOre)=本星矿物；[nOre,nOre+气体数)=大气气体。
