@@ -33,12 +33,12 @@ namespace LogisticsHub
             if (transport == null) return false;
             StationComponent sc = transport.GetStationComponent(stationId);
             if (sc == null || sc.id <= 0) return false;                 // 站被拆掉了（id 归零）
-            // Only interstellar stations qualify, and their entity must have protoId 8100.
+            // Only interstellar stations qualify, and their entity must have protoId C.ItemId (8100).
             if (!sc.isStellar) return false;
             PlanetFactory factory = transport.factory;
             if (factory == null || factory.entityPool == null
                 || sc.entityId <= 0 || sc.entityId >= factory.entityPool.Length) return false;
-            return factory.entityPool[sc.entityId].protoId == 8100;
+            return factory.entityPool[sc.entityId].protoId == C.ItemId;
         }
 
         /// <summary>把被保住的熔岩供应槽位记下来（只记一次，免得刷屏）。</summary>

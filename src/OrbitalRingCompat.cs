@@ -148,8 +148,8 @@ namespace LogisticsHub
 				return;
 			_logged = true;
 			Plugin.Log.LogInfo("星环兼容: 能量池 " + EnergyText
-				+ " · 建造栏 " + 611 + "（让开它的 " + ReservedBuildSlots.Length + " 个预定格，含 608 超空间中继器基座）"
-				+ " · 制造页 " + 2610 + "（让开它的 " + ReservedGridCells.Length + " 个预定格）"
+				+ " · 建造栏 " + C.BuildIndexOrbitalRing + "（让开它的 " + ReservedBuildSlots.Length + " 个预定格，含 608 超空间中继器基座）"
+				+ " · 制造页 " + C.GridIndexOrbitalRing + "（让开它的 " + ReservedGridCells.Length + " 个预定格）"
 				+ " · 科技号避开 " + TechIdReservedLo + "~" + TechIdReservedHi + "，本站用 " + C.TechId
 				+ " · 熔岩海→岩浆(" + MagmaItemId + ")=" + (HasMagma ? "已识别" : "未找到该物品")
 				+ " · 跨星系需带 ≥2 个空间翘曲器");

@@ -436,10 +436,10 @@ internal static class StationDrill
         if (ca < 1f) { _capAcc[key] = ca; return; }
         _capAcc[key] = 0f;
         StationStore[] ss = sc.storage;
-        if (ss == null || ss.Length <= 10) return;
+        if (ss == null || ss.Length <= C.AutoSlotStart) return;
         MiningTech.Refresh(UnityEngine.Time.unscaledTime);
         int cap = MiningTech.AutoSlotCap(GameMain.history?.remoteStationExtraStorage ?? 0);
-        int from = Mathf.Clamp(10, 0, ss.Length);   // 左列前 10 格不调
+        int from = Mathf.Clamp(C.AutoSlotStart, 0, ss.Length);   // 左列前 10 格不调
         bool changed = false;
         for (int i = from; i < ss.Length; i++)
         {
@@ -468,8 +468,8 @@ internal static class StationDrill
         if (water > 0) return water;
         if (water == -1 && OrbitalRingCompat.HasMagma)
         {
-            NoteOcean(pd, 6251, "熔岩海 → 星环的岩浆（原版 waterItemId=-1 没有可抽的液体，装了星环才按岩浆算）");
-            return 6251;
+            NoteOcean(pd, OrbitalRingCompat.MagmaItemId, "熔岩海 → 星环的岩浆（原版 waterItemId=-1 没有可抽的液体，装了星环才按岩浆算）");
+            return OrbitalRingCompat.MagmaItemId;
         }
         NoteOcean(pd, 0, water == -2 ? "冰海（原版也没有可抽的液体）" : "熔岩海（未装星环，原版不可抽取）");
         return 0;
@@ -494,7 +494,7 @@ internal static class StationDrill
     {
         StationStore[] ss = sc.storage;
         if (ss == null || ss.Length == 0) return false;
-        int from = Mathf.Clamp(10, 0, ss.Length);   // 左列前 10 格留给玩家手动配货
+        int from = Mathf.Clamp(C.AutoSlotStart, 0, ss.Length);   // 左列前 10 格留给玩家手动配货
         if (ss.Length - from <= 0) return false;
 
         List<int> vein = PlanetVeins(factory);
@@ -502,7 +502,7 @@ internal static class StationDrill
 
         // Target length is 10 left slots plus 10..30 right slots. For example, 7 ores + 2 gases →
         // 10 → 20 slots; 25 + 8 → 30 → 40 slots.
-        int need = 10 + AutoSlotsFor(factory, vein.Count);
+        int need = C.ManualSlots + AutoSlotsFor(factory, vein.Count);
         // EnsureCapacity may replace the array, so storage is read again.
         if (StationSlots.EnsureCapacity(sc, need)) ss = sc.storage;
         int free = ss.Length - from;
@@ -566,19 +566,19 @@ internal static class StationDrill
             int ocean = OceanItem(factory);
             int oilV = OilItem(factory);
             sb.Append("钻孔已启动: 本星球资源 ").Append(vein.Count).Append(" 种 → 自动填充右列 ").Append(filled).Append('/').Append(free).Append(" 格: ");
-            for (int i = 0, shown = from; shown < ss.Length && i < filled; shown++)
+            for (int shown = 0, si = from; si < ss.Length && shown < filled; si++)
             {
-                if (ss[shown].itemId <= 0) continue;
-                ItemProto it = LDB.items.Select(ss[shown].itemId);
-                if (i > 0) sb.Append(" · ");
-                sb.Append(it != null ? it.name : "#" + ss[shown].itemId);
-                if (ocean > 0 && ss[shown].itemId == ocean) sb.Append("（海洋·无限）");
-                else if (oilV > 0 && ss[shown].itemId == oilV) sb.Append("（油渗）");
-                i++;
+                if (ss[si].itemId <= 0) continue;
+                ItemProto it = LDB.items.Select(ss[si].itemId);
+                if (shown > 0) sb.Append(" · ");
+                sb.Append(it != null ? it.name : "#" + ss[si].itemId);
+                if (ocean > 0 && ss[si].itemId == ocean) sb.Append("（海洋·无限）");
+                else if (oilV > 0 && ss[si].itemId == oilV) sb.Append("（油渗）");
+                shown++;
             }
             sb.Append("　| 每格 ").Append(cap).Append("；左列 1~").Append(from).Append(" 格留给玩家手动配货");
             if (gasReserve > 0) sb.Append("；右列另留 ").Append(gasReserve).Append(" 格给塔顶大气（自动占位）");
-            if (free > 10) sb.Append("；本星球资源 ").Append(vein.Count).Append(" 种 > 默认 ").Append(10).Append(" 格，右列已加长到 ").Append(free).Append(" 格");
+            if (free > C.AutoSlotsDefault) sb.Append("；本星球资源 ").Append(vein.Count).Append(" 种 > 默认 ").Append(C.AutoSlotsDefault).Append(" 格，右列已加长到 ").Append(free).Append(" 格");
             Plugin.Log.LogInfo(sb.ToString());
         }
         // True only when every missing item got a slot.
@@ -598,7 +598,7 @@ internal static class StationDrill
         {
             gas = 0;
         }
-        return Mathf.Clamp(oreKinds + gas, 10, 30);
+        return Mathf.Clamp(oreKinds + gas, C.AutoSlotsDefault, C.MaxAutoSlots);
     }
 
     /// <summary>
@@ -609,7 +609,7 @@ internal static class StationDrill
     {
         StationStore[] ss = sc.storage;
         if (ss == null) return true;
-        int from = Mathf.Clamp(10, 0, ss.Length);
+        int from = Mathf.Clamp(C.AutoSlotStart, 0, ss.Length);
         // With no right column, migration reports done so it is never retried.
         if (from >= ss.Length) return true;   // 没有右列
 
@@ -678,7 +678,7 @@ internal static class StationDrill
 
         // Placement is only into the right column. With no empty right slot, it tries again after
         // 3 s.
-        int from = Mathf.Clamp(10, 0, ss.Length);   // 左列前 10 格不动
+        int from = Mathf.Clamp(C.AutoSlotStart, 0, ss.Length);   // 左列前 10 格不动
         int cap = MiningTech.AutoSlotCap(GameMain.history?.remoteStationExtraStorage ?? 0);
         ELogisticStorage rem = sc.isStellar ? ELogisticStorage.Supply : ELogisticStorage.None;
         for (int i = from; i < ss.Length; i++)
@@ -752,7 +752,7 @@ internal static class StationDrill
         {
             s = 1f;
         }
-        return Mathf.Clamp(s, 0.25f, 3f);
+        return Mathf.Clamp(s, C.GeoMinStrength, C.GeoMaxStrength);
     }
 
     /// <summary>★ 这颗星球上每种矿是多少（同一星球 1.5 秒内复用缓存）。海洋排第一，数量记 -1（无限）。</summary>

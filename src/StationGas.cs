@@ -171,7 +171,7 @@ namespace LogisticsHub
             int count = 0;
             // Auto slots begin at index 10. Storage of 10 slots or fewer has none, and the result
             // is 0.
-            for (int i = Mathf.Clamp(10, 0, arr.Length); i < arr.Length; i++)
+            for (int i = Mathf.Clamp(C.AutoSlotStart, 0, arr.Length); i < arr.Length; i++)
             {
                 if (arr[i].itemId == 0) count++;
             }
@@ -183,7 +183,7 @@ namespace LogisticsHub
         {
             if (!HasAtmosphere(planet) || sc == null || sc.storage == null) return 0;
             int count = 0;
-            for (int i = Mathf.Clamp(10, 0, sc.storage.Length); i < sc.storage.Length; i++)
+            for (int i = Mathf.Clamp(C.AutoSlotStart, 0, sc.storage.Length); i < sc.storage.Length; i++)
             {
                 int itemId = sc.storage[i].itemId;
                 // Any item in gasItems counts here, whatever its speed.
@@ -371,7 +371,7 @@ namespace LogisticsHub
             if (hasFree || left <= 0) return count - left;
 
             // 没有同气体格：占右列第一个空自动格，设为本地供应（星际站同时星际供应），左列手动格不动。
-            for (int i = Mathf.Clamp(10, 0, arr.Length); i < arr.Length; i++)
+            for (int i = Mathf.Clamp(C.AutoSlotStart, 0, arr.Length); i < arr.Length; i++)
             {
                 if (arr[i].itemId != 0) continue;
                 // A slot without a set capacity gets the tech-based auto cap.

@@ -14,8 +14,8 @@ namespace LogisticsHub
     {
         private static long _lastTick = -1L;
         private static int _errCount;
-        private const int PROTO_STATION = 8100;
-        private const int MODEL_STATION = 673;
+        private const int PROTO_STATION = C.ItemId;
+        private const int MODEL_STATION = C.ModelId;
         // diag：本 tick 真实处理的星站数——用来判定全局 tick（Patch_GameData）是否在驱动星站（0=没跑/没站）。
         private static int _lastStations = -1;
 

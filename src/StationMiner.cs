@@ -42,10 +42,10 @@ namespace LogisticsHub
         internal static int CycleCap(int entityId, int planetId = -1)
         {
             // 每台按 12 条矿脉 × 3 倍算
-            float perVeinMax = VanillaVeinPerSecond() * 12f * 3f;
+            float perVeinMax = VanillaVeinPerSecond() * C.MineBaseVeins * C.MineMachineSpeed;
             // Worked example: 1 per s × 12 × 3 = 36 per machine; with 4 machines, geo 0.5, period
             // 2 s and full supply, that is 4 × 36 × 0.5 × 2 = 144, clamped to 0..8192.
-            return Mathf.Clamp(Mathf.RoundToInt(MachineCount() * perVeinMax * MineGeoFactor(entityId, planetId) * C.MinePeriod * SupplyRatio(entityId, planetId)), 0, 8192);
+            return Mathf.Clamp(Mathf.RoundToInt(MachineCount() * perVeinMax * MineGeoFactor(entityId, planetId) * C.MinePeriod * SupplyRatio(entityId, planetId)), 0, C.MineCapMax);
         }
         /// <summary>采矿机数：基准台数 + 矿物利用科技每级加的台数。</summary>
         internal static int MachineCount()
@@ -161,7 +161,7 @@ namespace LogisticsHub
                 if (!_baseLogged)
                 {
                     _baseLogged = true;
-                    Plugin.Log.LogInfo("采矿基准（钉死）: 每矿脉 " + veinRatio.ToString("0.###") + " 个/s × " + 12 + " 条 × " + 3f.ToString("0") + "（原版滑条上限）= 1 台 " + (veinRatio * 12f * 3f).ToString("0.#") + " 个/s；本站 " + machines + " 台（基准 " + C.MineMachineBase + " + 矿物利用每级 " + C.MineMachinePerTechLevel + "）= " + (veinRatio * 12f * 3f * machines).ToString("0.#") + " 个/s。不随 mod 变化。分配模式: " + (C.MinePerKindFull ? "每种吃满（面板每秒额度是每种各自的，总产出 = 额度 × 种数）" : "总量平分（总产出 = 面板每秒额度，每种拿额度 ÷ 种数）"));
+                    Plugin.Log.LogInfo("采矿基准（钉死）: 每矿脉 " + veinRatio.ToString("0.###") + " 个/s × " + C.MineBaseVeins + " 条 × " + C.MineMachineSpeed.ToString("0") + "（原版滑条上限）= 1 台 " + (veinRatio * C.MineBaseVeins * C.MineMachineSpeed).ToString("0.#") + " 个/s；本站 " + machines + " 台（基准 " + C.MineMachineBase + " + 矿物利用每级 " + C.MineMachinePerTechLevel + "）= " + (veinRatio * C.MineBaseVeins * C.MineMachineSpeed * machines).ToString("0.#") + " 个/s。不随 mod 变化。分配模式: " + (C.MinePerKindFull ? "每种吃满（面板每秒额度是每种各自的，总产出 = 额度 × 种数）" : "总量平分（总产出 = 面板每秒额度，每种拿额度 ÷ 种数）"));
                     // 游戏内最快的固体矿机（只读一次），只做对照
                     var vm = VanillaMinerProto();
                     int vp = VanillaMinerPeriod();
@@ -173,8 +173,8 @@ namespace LogisticsHub
                 if (!_powerLogged)
                 {
                     _powerLogged = true;
-                    int kindsForLog = StationKey.Planet(key);
-                    Plugin.Log.LogInfo("采矿耗电: " + machines + " 台 × " + Plugin.MinePowerMw.ToString("0.##") + " MW × 地热场地 " + MineGeoFactor(sc.entityId, kindsForLog).ToString("0.00") + (C.MinePerKindFull ? " × " + KindCount(sc.entityId, kindsForLog) + " 种（每种吃满 ×" + KindPowerFactor(sc.entityId, kindsForLog).ToString("0.##") + "）" : "") + " = " + MiningPowerMw(sc.entityId, kindsForLog).ToString("0.#") + " MW（从站内电池扣，电网/地热/核电往同一个池子灌）");
+                    int planetId = StationKey.Planet(key);
+                    Plugin.Log.LogInfo("采矿耗电: " + machines + " 台 × " + Plugin.MinePowerMw.ToString("0.##") + " MW × 地热场地 " + MineGeoFactor(sc.entityId, planetId).ToString("0.00") + (C.MinePerKindFull ? " × " + KindCount(sc.entityId, planetId) + " 种（每种吃满 ×" + KindPowerFactor(sc.entityId, planetId).ToString("0.##") + "）" : "") + " = " + MiningPowerMw(sc.entityId, planetId).ToString("0.#") + " MW（从站内电池扣，电网/地热/核电往同一个池子灌）");
                 }
             }
             catch (System.Exception ex) { _failed = true; Plugin.Log.LogError("空中采矿失败（已停用本功能）: " + ex); }
@@ -272,7 +272,7 @@ namespace LogisticsHub
             // overfilled.
             for (int i = 0; i < store.Length; i++) if (store[i].itemId == itemId && store[i].max > 0) { int room = store[i].max - (store[i].count + store[i].localOrder); if (room > 0) { store[i].count += Mathf.Min(room, count); return true; } }
             // 没有就从自动槽起往后找空格，每格容量按安装的扩展仓储
-            for (int i = Mathf.Clamp(10, 0, store.Length); i < store.Length; i++)
+            for (int i = Mathf.Clamp(C.AutoSlotStart, 0, store.Length); i < store.Length; i++)
                 if (store[i].itemId == 0)
                 {
                     if (store[i].max <= 0) { int rx = GameMain.history != null ? GameMain.history.remoteStationExtraStorage : 0; store[i].max = MiningTech.AutoSlotCap(rx); }
@@ -313,7 +313,7 @@ namespace LogisticsHub
             var pool = factory.veinPool;
             var seen = new HashSet<int>(); // itemId：范围内每种原料只采近处那一条（List 已按距离排序）
             int kinds = 0;
-            int availStore = sc.storage != null ? Mathf.Max(1, sc.storage.Length - 10) : 1; // 自动槽起的卡槽数（用于日志）
+            int availStore = sc.storage != null ? Mathf.Max(1, sc.storage.Length - C.AutoSlotStart) : 1; // 自动槽起的卡槽数（用于日志）
             if (list != null) for (int i = 0; i < list.Count; i++)
             {
                 int vi = list[i];
@@ -367,8 +367,8 @@ namespace LogisticsHub
             {
                 // Ocean output shares the same per-kind budget and counts in total, so an
                 // ocean-only station is not idle.
-                int oceanTotalSlots = C.MinePerKindFull ? each : Mathf.Min(each, cap - total);
-                for (int k = 0; k < oceanTotalSlots; k++)
+                int oceanTake = C.MinePerKindFull ? each : Mathf.Min(each, cap - total);
+                for (int k = 0; k < oceanTake; k++)
                 {
                     if (!StoreExisting(sc, oceanItem, 1)) break;
                     total++;

@@ -51,7 +51,7 @@ namespace LogisticsHub
         /// <summary>
         /// With no rod found, 600 MJ stands in so that RodSeconds stays finite.
         /// </summary>
-        internal static long RodHeat { get { if (!_looked) Lookup(); int f = FuelItemId; return f > 0 ? HeatOf(f) : 600_000_000L; } }
+        internal static long RodHeat { get { if (!_looked) Lookup(); int f = FuelItemId; return f > 0 ? HeatOf(f) : C.FallbackRodHeat; } }
 
         /// <summary>当前输出（MW）= 基础功率 + 每 3 级矿物利用加一档功率。</summary>
         internal static float PowerMw
@@ -62,7 +62,7 @@ namespace LogisticsHub
                 // A negative level is treated as 0, so output never drops below the base value.
                 if (lv < 0) lv = 0;
                 // Integer division: Lv 0–2 gives 0 steps, and Lv 7 gives 2 steps.
-                int steps = lv / 3;
+                int steps = lv / C.FusionPowerStepLevels;
                 return C.FusionPowerBaseMw + steps * C.FusionPowerStepMw;
             }
         }
@@ -152,7 +152,7 @@ namespace LogisticsHub
             if (!_looked) Lookup();
             // Unknown ids, non-positive ids and zero heat all fall back to 600 MJ, so burn-time
             // divisions never divide by zero heat.
-            return itemId > 0 && _rodHeat.TryGetValue(itemId, out long h) && h > 0 ? h : 600_000_000L;
+            return itemId > 0 && _rodHeat.TryGetValue(itemId, out long h) && h > 0 ? h : C.FallbackRodHeat;
         }
 
         private static string NameOf(int itemId) { var p = LDB.items.Select(itemId); return p == null ? "#" + itemId : p.name; }
@@ -176,7 +176,7 @@ namespace LogisticsHub
             if (sc != null && sc.storage != null)
             {
                 // Index 9 is the 10th slot.
-                int si = 9;
+                int si = C.FuelSlot;
                 if (si >= 0 && si < sc.storage.Length && IsRod(sc.storage[si].itemId)) return ShortName(sc.storage[si].itemId);
             }
             int f = FuelItemId;
@@ -191,7 +191,7 @@ namespace LogisticsHub
             if (sc == null || sc.storage == null) return false;
             int fuel = FuelItemId;
             if (fuel <= 0) return false;                 // 扫描不到任何燃料棒 → 停用核电格
-            int si = 9;
+            int si = C.FuelSlot;
             if (si < 0 || si >= sc.storage.Length) return false;
             var st = sc.storage[si];
 
@@ -207,7 +207,7 @@ namespace LogisticsHub
             if (IsRod(st.itemId))   // 玩家（或物流）放进去的任意一种燃料棒
             {
                 bool changed = false;
-                if (st.max != 100) { st.max = 100; changed = true; }
+                if (st.max != C.FuelSlotMax) { st.max = C.FuelSlotMax; changed = true; }
                 if (st.localLogic != ELogisticStorage.Demand) { st.localLogic = ELogisticStorage.Demand; changed = true; }
                 // Remote demand is set only on stellar stations. Other stations get None.
                 var wantRemote = sc.isStellar ? ELogisticStorage.Demand : ELogisticStorage.None;
@@ -242,7 +242,7 @@ namespace LogisticsHub
 
             // A fresh store for the default rod with a limit of 100. Remote demand follows the
             // same stellar rule as above.
-            var fs = new StationStore(fuel, 0, 0, 0, 0, 100, ELogisticStorage.Demand,
+            var fs = new StationStore(fuel, 0, 0, 0, 0, C.FuelSlotMax, ELogisticStorage.Demand,
                                       sc.isStellar ? ELogisticStorage.Demand : ELogisticStorage.None);
             var arr = sc.storage; lock (arr) { sc.storage[si] = fs; }
             _blocked.Remove(key);
@@ -263,7 +263,7 @@ namespace LogisticsHub
             // not a fuel slot.
             if (!EnsureSlot(sc, key)) { _out[key] = 0f; return; }
 
-            int si = 9;
+            int si = C.FuelSlot;
             int itemId; int count;
             // itemId and count are copied under the lock, and later decisions use these copies.
             var storage = sc.storage; lock (storage) { itemId = sc.storage[si].itemId; count = sc.storage[si].count; }
@@ -356,7 +356,7 @@ namespace LogisticsHub
         internal static bool HasFuel(StationComponent sc)
         {
             if (sc == null || sc.storage == null) return false;
-            int si = 9;
+            int si = C.FuelSlot;
             if (si < 0 || si >= sc.storage.Length) return false;
             return IsRod(sc.storage[si].itemId) && sc.storage[si].count > 0;
         }
@@ -374,7 +374,7 @@ namespace LogisticsHub
         internal static int FuelCount(StationComponent sc)
         {
             if (sc == null || sc.storage == null) return 0;
-            int si = 9;
+            int si = C.FuelSlot;
             if (si < 0 || si >= sc.storage.Length) return 0;
             // A slot holding a non-rod item reports 0 fuel.
             if (!IsRod(sc.storage[si].itemId)) return 0;
@@ -385,7 +385,7 @@ namespace LogisticsHub
         internal static int FuelMax(StationComponent sc)
         {
             if (sc == null || sc.storage == null) return 0;
-            int si = 9;
+            int si = C.FuelSlot;
             if (si < 0 || si >= sc.storage.Length) return 0;
             if (!IsRod(sc.storage[si].itemId)) return 0;
             return sc.storage[si].max;
